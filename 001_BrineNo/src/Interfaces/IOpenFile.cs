@@ -1,0 +1,12 @@
+namespace BrineNo.Interfaces
+{
+    /// <summary>
+    /// Opens a downloaded file by path, by a numeric identifier, or from download event arguments.
+    /// </summary>
+    public interface IOpenFile
+    {
+        void OpenFile(string filePath);
+        void OpenFile(long filePath);
+        void OpenFile(DownloadEventArgs eventArgs);
+    }
+}

@@ -1,0 +1,10 @@
+namespace BrineNo.Interfaces
+{
+    /// <summary>
+    /// Returns the name a search filter matches against.
+    /// </summary>
+    public interface ISearchable
+    {
+        string GetSearchableName();
+    }
+}

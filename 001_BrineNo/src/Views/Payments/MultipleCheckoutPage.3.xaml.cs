@@ -1,0 +1,104 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+using BrineNo.Extensions;
+
+namespace BrineNo.Views.Payments
+{
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class MultipleCheckoutPage : Views.Base.BaseContentPage
+    {
+        public DataTemplate CreateGroupHeaderDataTemplate()
+		{
+			// The factory runs once per header cell, so every control here is new for each group
+			// and none is shared between groups.
+			return new DataTemplate(() =>
+			{
+				var labelTextView = new StackLayout()
+				{
+					Margin = new Thickness(20, 5),
+					Orientation = StackOrientation.Horizontal,
+				};
+
+				var textLabel = new Label
+				{
+					Margin = new Thickness(0, 15),
+					LineBreakMode = LineBreakMode.WordWrap,
+					Style = (Style)Resources["HeadingLabelStyle"],
+					HorizontalOptions = LayoutOptions.StartAndExpand,
+					VerticalTextAlignment = TextAlignment.Center,
+				};
+
+				textLabel.SetValue(AutomationProperties.IsInAccessibleTreeProperty, true);
+
+				// The "U" parameter asks the converter for upper case.
+				textLabel.SetBinding(Label.TextProperty, new Binding
+				{
+					Converter = (IValueConverter)Resources["StringCaseConverter"],
+					ConverterParameter = "U",
+					Path = "GroupName",
+				});
+
+				labelTextView.Children.Add(textLabel);
+
+				var checkmarkLabel = new Label()
+				{
+					Margin = new Thickness(5, 15),
+					FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
+					Style = (Style)Resources["BaseLabelStyle"],
+					HorizontalOptions = LayoutOptions.End,
+				};
+
+				checkmarkLabel.SetValue(AutomationProperties.IsInAccessibleTreeProperty, true);
+
+				// Despite its name, this label shows the basket total; the check mark is the image
+				// below.
+				checkmarkLabel.SetBinding(Label.TextProperty, new Binding
+				{
+					Converter = (IValueConverter)Resources["CurrencyConverter"],
+					Path = "BasketTotal",
+				});
+
+				checkmarkLabel.TextColor = (Color)Resources["BrinenoMediumBlue"];
+				checkmarkLabel.VerticalOptions = LayoutOptions.CenterAndExpand;
+				checkmarkLabel.VerticalTextAlignment = TextAlignment.Center;
+				labelTextView.Children.Add(checkmarkLabel);
+
+				var checkmarkImage = new Image
+				{
+					Aspect = Aspect.AspectFit,
+					HorizontalOptions = LayoutOptions.End,
+					Source = "ValidationPass.png",
+					VerticalOptions = LayoutOptions.Center,
+				};
+
+				labelTextView.Children.Add(checkmarkImage);
+
+				var viewLayout = new StackLayout();
+				viewLayout.Children.Add(labelTextView);
+
+				var button = new Button()
+				{
+					Margin = new Thickness(20),
+					HorizontalOptions = LayoutOptions.Fill,
+					Style = (Style)Resources["SecondaryButtonStyle"],
+					Text = "MultipleCheckoutPageViewReceipt".Translate(),
+				};
+
+				// The cell's BindingContext is the group, which has no ViewReceiptCommand, so the
+				// command is read from the page-level view model through the MultipleCheckout
+				// element's BindingContext.
+				button.SetBinding(Button.CommandProperty,
+					new Binding("BindingContext.ViewReceiptCommand", source: MultipleCheckout));
+				// Passes the group bound to this cell, so the command knows which basket's receipt
+				// to open.
+				button.SetBinding(Button.CommandParameterProperty, new Binding("."));
+
+				viewLayout.Children.Add(button);
+
+				return new ViewCell { View = viewLayout };
+
+			});
+		}
+    }
+}

@@ -1,0 +1,138 @@
+using BrineNo.PlatformUtilities;
+using BrineNo.Utility;
+using BrineNo.ViewModels.Payments;
+using BrineNo.Views.Base;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace BrineNo.Views.Payments
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class MultipleCheckoutPage : BaseContentPage
+    {
+        private MultipleCheckoutViewModel vm;
+
+        public MultipleCheckoutPage()
+        {
+            InitializeComponent();
+
+            vm = new MultipleCheckoutViewModel(Navigation);
+            BindingContext = vm;
+
+            // The processing panel is taller when the page is not modal: 200 rather than 160.
+            ProcessingStackLayout.HeightRequest =
+                vm.IsNotModal ? 200d : 160d;
+            // The status panel is shown only on a modal page, but both panels get the same text
+            // below, so either presentation reads the same.
+            StatusStackLayout.IsVisible =
+                vm.IsModal;
+
+            // The order of the checks sets precedence: a queued Android checkout shows as queued
+            // even if a success, unknown or error flag is also set.
+            if (vm.MultipleCheckout.IsAndroidQueued)
+            {
+                StatusImage.Source = ImageSource.FromFile("NotificationQueued");
+                // The chained assignment gives the processing and status titles the same localized
+                // string.
+                ProcessingTitle.Text = StatusTitle.Text = vm["MultipleCheckoutPageQueued"];
+                ProcessingDetails.Text = StatusDetails.Text = vm["MultipleCheckoutPageQueuedDescription"];
+            }
+            else if (vm.MultipleCheckout.IsSuccess)
+            {
+                StatusImage.Source = ImageSource.FromFile("NotificationSuccess");
+                ProcessingTitle.Text = StatusTitle.Text = vm["MultipleCheckoutPageAuthorised"];
+                ProcessingDetails.Text = StatusDetails.Text = vm["MultipleCheckoutPageAuthorisedDescription"];
+            }
+            else if (vm.MultipleCheckout.IsUnknown)
+            {
+                StatusImage.Source = ImageSource.FromFile("NotificationType6");
+                ProcessingTitle.Text = StatusTitle.Text = vm["MultipleCheckoutPageAuthorising"];
+                ProcessingDetails.Text = StatusDetails.Text = vm["MultipleCheckoutPageAuthorisingDescription"];
+            }
+            else if (vm.MultipleCheckout.IsError)
+            {
+                StatusImage.Source = ImageSource.FromFile("NotificationWarning");
+                ProcessingTitle.Text = StatusTitle.Text = vm["MultipleCheckoutPageError"];
+                ProcessingDetails.Text = StatusDetails.Text = vm["MultipleCheckoutPageErrorDescription"];
+            }
+            else
+            {
+                StatusImage.Source = ImageSource.FromFile("NotificationType3");
+            }
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+        }
+
+        /// <summary>
+        /// Builds a fresh cell for every basket group row: the group view, then a processing
+        /// header, then a description.
+        /// </summary>
+        private DataTemplate CreateBasketGroupTemplate()
+        {
+            return new DataTemplate(() =>
+            {
+                var groupView = new BasketGroupExpandingView();
+                // The group view takes the row item itself as its binding context.
+                groupView.SetBinding(BindableObject.BindingContextProperty, new Binding("."));
+                // The expand command is bound through the page element named MultipleCheckout, so
+                // every row uses the same GroupExpandCommand from that element's binding context.
+                groupView.SetBinding(BasketGroupExpandingView.ExpandCommandProperty,
+                    new Binding("BindingContext.GroupExpandCommand", source: MultipleCheckout));
+
+                var questionImage = new Image
+                {
+                    Aspect = Aspect.AspectFit,
+                    HorizontalOptions = LayoutOptions.Start,
+                    Source = "BlueQuestionMark.png",
+                    VerticalOptions = LayoutOptions.Center
+                };
+
+                var processingLabel = new Label
+                {
+                    HorizontalOptions = LayoutOptions.StartAndExpand,
+                    Style = (Style)Application.Current.Resources["HeadingLabelStyle"],
+                    Text = Translate("MultipleCheckoutPageProcessing"),
+                    TextColor = (Color)Application.Current.Resources["BrinenoMediumBlue"],
+                    VerticalTextAlignment = TextAlignment.Center
+                };
+                AutomationProperties.SetIsInAccessibleTree(processingLabel, true);
+
+                var processingHeader = new StackLayout
+                {
+                    Margin = new Thickness(20d, 5d),
+                    Orientation = StackOrientation.Horizontal
+                };
+                processingHeader.Children.Add(questionImage);
+                processingHeader.Children.Add(processingLabel);
+
+                var descriptionLabel = new Label
+                {
+                    Margin = new Thickness(20d, 5d),
+                    LineBreakMode = LineBreakMode.WordWrap,
+                    Style = (Style)Application.Current.Resources["BaseLabelStyle"],
+                    Text = Translate("MultipleCheckoutPageProcessingDescription"),
+                    VerticalTextAlignment = TextAlignment.Center
+                };
+                AutomationProperties.SetIsInAccessibleTree(descriptionLabel, true);
+
+                var content = new StackLayout();
+                content.Children.Add(groupView);
+                content.Children.Add(processingHeader);
+                content.Children.Add(descriptionLabel);
+
+                return new ViewCell { View = content };
+            });
+        }
+
+        /// <summary>
+        /// Resolves the localized text for a key in code, with no XAML service provider passed in.
+        /// </summary>
+        private static string Translate(string key)
+        {
+            return (string)((IMarkupExtension)new TranslateExtension { Text = key }).ProvideValue(null);
+        }
+    }
+}

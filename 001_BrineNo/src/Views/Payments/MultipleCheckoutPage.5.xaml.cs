@@ -1,0 +1,88 @@
+using BrineNo.Utility;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace BrineNo.Views.Payments
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class MultipleCheckoutPage : BrineNo.Views.Base.BaseContentPage
+    {
+        /// <summary>
+        /// Builds the cell for a basket group whose payment failed: the group view on top, then a
+        /// cross with a heading, then a wrapped description.
+        /// </summary>
+        private DataTemplate CreateFailedGroupTemplate()
+        {
+            return new DataTemplate(() =>
+            {
+                var groupView = new BasketGroupExpandingView();
+                // Binding "." hands the whole list item to the group view as its context.
+                groupView.SetBinding(BindableObject.BindingContextProperty, new Binding("."));
+                // The source is the page, so the expand command comes from the page's own binding
+                // context rather than the cell's item, which has no such command.
+                groupView.SetBinding(BasketGroupExpandingView.ExpandCommandProperty,
+                    new Binding("BindingContext.GroupExpandCommand", source: this));
+
+                var crossImage = new Image
+                {
+                    Aspect = Aspect.AspectFit,
+                    HorizontalOptions = LayoutOptions.Start,
+                    Source = ImageSource.FromFile("RedCross.png"),
+                    VerticalOptions = LayoutOptions.Center
+                };
+
+                var headingLabel = new Label
+                {
+                    HorizontalOptions = LayoutOptions.StartAndExpand,
+                    Style = (Style)FindResource("HeadingLabelStyle"),
+                    Text = Translate("MultipleCheckoutPageFailed"),
+                    TextColor = (Color)FindResource("BrinenoMediumBlue"),
+                    VerticalTextAlignment = TextAlignment.Center
+                };
+                // Both labels are placed in the accessibility tree so screen readers announce the
+                // failure text.
+                AutomationProperties.SetIsInAccessibleTree(headingLabel, true);
+
+                var headingLayout = new StackLayout
+                {
+                    Margin = new Thickness(20, 5),
+                    Orientation = StackOrientation.Horizontal
+                };
+                headingLayout.Children.Add(crossImage);
+                headingLayout.Children.Add(headingLabel);
+
+                var descriptionLabel = new Label
+                {
+                    Margin = new Thickness(20, 5),
+                    LineBreakMode = LineBreakMode.WordWrap,
+                    Style = (Style)FindResource("BaseLabelStyle"),
+                    Text = Translate("MultipleCheckoutPageFailedDescription"),
+                    VerticalTextAlignment = TextAlignment.Center
+                };
+                AutomationProperties.SetIsInAccessibleTree(descriptionLabel, true);
+
+                var cellLayout = new StackLayout();
+                cellLayout.Children.Add(groupView);
+                cellLayout.Children.Add(headingLayout);
+                cellLayout.Children.Add(descriptionLabel);
+
+                return new ViewCell { View = cellLayout };
+            });
+        }
+
+        private object FindResource(string key)
+        {
+            // Page resources win over application resources; a key found in neither makes the
+            // indexer throw.
+            if (Resources != null && Resources.TryGetValue(key, out var value))
+                return value;
+            return Application.Current.Resources[key];
+        }
+
+        private static string Translate(string key)
+        {
+            // Called with no service provider, so the translation can depend only on the key.
+            return (string)((IMarkupExtension)new TranslateExtension { Text = key }).ProvideValue(null);
+        }
+	}
+}

@@ -1,0 +1,84 @@
+using System;
+using System.Threading.Tasks;
+using BrineNo.Interfaces;
+using BrineNo.Models;
+using BrineNo.Utility;
+using BrineNo.ViewModels.Payments;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace BrineNo.Views.Payments
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+#pragma warning disable 612
+    public partial class TripActionView : ContentView, IActionView
+#pragma warning restore 612
+    {
+        public static readonly BindableProperty QuickPayViewProperty = BindableProperty.Create("QuickPayView", typeof(QuickPayView), typeof(QuickPayView), null, BindingMode.OneWay);
+
+        public TripActionView()
+        {
+            InitializeComponent();
+            // QuickPayView and ConsentActionView are still unset here, so the view model gets
+            // their defaults; the property setters push the real views later when XAML or a caller
+            // assigns them.
+            BindingContext = new TripActionViewModel() { ActionView = this, QuickPayView = QuickPayView, ConsentActionView = ConsentActionView };
+            IsVisible = false;
+        }
+
+        public QuickPayView QuickPayView
+        {
+            get { return (QuickPayView)GetValue(QuickPayViewProperty); }
+            // Also forwards the value to the view model, which holds its own reference.
+            set
+            {
+                SetValue(QuickPayViewProperty, value);
+                ((TripActionViewModel)BindingContext).QuickPayView = value;
+            }
+        }
+
+        public void SetTripDetails(TripListItem tripListItem)
+        {
+            ((TripActionViewModel)BindingContext).Initialize(tripListItem);
+        }
+
+        public static readonly BindableProperty ConsentActionViewProperty = BindableProperty.Create("ConsentActionView", typeof(ConsentActionView), typeof(ConsentActionView), null, BindingMode.OneWay);
+
+        public ConsentActionView ConsentActionView
+        {
+            get { return (ConsentActionView)GetValue(ConsentActionViewProperty); }
+            set
+            {
+                SetValue(ConsentActionViewProperty, value);
+                ((TripActionViewModel)BindingContext).ConsentActionView = value;
+            }
+        }
+
+        public void Initialize()
+        {
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                // Runs on the main thread so Parent has been laid out; moving the content down by
+                // the parent's height starts it off-screen, and the 1 ms duration makes this
+                // effectively instant.
+                TripActionViewContent.TranslateTo(0, ((View)Parent).Height, 1);
+            });
+        }
+
+        public async Task ShowView()
+        {
+            // Made visible before animating, since the slide-in cannot be seen while the view is
+            // hidden.
+            IsVisible = true;
+            await TripActionViewContent.TranslateTo(0, Y + 1, 300, Easing.CubicOut);
+        }
+
+        public async Task HideView()
+        {
+            await TripActionViewContent.TranslateTo(0, Y + TripActionViewContent.Height, 300, Easing.CubicOut);
+            // Hidden only after the slide-out finishes, so the panel does not vanish
+            // mid-animation.
+            IsVisible = false;
+        }
+    }
+}

@@ -1,0 +1,93 @@
+using System.Diagnostics;
+using System.Linq;
+using BrineNo.Behaviors;
+using BrineNo.Views.Base;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace BrineNo.Views.Payments
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class TripDetailsPage : BaseContentPage
+    {
+        /// <summary>
+        /// Builds the trip list's row template in code after the XAML is loaded.
+        /// </summary>
+        public TripDetailsPage()
+        {
+            InitializeComponent();
+
+            var dataTemplate = new DataTemplate(() =>
+            {
+                var selectableStack = new StackLayout { Spacing = 10, Orientation = StackOrientation.Horizontal };
+
+                var checkboxLabel = new Switch
+                {
+                    VerticalOptions = LayoutOptions.Start,
+                };
+                // Each switch gets the entry's Name as its automation id, so UI tests can tell
+                // rows apart.
+                checkboxLabel.SetBinding(Utility.AutomationIdBinding.AutomationIdProperty, new Binding("Name"));
+                checkboxLabel.SetValue(AutomationProperties.IsInAccessibleTreeProperty, true);
+
+                // shouldn't enable the checkbox from here - only update this value
+                checkboxLabel.IsEnabled = false;
+                checkboxLabel.SetBinding(Switch.IsToggledProperty, new Binding("Toggled"));
+
+                // Resolved inside the template factory, which runs once per created cell, so each
+                // cell binds to the same named page element.
+                var detailsPage = FindByName("DetailsPage");
+
+                var eventToCommandBehavior = new EventToCommandBehavior();
+                // The item's binding context is the trip entry, so the command is reached through
+                // the named page's BindingContext; the entry itself is passed as the parameter.
+                eventToCommandBehavior.SetBinding(EventToCommandBehavior.CommandProperty, new Binding("BindingContext.CheckboxToggled", source: detailsPage));
+                eventToCommandBehavior.SetBinding(EventToCommandBehavior.CommandParameterProperty, new Binding("."));
+                eventToCommandBehavior.SetValue(EventToCommandBehavior.EventNameProperty, "Toggled");
+                checkboxLabel.Behaviors.Add(eventToCommandBehavior);
+
+                // The switch stays disabled unless both the entry's CanEdit and the page's
+                // ControlsEnabled are true; when either condition fails the trigger's setter is
+                // undone and IsEnabled returns to false.
+                var tapTrigger = new MultiTrigger(typeof(Switch));
+                tapTrigger.Conditions.Add(new BindingCondition
+                {
+                    Binding = new Binding("CanEdit"),
+                    Value = "True"
+                });
+                tapTrigger.Conditions.Add(new BindingCondition
+                {
+                    Binding = new Binding("BindingContext.ControlsEnabled", source: detailsPage),
+                    Value = "True"
+                });
+                tapTrigger.Setters.Add(new Setter { Property = IsEnabledProperty, Value = true });
+                checkboxLabel.Triggers.Add(tapTrigger);
+
+                selectableStack.Children.Add(checkboxLabel);
+
+                object baseLabelStyle;
+                // Looks up the style on the page first and falls back to application resources; if
+                // neither has it, the label gets a null style.
+                if (!Resources.TryGetValue("BaseLabelStyle", out baseLabelStyle) && Application.Current != null)
+                    Application.Current.Resources.TryGetValue("BaseLabelStyle", out baseLabelStyle);
+
+                var textLabel = new Label
+                {
+                    HorizontalOptions = LayoutOptions.StartAndExpand,
+                    LineBreakMode = LineBreakMode.WordWrap,
+                    Style = baseLabelStyle as Style
+                };
+                textLabel.SetBinding(Label.TextProperty, "Name");
+                textLabel.SetValue(AutomationProperties.IsInAccessibleTreeProperty, true);
+                textLabel.VerticalTextAlignment = TextAlignment.Start;
+
+                selectableStack.Children.Add(textLabel);
+
+                return new ViewCell() { View = selectableStack };
+            });
+
+            GenericTripsListView.ItemTemplate = dataTemplate;
+        }
+        
+    }
+}
