@@ -1,4 +1,3 @@
-using Microsoft.AppCenter.Crashes;
 using BrineNo.Models.ParentsEvening;
 using BrineNo.Models.Payments;
 using BrineNo.Models.User;

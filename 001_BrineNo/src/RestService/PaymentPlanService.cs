@@ -1,11 +1,7 @@
 using Newtonsoft.Json.Linq;
-using BrineNo.Converter;
 using BrineNo.Models.Payments;
-using BrineNo.Security;
-using BrineNo.Services;
 using System;
 using System.Net.Http;
-using System.Net.Http.Formatting;
 using System.Threading.Tasks;
 
 namespace BrineNo.RestService

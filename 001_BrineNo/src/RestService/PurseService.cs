@@ -6,11 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
-using BrineNo.Security;
-using BrineNo.Serialisation;
-using BrineNo.Services;
 
 namespace BrineNo.RestService
 {

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using BrineNo.Configuration;
 using BrineNo.Exceptions;
 using BrineNo.Interfaces;
 using BrineNo.Models;
@@ -75,7 +74,7 @@ namespace BrineNo.RestService
 
         public enum RequestType { POST = 1, GET = 2, PUT = 3, DELETE = 4 }
 
-        public async Task<T> SendRequestAsync<T>(string requestPathUrl, Object requestObject = null, RequestType rqtType = RequestType.GET, string username = null, string password = null, string requestAcceptHeader = null,
+        public async Task<T> SendRequestAsync<T>(string url, Object data = null, RequestType requestType = RequestType.GET, string username = null, string password = null, string requestAcceptHeader = null,
             bool relyOnUsernamePassword = false, bool ignore401 = false, bool throwUndefinedErrors = false, bool isAnon = false)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11;
@@ -93,8 +92,9 @@ namespace BrineNo.RestService
             {
                 using (var client = new HttpClient(handler))
                 {
-                    Uri requestUri = new Uri(GetServerLocationURL() + requestPathUrl);
+                    Uri requestUri = new Uri(GetServerLocationURL() + url);
 
+                    bool usedRememberMeKey = false;
                     if (!isAnon)
                     {
                         if (string.IsNullOrEmpty(rememberMeKey) | relyOnUsernamePassword)
@@ -121,6 +121,7 @@ namespace BrineNo.RestService
                         else
                         {
                             client.DefaultRequestHeaders.Add("rememberMeKey", rememberMeKey);
+                            usedRememberMeKey = true;
   }
                     }
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -133,7 +134,7 @@ namespace BrineNo.RestService
                     using (var request = new HttpRequestMessage
                     {
                         RequestUri = requestUri,
-                        Method = GetMethodFromRequestType(rqtType),
+                        Method = GetMethodFromRequestType(requestType),
                     })
                     {
 
@@ -146,7 +147,7 @@ namespace BrineNo.RestService
                             ContractResolver = new CamelCasePropertyNamesContractResolver()
                         };
 
-                        switch (rqtType)
+                        switch (requestType)
                         {
                             case RequestType.GET:
                                 response = await client.SendAsync(request);
@@ -155,10 +156,10 @@ namespace BrineNo.RestService
                                 response = await client.DeleteAsync(requestUri);
                                 break;
                             case RequestType.POST:
-                                response = await client.PostAsync(requestUri, new StringContent(JsonConvert.SerializeObject(requestObject, jsonSerialiserSettings), Encoding.UTF8, "application/json"));
+                                response = await client.PostAsync(requestUri, new StringContent(JsonConvert.SerializeObject(data, jsonSerialiserSettings), Encoding.UTF8, "application/json"));
                                 break;
                             case RequestType.PUT:
-                                response = await client.PutAsync(requestUri, new StringContent(JsonConvert.SerializeObject(requestObject, jsonSerialiserSettings), Encoding.UTF8, "application/json"));
+                                response = await client.PutAsync(requestUri, new StringContent(JsonConvert.SerializeObject(data, jsonSerialiserSettings), Encoding.UTF8, "application/json"));
                                 break;
                         }
                         //Extract Response header value - rememberMeKey
@@ -172,13 +173,21 @@ namespace BrineNo.RestService
                         client.Dispose();
                         request.Dispose();
 
-                        return await HandleResponseCode<T>(requestPathUrl, requestObject, rqtType, requestAcceptHeader, ignore401, throwUndefinedErrors, request, response);
+                        return await HandleResponseCode<T>(url, data, requestType, requestAcceptHeader, ignore401, throwUndefinedErrors, request, response, usedRememberMeKey, isAnon);
                     }
                 }
             }
         }
 
-        private async Task<T> HandleResponseCode<T>(string requestPathUrl, Object requestObject, RequestType rqtType, string requestAcceptHeader, bool ignore401, bool throwUndefinedErrors, HttpRequestMessage request, HttpResponseMessage response)
+        /// <summary>
+        /// Same request with the body named requestData, as some services pass it.
+        /// </summary>
+        public Task<T> SendRequestAsync<T>(string url, RequestType requestType, object requestData)
+        {
+            return SendRequestAsync<T>(url, requestData, requestType);
+        }
+
+        private async Task<T> HandleResponseCode<T>(string requestPathUrl, Object requestObject, RequestType rqtType, string requestAcceptHeader, bool ignore401, bool throwUndefinedErrors, HttpRequestMessage request, HttpResponseMessage response, bool usedRememberMeKey, bool isAnon)
         {
             string responseString = await response.Content.ReadAsStringAsync();
 
@@ -201,14 +210,14 @@ namespace BrineNo.RestService
 
                 case HttpStatusCode.Unauthorized:
                     Account account = await SecureAccountStorage.GetStoredCredentials();
-                    if (!ignore401 && request.Headers.Contains("rememberMeKey") && account != null)
+                    if (!ignore401 && usedRememberMeKey && account != null)
                     {
                         //The devices RememberMe key is no longer valid - User stored credentials to login again
-                        return await SendRequestAsync<T>(requestPathUrl, requestObject, rqtType, account.Username, account.Properties["Password"], requestAcceptHeader, true, ignore401, throwUndefinedErrors);
+                        return await SendRequestAsync<T>(requestPathUrl, requestObject, rqtType, account.Username, account.Properties["Password"], requestAcceptHeader, true, ignore401, throwUndefinedErrors, isAnon);
                     }
                     else if (!ignore401)
                     {
-                        SecureAccountStorage.RemoveStoredCredentials();
+                        await SecureAccountStorage.RemoveStoredCredentials();
                         // If we didn't have enough credentials to automatically handle the 401, head to the login screen instead
                         if (Application.Current.MainPage.GetType() != typeof(TranslucentNavigationPage))
                         {

@@ -49,7 +49,7 @@ namespace BrineNo.RestService
             await SecureStorage.SetAsync(keyStoreServiceName, serialised);
 
             // Tell app we have updated, so it does not constantly run this
-            SetMigrationStatus(true);
+            await SetMigrationStatus(true);
         }
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace BrineNo.RestService
         /// </summary>
         /// <param name="username"></param>
         /// <param name="password"></param>
-        public static async void StoreCredentials(string username, string password)
+        public static async Task StoreCredentials(string username, string password)
         {
             await SaveAsync(new Account { Username = username, Properties = { { "Password", password} } });
         }
@@ -165,7 +165,7 @@ namespace BrineNo.RestService
         /// <summary>
         /// Remove any credentials for this app on this device
         /// </summary>
-        public static async void RemoveStoredCredentials()
+        public static async Task RemoveStoredCredentials()
         {
             // Don't wipe storage while testing
             if (GlobalTestResources.Instance.IsInTestMode)
@@ -195,7 +195,7 @@ namespace BrineNo.RestService
         /// Save if we have migrated our existing credentials or not
         /// </summary>
         /// <param name="hasMigrated"></param>
-        private static async void SetMigrationStatus(bool hasMigrated)
+        private static async Task SetMigrationStatus(bool hasMigrated)
         {
             await SecureStorage.SetAsync("XamarinAuthAccountStoreMigrated", hasMigrated ? "1" : "0");
         }
