@@ -894,11 +894,29 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to This email address is already registered. Please log in instead..
+        /// </summary>
+        public static string ErrorCustomerEmailAlreadyRegistered {
+            get {
+                return ResourceManager.GetString("ErrorCustomerEmailAlreadyRegistered", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to The link code is not valid. Please check it and try again..
         /// </summary>
         public static string ErrorCustomerInvalidLinkCode {
             get {
                 return ResourceManager.GetString("ErrorCustomerInvalidLinkCode", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please fill in every registration field..
+        /// </summary>
+        public static string ErrorCustomerMissingRegistrationDetails {
+            get {
+                return ResourceManager.GetString("ErrorCustomerMissingRegistrationDetails", resourceCulture);
             }
         }
         
