@@ -16,5 +16,10 @@ namespace BrineNo.Models.Payments
         Dalrerel = 11,
         CalretroXpay = 12,
         VMS = 13,
+        /// <summary>
+        /// The FuturePay-capable processor, whose checkout offers payment options; it is the same
+        /// processor as WORLDPAYREMOTEADMIN.
+        /// </summary>
+        PocketPointsWithFuturePay = WORLDPAYREMOTEADMIN,
     }
 }

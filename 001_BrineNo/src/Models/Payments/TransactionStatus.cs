@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using BrineNo.Models.SubModels;
 
 namespace BrineNo.Models.Payments
 {
@@ -17,6 +16,10 @@ namespace BrineNo.Models.Payments
         /// allowed the maximum number of attempts. It does not mean that
         /// a single attempt has failed.
         /// </summary>
-        Failed
+        Failed,
+        /// <summary>
+        /// A transaction that set up a regular payment agreement rather than taking a payment.
+        /// </summary>
+        Refund
     }
 }
