@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using BrineNo.Models;
+using BrineNo.Models.Alerts;
 using BrineNo.Resources;
 
 namespace BrineNo.RestService
@@ -19,6 +20,7 @@ namespace BrineNo.RestService
         private static readonly string ALERTS_OLDER = @"/GatewayWebapp/data/mobile/user/{userID}/alerts/older/{messageID}";
         private static readonly string ALERT_STATUS = @"/GatewayWebapp/data/mobile/user/{userID}/alerts/{messageID}/status";
         private static readonly string ALERT = @"/GatewayWebapp/data/mobile/user/{userID}/alerts/{messageID}";
+        private static readonly string MESSAGE_CONFIG = @"/GatewayWebapp/data/sites/{siteID}/mobile/siteUser/{siteUserID}/messageConfig";
 
         /// <summary>
         /// Up to ALERTS_PER_REQUEST alerts just above maxMessageID (the newest ones when it is 0),
@@ -57,6 +59,31 @@ namespace BrineNo.RestService
                     .SetPathVariable("messageID", alertMessageID)
                     .Build(),
                 null, RequestHandler.RequestType.DELETE);
+        }
+
+        /// <summary>
+        /// The site user's alert settings at one school, keyed by MessageConfigID.
+        /// </summary>
+        public static async Task<MessageConfig> GetMessageConfigAsync(int siteID, int siteUserID)
+        {
+            return await new RequestHandler().SendRequestAsync<MessageConfig>(
+                new OnlinePathBuilder(MESSAGE_CONFIG)
+                    .SetSiteID(siteID)
+                    .SetPathVariable("siteUserID", siteUserID)
+                    .Build());
+        }
+
+        /// <summary>
+        /// Stores all of the site user's alert settings at one school; only Settings is sent.
+        /// </summary>
+        public static async Task UpdateMessageConfigAsync(int siteID, int siteUserID, Dictionary<int, string> settings)
+        {
+            await new RequestHandler().SendRequestAsync<object>(
+                new OnlinePathBuilder(MESSAGE_CONFIG)
+                    .SetSiteID(siteID)
+                    .SetPathVariable("siteUserID", siteUserID)
+                    .Build(),
+                new MessageConfig { Settings = settings }, RequestHandler.RequestType.PUT);
         }
 
         private static async Task<IList<Alert>> GetAlertsAsync(string template, int messageID, int? status)

@@ -258,9 +258,9 @@ namespace BrineNo.ViewModels
             set
             {
                 _canRegister = value;
-                // CanRegister raises its own change notification, but commands built earlier do
-                // not re-query CanExecute on their own.
+                // A bound button re-reads RegisterCommand, and so its CanExecute, on this change.
                 OnPropertyChanged("CanRegister");
+                OnPropertyChanged(nameof(RegisterCommand));
             }
         }
 
@@ -293,13 +293,27 @@ namespace BrineNo.ViewModels
             {
                 // This result is dereferenced without a null check, so the service must always
                 // return an object.
-                CustomerRegistrationData result = await UserService.TryRegisterWithLinkCodeAsync(FirstName, LastName, EmailAddress, Password, LinkCode);
+                CustomerRegistrationData result;
+                try
+                {
+                    result = await UserService.TryRegisterWithLinkCodeAsync(FirstName, LastName, EmailAddress, Password, LinkCode);
+                }
+                catch (Exception e)
+                {
+                    if (!(e is HttpCodeException))
+                    {
+                        Crashes.TrackError(e);
+                    }
+                    ErrorMessage = Messages.LoginPageServerError;
+                    IsBusy = false;
+                    return;
+                }
 
                 if (result.IsRegistrationSuccessful)
                 {
                     // Credentials are stored only after a successful registration, using the
                     // values the user typed.
-                    SecureAccountStorage.StoreCredentials(EmailAddress, Password);
+                    await SecureAccountStorage.StoreCredentials(EmailAddress, Password);
 
                     if (result.IsNewUser)
                     {
@@ -352,7 +366,7 @@ namespace BrineNo.ViewModels
                     {
                         Device.BeginInvokeOnMainThread(async () =>
                         {
-                            await Xamarin.Forms.Application.Current.MainPage.DisplayAlert(Messages.BasketChange, Messages.LoginPageServerError, Messages.AlertOK);
+                            await Xamarin.Forms.Application.Current.MainPage.DisplayAlert(string.Empty, Messages.LoginPageServerError, Messages.AlertOK);
                         });
                     }
                     catch (Exception e)
@@ -360,7 +374,7 @@ namespace BrineNo.ViewModels
                         Crashes.TrackError(e);
                         Device.BeginInvokeOnMainThread(async () =>
                         {
-                            await Xamarin.Forms.Application.Current.MainPage.DisplayAlert(Messages.BasketChange, Messages.LoginPageServerError, Messages.AlertOK);
+                            await Xamarin.Forms.Application.Current.MainPage.DisplayAlert(string.Empty, Messages.LoginPageServerError, Messages.AlertOK);
                         });
                     }
                 }
@@ -375,8 +389,6 @@ namespace BrineNo.ViewModels
                 // Offline, no request is made and only the connection popup is shown.
                 IsFailedConnectionPopUpVisible = true;
             }
-            // Any exception thrown before this point, such as one from the registration call,
-            // skips this reset and leaves IsBusy true.
             IsBusy = false;
         }
 

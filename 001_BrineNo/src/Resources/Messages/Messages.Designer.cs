@@ -111,11 +111,56 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Tell me when a balance falls below the amount I choose..
+        /// </summary>
+        public static string AlertConfigBalanceDescription {
+            get {
+                return ResourceManager.GetString("AlertConfigBalanceDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Your school always shows this alert in the app. You can also be told by push notification or e-mail when a balance falls below the amount you choose..
+        /// </summary>
+        public static string AlertConfigBalanceForcedDescription {
+            get {
+                return ResourceManager.GetString("AlertConfigBalanceForcedDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Low balance.
         /// </summary>
         public static string AlertConfigBalanceTitle {
             get {
                 return ResourceManager.GetString("AlertConfigBalanceTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to E-mail.
+        /// </summary>
+        public static string AlertConfigEmail {
+            get {
+                return ResourceManager.GetString("AlertConfigEmail", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to In the app.
+        /// </summary>
+        public static string AlertConfigInApp {
+            get {
+                return ResourceManager.GetString("AlertConfigInApp", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Your alert settings could not be loaded..
+        /// </summary>
+        public static string AlertConfigLoadFailure {
+            get {
+                return ResourceManager.GetString("AlertConfigLoadFailure", resourceCulture);
             }
         }
         
@@ -219,6 +264,24 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Push notification.
+        /// </summary>
+        public static string AlertConfigPush {
+            get {
+                return ResourceManager.GetString("AlertConfigPush", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Your alert settings could not be saved. Please try again later..
+        /// </summary>
+        public static string AlertConfigSaveFailure {
+            get {
+                return ResourceManager.GetString("AlertConfigSaveFailure", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Days before the payment is due.
         /// </summary>
         public static string AlertConfigTripPaymentReminderDays {
@@ -305,6 +368,24 @@ namespace BrineNo.Resources.Messages {
         public static string AlertToolBarDelete {
             get {
                 return ResourceManager.GetString("AlertToolBarDelete", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Mark as read.
+        /// </summary>
+        public static string AlertToolBarMarkRead {
+            get {
+                return ResourceManager.GetString("AlertToolBarMarkRead", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Mark as unread.
+        /// </summary>
+        public static string AlertToolBarMarkUnread {
+            get {
+                return ResourceManager.GetString("AlertToolBarMarkUnread", resourceCulture);
             }
         }
         
@@ -552,6 +633,42 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Confirm new email address.
+        /// </summary>
+        public static string ChangeEmailAddressPageConfirmEmailPlaceholder {
+            get {
+                return ResourceManager.GetString("ChangeEmailAddressPageConfirmEmailPlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Current password.
+        /// </summary>
+        public static string ChangeEmailAddressPageCurrentPasswordPlaceholder {
+            get {
+                return ResourceManager.GetString("ChangeEmailAddressPageCurrentPasswordPlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to New email address.
+        /// </summary>
+        public static string ChangeEmailAddressPageNewEmailPlaceholder {
+            get {
+                return ResourceManager.GetString("ChangeEmailAddressPageNewEmailPlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Resend activation email.
+        /// </summary>
+        public static string ChangeEmailAddressPageSendActivationEmail {
+            get {
+                return ResourceManager.GetString("ChangeEmailAddressPageSendActivationEmail", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Change email address.
         /// </summary>
         public static string ChangeEmailAddressPageTitle {
@@ -593,6 +710,33 @@ namespace BrineNo.Resources.Messages {
         public static string ChangePasswordPageAccessDenied {
             get {
                 return ResourceManager.GetString("ChangePasswordPageAccessDenied", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Confirm new password.
+        /// </summary>
+        public static string ChangePasswordPageConfirmPasswordPlaceholder {
+            get {
+                return ResourceManager.GetString("ChangePasswordPageConfirmPasswordPlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Current password.
+        /// </summary>
+        public static string ChangePasswordPageCurrentPasswordPlaceholder {
+            get {
+                return ResourceManager.GetString("ChangePasswordPageCurrentPasswordPlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to New password.
+        /// </summary>
+        public static string ChangePasswordPageNewPasswordPlaceholder {
+            get {
+                return ResourceManager.GetString("ChangePasswordPageNewPasswordPlaceholder", resourceCulture);
             }
         }
         
@@ -1151,6 +1295,15 @@ namespace BrineNo.Resources.Messages {
         public static string FuturePayPaymentOptionsValidationEarlyStartDate {
             get {
                 return ResourceManager.GetString("FuturePayPaymentOptionsValidationEarlyStartDate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please enter how often to pay as a whole number..
+        /// </summary>
+        public static string FuturePayPaymentOptionsValidationInvalidFrequency {
+            get {
+                return ResourceManager.GetString("FuturePayPaymentOptionsValidationInvalidFrequency", resourceCulture);
             }
         }
         
@@ -1920,6 +2073,87 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Town or city.
+        /// </summary>
+        public static string NameAndAddressCityPlaceholder {
+            get {
+                return ResourceManager.GetString("NameAndAddressCityPlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Country.
+        /// </summary>
+        public static string NameAndAddressCountryPlaceholder {
+            get {
+                return ResourceManager.GetString("NameAndAddressCountryPlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to First name.
+        /// </summary>
+        public static string NameAndAddressFirstNamePlaceholder {
+            get {
+                return ResourceManager.GetString("NameAndAddressFirstNamePlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Last name.
+        /// </summary>
+        public static string NameAndAddressLastNamePlaceholder {
+            get {
+                return ResourceManager.GetString("NameAndAddressLastNamePlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Address line 1.
+        /// </summary>
+        public static string NameAndAddressLine1Placeholder {
+            get {
+                return ResourceManager.GetString("NameAndAddressLine1Placeholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Address line 2 (optional).
+        /// </summary>
+        public static string NameAndAddressLine2Placeholder {
+            get {
+                return ResourceManager.GetString("NameAndAddressLine2Placeholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Postcode.
+        /// </summary>
+        public static string NameAndAddressPostcodePlaceholder {
+            get {
+                return ResourceManager.GetString("NameAndAddressPostcodePlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to County or state (optional).
+        /// </summary>
+        public static string NameAndAddressStatePlaceholder {
+            get {
+                return ResourceManager.GetString("NameAndAddressStatePlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Title (optional).
+        /// </summary>
+        public static string NameAndAddressTitlePlaceholder {
+            get {
+                return ResourceManager.GetString("NameAndAddressTitlePlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Please check your internet connection and try again..
         /// </summary>
         public static string NoConnectionErrorMessage {
@@ -2015,6 +2249,51 @@ namespace BrineNo.Resources.Messages {
         public static string ParentsEveningExtendedMeeting {
             get {
                 return ResourceManager.GetString("ParentsEveningExtendedMeeting", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The appointments could not be loaded. Please try again later..
+        /// </summary>
+        public static string ParentsEveningGridFailure {
+            get {
+                return ResourceManager.GetString("ParentsEveningGridFailure", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Next.
+        /// </summary>
+        public static string ParentsEveningGridNext {
+            get {
+                return ResourceManager.GetString("ParentsEveningGridNext", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to There are no appointments to book at this parents' evening..
+        /// </summary>
+        public static string ParentsEveningGridNoneAvailable {
+            get {
+                return ResourceManager.GetString("ParentsEveningGridNoneAvailable", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Previous.
+        /// </summary>
+        public static string ParentsEveningGridPrevious {
+            get {
+                return ResourceManager.GetString("ParentsEveningGridPrevious", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The appointments could not be loaded..
+        /// </summary>
+        public static string ParentsEveningGridRetryMessage {
+            get {
+                return ResourceManager.GetString("ParentsEveningGridRetryMessage", resourceCulture);
             }
         }
         
@@ -2186,6 +2465,42 @@ namespace BrineNo.Resources.Messages {
         public static string ParentsEveningViewNotes {
             get {
                 return ResourceManager.GetString("ParentsEveningViewNotes", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A lower-case letter.
+        /// </summary>
+        public static string PasswordRuleLowerCase {
+            get {
+                return ResourceManager.GetString("PasswordRuleLowerCase", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to At least 8 characters.
+        /// </summary>
+        public static string PasswordRuleMinCharacters {
+            get {
+                return ResourceManager.GetString("PasswordRuleMinCharacters", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A number.
+        /// </summary>
+        public static string PasswordRuleNumber {
+            get {
+                return ResourceManager.GetString("PasswordRuleNumber", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to An upper-case letter.
+        /// </summary>
+        public static string PasswordRuleUpperCase {
+            get {
+                return ResourceManager.GetString("PasswordRuleUpperCase", resourceCulture);
             }
         }
         
@@ -2622,6 +2937,33 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Continue.
+        /// </summary>
+        public static string QuickPayConfirmationViewContinue {
+            get {
+                return ResourceManager.GetString("QuickPayConfirmationViewContinue", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Go to basket.
+        /// </summary>
+        public static string QuickPayConfirmationViewGoToBasket {
+            get {
+                return ResourceManager.GetString("QuickPayConfirmationViewGoToBasket", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The item has been added to your basket..
+        /// </summary>
+        public static string QuickPayConfirmationViewText {
+            get {
+                return ResourceManager.GetString("QuickPayConfirmationViewText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Add to basket.
         /// </summary>
         public static string QuickPayViewAddToBasketButtonText {
@@ -2694,11 +3036,38 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Available to refund:.
+        /// </summary>
+        public static string QuickRefundViewRefundBalance {
+            get {
+                return ResourceManager.GetString("QuickRefundViewRefundBalance", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Request refund.
+        /// </summary>
+        public static string QuickRefundViewRefundButton {
+            get {
+                return ResourceManager.GetString("QuickRefundViewRefundButton", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Your refund request has been sent..
         /// </summary>
         public static string QuickRefundViewSuccess {
             get {
                 return ResourceManager.GetString("QuickRefundViewSuccess", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Request a refund.
+        /// </summary>
+        public static string QuickRefundViewTitle {
+            get {
+                return ResourceManager.GetString("QuickRefundViewTitle", resourceCulture);
             }
         }
         
@@ -2775,6 +3144,15 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to * Gift Aid.
+        /// </summary>
+        public static string ReceiptPageGiftAid {
+            get {
+                return ResourceManager.GetString("ReceiptPageGiftAid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to For: {0}.
         /// </summary>
         public static string ReceiptPageItemAccountName {
@@ -2802,6 +3180,24 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Paid by: {0}.
+        /// </summary>
+        public static string ReceiptPagePaymentMethod {
+            get {
+                return ResourceManager.GetString("ReceiptPagePaymentMethod", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Payment reference: {0}.
+        /// </summary>
+        public static string ReceiptPagePaymentReference {
+            get {
+                return ResourceManager.GetString("ReceiptPagePaymentReference", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Receipt.
         /// </summary>
         public static string ReceiptPageTitle {
@@ -2811,11 +3207,56 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Total.
+        /// </summary>
+        public static string ReceiptPageTotal {
+            get {
+                return ResourceManager.GetString("ReceiptPageTotal", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Transaction: {0}.
+        /// </summary>
+        public static string ReceiptPageTransactionID {
+            get {
+                return ResourceManager.GetString("ReceiptPageTransactionID", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to VAT rate: {0}%.
         /// </summary>
         public static string ReceiptPageVatRate {
             get {
                 return ResourceManager.GetString("ReceiptPageVatRate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to VAT summary.
+        /// </summary>
+        public static string ReceiptPageVatSummary {
+            get {
+                return ResourceManager.GetString("ReceiptPageVatSummary", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Amount.
+        /// </summary>
+        public static string RecurringPaymentDetailsAmount {
+            get {
+                return ResourceManager.GetString("RecurringPaymentDetailsAmount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Set up on.
+        /// </summary>
+        public static string RecurringPaymentDetailsCreated {
+            get {
+                return ResourceManager.GetString("RecurringPaymentDetailsCreated", resourceCulture);
             }
         }
         
@@ -2856,6 +3297,33 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Every {0} {1}.
+        /// </summary>
+        public static string RecurringPaymentDetailsEvery {
+            get {
+                return ResourceManager.GetString("RecurringPaymentDetailsEvery", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Frequency.
+        /// </summary>
+        public static string RecurringPaymentDetailsFrequency {
+            get {
+                return ResourceManager.GetString("RecurringPaymentDetailsFrequency", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Number of payments: {0}.
+        /// </summary>
+        public static string RecurringPaymentDetailsNumPayments {
+            get {
+                return ResourceManager.GetString("RecurringPaymentDetailsNumPayments", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to The recurring payment could not be cancelled. Please try again..
         /// </summary>
         public static string RecurringPaymentDetailsPageFailedToDeleteRecurringPayment {
@@ -2874,6 +3342,24 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Payments made: {0}.
+        /// </summary>
+        public static string RecurringPaymentDetailsPaymentsMade {
+            get {
+                return ResourceManager.GetString("RecurringPaymentDetailsPaymentsMade", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Reference.
+        /// </summary>
+        public static string RecurringPaymentDetailsReference {
+            get {
+                return ResourceManager.GetString("RecurringPaymentDetailsReference", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Repeats until cancelled.
         /// </summary>
         public static string RecurringPaymentDetailsRepeat {
@@ -2888,6 +3374,15 @@ namespace BrineNo.Resources.Messages {
         public static string RecurringPaymentDetailsRetryMessage {
             get {
                 return ResourceManager.GetString("RecurringPaymentDetailsRetryMessage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Start date.
+        /// </summary>
+        public static string RecurringPaymentDetailsStartDate {
+            get {
+                return ResourceManager.GetString("RecurringPaymentDetailsStartDate", resourceCulture);
             }
         }
         
@@ -2928,6 +3423,15 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Confirm password.
+        /// </summary>
+        public static string RegisterPageConfirmPasswordPlaceholder {
+            get {
+                return ResourceManager.GetString("RegisterPageConfirmPasswordPlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to The email addresses do not match..
         /// </summary>
         public static string RegisterPageEmailsDoNotMatch {
@@ -2946,11 +3450,29 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to First name.
+        /// </summary>
+        public static string RegisterPageFirstNamePlaceholder {
+            get {
+                return ResourceManager.GetString("RegisterPageFirstNamePlaceholder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Please enter a valid last name..
         /// </summary>
         public static string RegisterPageLastNameInvalid {
             get {
                 return ResourceManager.GetString("RegisterPageLastNameInvalid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Last name.
+        /// </summary>
+        public static string RegisterPageLastNamePlaceholder {
+            get {
+                return ResourceManager.GetString("RegisterPageLastNamePlaceholder", resourceCulture);
             }
         }
         
@@ -2969,6 +3491,15 @@ namespace BrineNo.Resources.Messages {
         public static string RegisterPageNeedEmailVerification {
             get {
                 return ResourceManager.GetString("RegisterPageNeedEmailVerification", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Already registered? Sign in.
+        /// </summary>
+        public static string RegisterPageSignInText {
+            get {
+                return ResourceManager.GetString("RegisterPageSignInText", resourceCulture);
             }
         }
         
@@ -3018,11 +3549,47 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Delete saved card.
+        /// </summary>
+        public static string SavedCardDetailsDeleteConfirmation {
+            get {
+                return ResourceManager.GetString("SavedCardDetailsDeleteConfirmation", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Are you sure you want to delete this saved card?.
+        /// </summary>
+        public static string SavedCardDetailsDeleteText {
+            get {
+                return ResourceManager.GetString("SavedCardDetailsDeleteText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The saved card could not be deleted. Please try again..
+        /// </summary>
+        public static string SavedCardDetailsFailedToDelete {
+            get {
+                return ResourceManager.GetString("SavedCardDetailsFailedToDelete", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Last used.
         /// </summary>
         public static string SavedCardDetailsLastUsed {
             get {
                 return ResourceManager.GetString("SavedCardDetailsLastUsed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to You have no saved cards..
+        /// </summary>
+        public static string SavedCardDetailsNoCardsAvailable {
+            get {
+                return ResourceManager.GetString("SavedCardDetailsNoCardsAvailable", resourceCulture);
             }
         }
         
@@ -3041,6 +3608,15 @@ namespace BrineNo.Resources.Messages {
         public static string SavedCardDetailsTapToRefresh {
             get {
                 return ResourceManager.GetString("SavedCardDetailsTapToRefresh", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Download schedule.
+        /// </summary>
+        public static string ScheduleDownloadButton {
+            get {
+                return ResourceManager.GetString("ScheduleDownloadButton", resourceCulture);
             }
         }
         
@@ -3248,6 +3824,24 @@ namespace BrineNo.Resources.Messages {
         public static string StockItemActionViewEnterPrice {
             get {
                 return ResourceManager.GetString("StockItemActionViewEnterPrice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please enter a price greater than zero..
+        /// </summary>
+        public static string StockItemActionViewInvalidPrice {
+            get {
+                return ResourceManager.GetString("StockItemActionViewInvalidPrice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please choose an option..
+        /// </summary>
+        public static string StockItemActionViewSelectOption {
+            get {
+                return ResourceManager.GetString("StockItemActionViewSelectOption", resourceCulture);
             }
         }
         
@@ -3689,6 +4283,15 @@ namespace BrineNo.Resources.Messages {
         public static string TripListPageNotAllocated {
             get {
                 return ResourceManager.GetString("TripListPageNotAllocated", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to To pay.
+        /// </summary>
+        public static string TripListPageOwing {
+            get {
+                return ResourceManager.GetString("TripListPageOwing", resourceCulture);
             }
         }
         

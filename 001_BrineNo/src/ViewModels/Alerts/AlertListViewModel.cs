@@ -1,8 +1,9 @@
 using BrineNo.Exceptions;
 using BrineNo.Interfaces;
 using BrineNo.Models;
-using BrineNo.Models.Alert;
+using static BrineNo.Models.Alert;
 using BrineNo.Resources;
+using Messages = BrineNo.Resources.Messages;
 using BrineNo.ViewModels.Base;
 using System;
 using System.Collections.Generic;
@@ -463,9 +464,9 @@ namespace BrineNo.ViewModels.Alerts
             base.Cleanup();
 
             // Unregister to the message center here!
-            MessagingCenter.Unsubscribe<AlertCarouselViewModel>(this, "MessageMarkedDeleted");
-            MessagingCenter.Unsubscribe<AlertCarouselViewModel>(this, "MessageMarkedRead");
-            MessagingCenter.Unsubscribe<AlertCarouselViewModel>(this, "MessageMarkedUnread");
+            MessagingCenter.Unsubscribe<AlertCarouselViewModel, Alert>(this, "MessageMarkedDeleted");
+            MessagingCenter.Unsubscribe<AlertCarouselViewModel, Alert>(this, "MessageMarkedRead");
+            MessagingCenter.Unsubscribe<AlertCarouselViewModel, Alert>(this, "MessageMarkedUnread");
         }
     }
 }

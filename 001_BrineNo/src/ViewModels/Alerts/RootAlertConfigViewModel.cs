@@ -1,4 +1,5 @@
 using BrineNo.Resources;
+using Messages = BrineNo.Resources.Messages;
 using BrineNo.ViewModels.Base;
 using BrineNo.Views.Alerts;
 using System.Collections.Generic;
@@ -50,6 +51,12 @@ namespace BrineNo.ViewModels.Alerts
             // Assigning a new collection raises Tabs changed once, instead of raising one event
             // per page.
             Tabs = new ObservableCollection<Page>(tabs);
+        }
+
+        public override void Cleanup()
+        {
+            base.Cleanup();
+            MessagingCenter.Unsubscribe<object>(this, "SiteInfoChanged");
         }
     }
 }

@@ -1,5 +1,6 @@
-using BrineNo.Models.Alert;
+using static BrineNo.Models.Alert;
 using BrineNo.Resources;
+using Messages = BrineNo.Resources.Messages;
 using BrineNo.ViewModels.Base;
 using BrineNo.Views.Alerts;
 using BrineNo.Views.Home;

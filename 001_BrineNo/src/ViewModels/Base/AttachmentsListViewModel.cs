@@ -1,12 +1,11 @@
 using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;
-using BrineNo.Assets;
+using PermissionStatus = Plugin.Permissions.Abstractions.PermissionStatus;
 using BrineNo.Exceptions;
 using BrineNo.Interfaces;
 using BrineNo.Models;
 using BrineNo.Resources.Messages;
 using BrineNo.RestService;
-using BrineNo.Themes;
 using BrineNo.Utility;
 using System;
 using System.Collections.Generic;
@@ -46,6 +45,15 @@ namespace BrineNo.ViewModels.Base
 
         }
 
+        /// <summary>
+        /// Stops this view model reacting to downloads once its page is gone.
+        /// </summary>
+        public override void Cleanup()
+        {
+            base.Cleanup();
+            downloader.OnFileDownloaded -= OnFileDownloaded;
+        }
+
         protected override void Initialize()
         {
             base.Initialize();
@@ -66,10 +74,10 @@ namespace BrineNo.ViewModels.Base
                 IsBusy = true;
                 IsRetryVisible = false;
 
-                // If the call fails, Attachments takes whatever SafeCallHttpFunction returns on
-                // failure, and the failure handlers below read Attachments.Count to decide between
-                // a full-screen message and a popup.
-                Attachments = await SafeHttpSender.SafeCallHttpFunction(async () =>
+                // If the call fails, SafeCallHttpFunction returns null and the attachments already
+                // shown are kept; the failure handlers below read Attachments.Count to decide
+                // between a full-screen message and a popup.
+                var attachments = await SafeHttpSender.SafeCallHttpFunction(async () =>
                 {
                     return await AttachmentDownloadService.GetAttachmentListAsync(_attachmentEndpoint);
                 }, HandleRequestFailure
@@ -86,9 +94,13 @@ namespace BrineNo.ViewModels.Base
                      IsBusy = false;
                  });
 
-                // Runs after every load, including failed ones, so an empty list after a failure
-                // also gets the "none available" message and refresh command.
-                ProcessAttachmentsQuantity();
+                // Runs after every successful load, so an empty list gets the "none available"
+                // message and refresh command; a failure keeps the failure handler's message.
+                if (attachments != null)
+                {
+                    Attachments = attachments;
+                    ProcessAttachmentsQuantity();
+                }
 
 
             }

@@ -53,21 +53,19 @@ namespace BrineNo.ViewModels.Forms
 
             IsBusy = true;
 
-            // Called outside the try below, so a failure here is not caught by those handlers and
-            // IsBusy stays true.
-            var submittedCheck = await FormService.IsFormSubmitted(_tripListItem.FormId ?? default(int));
-            if (submittedCheck)
-            {
-                // Busy is cleared before the alert so the spinner is not left showing behind it.
-                IsBusy = false;
-                await Application.Current.MainPage.DisplayAlert(string.Empty, Messages.FormCompletionAlreadySubmitted,
-                    Messages.MiscOk);
-                await ((RootMasterDetailPage) Application.Current.MainPage).Detail.Navigation.PopAsync();
-                return;
-            }
-
             try
             {
+                var submittedCheck = await FormService.IsFormSubmitted(_tripListItem.FormId ?? default(int));
+                if (submittedCheck)
+                {
+                    // Busy is cleared before the alert so the spinner is not left showing behind it.
+                    IsBusy = false;
+                    await Application.Current.MainPage.DisplayAlert(string.Empty, Messages.FormCompletionAlreadySubmitted,
+                        Messages.MiscOk);
+                    await ((RootMasterDetailPage) Application.Current.MainPage).Detail.Navigation.PopAsync();
+                    return;
+                }
+
                 // A short-lived token is put in the URL so the web app can sign the user in
                 // without a separate login.
                 var tokenResponse = await UserService.GetShortLivedAccessToken();

@@ -77,6 +77,7 @@ namespace BrineNo.ViewModels.Home
             settingGroup.Add(new RootMasterDetailPageMenuItem
             {
                 Title = Messages.MenuHelp,
+                TargetType = null,
                 OnClickCommand = new Command(async () => await App.OpenHelpPage())
             });
             settingGroup.Add(new RootMasterDetailPageMenuItem

@@ -9,7 +9,6 @@ using BrineNo.Models.ParentsEvening;
 using BrineNo.Resources.Messages;
 using BrineNo.RestService;
 using BrineNo.Utility;
-using BrineNo.Utility.Base;
 using BrineNo.ViewModels.Base;
 using BrineNo.Views.Base;
 using BrineNo.Views.Home;

@@ -308,8 +308,8 @@ namespace BrineNo.ViewModels.ParentsEvening
 		}
 
 		/// <summary>
-		/// Raised by the downloader for every download it makes, because the handler was subscribed
-		/// in the constructor; statuses other than Complete and Fail leave Downloading set.
+		/// Raised by the downloader for every download it makes from the constructor until Cleanup;
+		/// statuses other than Complete and Fail leave Downloading set.
 		/// </summary>
 		private async void OnFileDownloaded(object sender, BrineNo.Interfaces.DownloadEventArgs eventArgs)
 		{
@@ -324,6 +324,15 @@ namespace BrineNo.ViewModels.ParentsEvening
 				await Application.Current.MainPage.DisplayAlert("Download failure", "There was a problem downloading the file, please try again later", Messages.MiscOk);
 				Downloading = false;
 			}
+		}
+
+		/// <summary>
+		/// The downloader outlives this view model, so its handler is removed here.
+		/// </summary>
+		public override void Cleanup()
+		{
+			base.Cleanup();
+			downloader.OnFileDownloaded -= OnFileDownloaded;
 		}
 
 		private async Task ReturnToSchedule()

@@ -8,6 +8,7 @@ using BrineNo.Views.Base;
 using BrineNo.Views.Home;
 using BrineNo.Views.Payments;
 using System;
+using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Xamarin.Forms;
@@ -34,6 +35,21 @@ namespace BrineNo.ViewModels.Payments
                 () => !IsBusy && (bool) vbc.Convert(GlobalResources.Instance.BasketItems,null,null,null) && GlobalResources.Instance.CustomerLoginData.Activated);
 
             ItemSelected = new Command<object>(async trxItm => await ShowItemEditScreen((TransactionItem)trxItm), trxItm => !IsBusy);
+
+            // The basket and the login data decide whether checkout can run, so it is re-evaluated
+            // whenever they change.
+            GlobalResources.Instance.PropertyChanged += OnGlobalResourcesChanged;
+        }
+
+        private void OnGlobalResourcesChanged(object sender, PropertyChangedEventArgs e)
+        {
+            ((Command)CheckoutCommand).ChangeCanExecute();
+        }
+
+        public override void Cleanup()
+        {
+            base.Cleanup();
+            GlobalResources.Instance.PropertyChanged -= OnGlobalResourcesChanged;
         }
 
         protected override void Initialize()

@@ -111,10 +111,10 @@ namespace BrineNo.ViewModels.Payments
                 var idx = unsortedGroup.IndexOf(group);
                 unsortedGroup.RemoveAt(idx);
                 unsortedGroup.Insert(idx, group);
-                // Clearing ItemsSource first forces the layout to rebuild, since the regrouped
-                // list is a new sequence of new objects each time.
-                basketList.ItemsSource = null;
-                basketList.ItemsSource = SplitSubBasketGroupBySite(unsortedGroup);
+                // The regrouped list is a new sequence of new objects each time, so the bound
+                // collection and the order total are replaced and re-raised.
+                SiteBasketGroups = new ObservableCollection<SiteSubBasketGroup>(SplitSubBasketGroupBySite(unsortedGroup));
+                OnPropertyChanged(nameof(OrderTotal));
             }
 
             IsBusy = false;

@@ -286,7 +286,7 @@ namespace BrineNo.ViewModels.Payments
         {
             base.Cleanup();
             // Stops site changes from reloading this view after it is cleaned up.
-            MessagingCenter.Unsubscribe<object>(this, "SiteSelectedChanged");
+            MessagingCenter.Unsubscribe<object, int>(this, "SiteSelectedChanged");
         }
     }
 }

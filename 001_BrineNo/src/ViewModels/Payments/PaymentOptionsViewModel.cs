@@ -41,8 +41,8 @@ namespace BrineNo.ViewModels.Payments
             // before MinimumRegularPaymentStartDate.
             RegularPaymentStartDate = DateTime.Today.AddDays(1);
             MinimumRegularPaymentStartDate = DateTime.Today.AddDays(1);
-            // This must stay numeric, because CreateRecurringPaymentDetails passes it to
-            // int.Parse, which throws on non-numeric text.
+            // CreateRecurringPaymentDetails reads this as a whole number; other text is rejected
+            // by IsRecurringPaymentDetailsValid.
             RegularPaymentFrequency = "1";
             RegularPaymentFrequencyType = RegularPaymentFrequencyOptions[0];
             SaveNewCard = false;
@@ -62,8 +62,9 @@ namespace BrineNo.ViewModels.Payments
         {
             base.Initialize();
 
-            // Load saved card details (hides busy indicator when complete).
-            Task.Run(async () => await DoLoadSavedCardDetails());
+            // Load saved card details (hides busy indicator when complete). Posted to the main
+            // thread, so the page appears first and the bound lists change on the UI thread.
+            Device.BeginInvokeOnMainThread(async () => await DoLoadSavedCardDetails());
 
             // Populate pickers with selection options.
             var numberOfPaymentsOptions = new List<string> 
@@ -92,6 +93,14 @@ namespace BrineNo.ViewModels.Payments
                     await ((BaseNavigationPage)((RootMasterDetailPage)Application.Current.MainPage).Detail).PopToFirstPageOfType(new List<Type> { typeof(BasketPage), typeof(MultipleCheckoutPage), typeof(RootHomePage) }, Device.RuntimePlatform == Device.Android);
                 }
             }
+        }
+
+        /// <summary>
+        /// Set by the regular payment page, which can also be opened without the choice page.
+        /// </summary>
+        internal bool IsRecurringPayment
+        {
+            set => _recurringPayment = value;
         }
 
         public ICommand OneOffPaymentCommand { get; private set; }
@@ -370,7 +379,7 @@ namespace BrineNo.ViewModels.Payments
                 else
                 {
                     // No problem with selected account.
-                    await ((BaseNavigationPage)((RootMasterDetailPage)Application.Current.MainPage).Detail).PopToFirstPageOfType(typeof(BasketPage));
+                    await ((BaseNavigationPage)((RootMasterDetailPage)Application.Current.MainPage).Detail).PopToFirstPageOfType(_quickTopup ? typeof(QuickTopupPage) : typeof(BasketPage));
                 }
             }
             else if (validationData != null)
@@ -408,7 +417,12 @@ namespace BrineNo.ViewModels.Payments
                     // The placeholder entry with PayAgreementID -1 stands for paying with a new
                     // card. If SaveNewCard is off, agreementId stays -1 and the payment request is
                     // made without an agreement.
-                    if (selected.PayAgreementID < 0 && SaveNewCard)
+                    if (selected == null)
+                    {
+                        // No cards were loaded, so there is nothing to pay with yet.
+                        ErrorText = Messages.FuturePayPaymentOptionsCardDetailsLoadError;
+                    }
+                    else if (selected.PayAgreementID < 0 && SaveNewCard)
                     {
                         // Create saved card
                         var newSavedCardDetails = CreateSavedCardDetails(selected);
@@ -640,7 +654,7 @@ namespace BrineNo.ViewModels.Payments
                 CustomerRef = RegularPaymentReference,
                 StartDate = RegularPaymentStartDate,
                 NumPayments = numPayments,
-                IntervalMultiplier = int.Parse(RegularPaymentFrequency),
+                IntervalMultiplier = int.TryParse(RegularPaymentFrequency, out int intervalMultiplier) ? intervalMultiplier : 0,
                 IntervalUnitID = RegularPaymentFrequencyType.Key,
                 Amount = _basketGroup.ItemDetails.Sum((t) => t.PaymentAmount),
                 BankAccountID = _basketGroup.BankAccountID.Value
@@ -681,6 +695,11 @@ namespace BrineNo.ViewModels.Payments
             if (paymentDetails.StartDate.CompareTo(MinimumRegularPaymentStartDate) < 0)
             {
                 errorText = Messages.FuturePayPaymentOptionsValidationEarlyStartDate;
+                return false;
+            }
+            if (paymentDetails.IntervalMultiplier < 1)
+            {
+                errorText = Messages.FuturePayPaymentOptionsValidationInvalidFrequency;
                 return false;
             }
             // A null count means no number of payments was picked. Zero is accepted, because it is

@@ -145,7 +145,7 @@ namespace BrineNo.ViewModels.Payments
                 OnPropertyChanged("CopiedWeek");
 
                 //insert into global resources
-                GlobalResources.Instance.SetCopiedPurseCalendarWeek(GlobalResources.Instance.SelectedAccount.SiteID, purseId, Utils.DeepClone(value));
+                GlobalResources.Instance.SetCopiedPurseCalendarWeek(siteId, purseId, Utils.DeepClone(value));
 
                 //done this as a trick to get the ui to refresh - the copy button changes its appearance for all weeks
                 Weeks = new ObservableCollection<PurseCalendarWeekRow>(Weeks);
@@ -219,7 +219,7 @@ namespace BrineNo.ViewModels.Payments
 
             // This must come after Weeks is initialised, because the CopiedWeek setter rebuilds
             // Weeks.
-            CopiedWeek = GlobalResources.Instance.GetCopiedPurseCalendarWeek(GlobalResources.Instance.SelectedAccount.SiteID, purseId);
+            CopiedWeek = GlobalResources.Instance.GetCopiedPurseCalendarWeek(siteId, purseId);
             CopiedWeekExpanded = false;
 
             // Ordering is blocked while busy and when no request is given. The CanExecute result

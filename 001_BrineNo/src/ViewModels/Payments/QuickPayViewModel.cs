@@ -187,9 +187,9 @@ namespace BrineNo.ViewModels.Payments
 
                             await quickPayView.HideView();
 
-                            // Throws if ReloadItemsAsync was never set; the general catch then
-                            // shows the failed-basket alert.
-                            await ReloadItemsAsync();
+                            // Pages that show no item list (trip details) set no reload.
+                            if (ReloadItemsAsync != null)
+                                await ReloadItemsAsync();
                         }
                         else
                         {

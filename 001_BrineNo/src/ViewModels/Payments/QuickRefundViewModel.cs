@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -88,17 +89,11 @@ namespace BrineNo.ViewModels.Payments
                     return;
                 }
 
-                // Any punctuation marks the input as already having decimals, so only digits are
-                // kept: "12.50" becomes 1250, "12" becomes 1200 after scaling.
-                bool isValuePadded = RefundAmount.Any(c => Char.IsPunctuation(c));
-                // A failed parse leaves 0, so empty or non-numeric input fails the range check
-                // below.
-                int.TryParse(new string(RefundAmount.Where(c => Char.IsDigit(c)).ToArray()), out int refundAmount);
-                // Input with no separator is read as whole units and scaled to minor units.
-                if (!isValuePadded)
-                {
-                    refundAmount = refundAmount * 100;
-                }
+                // The text is read as an amount in whole units ("12.5", "1,000.50") and converted
+                // to minor units. A failed parse leaves 0, so empty or non-numeric input fails the
+                // range check below.
+                decimal.TryParse(RefundAmount, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal refundUnits);
+                int refundAmount = (int)(refundUnits * 100);
 
                 // Zero, negative or more than RefundBalance is refused before any request is sent.
                 if (refundAmount <= 0 || refundAmount > RefundBalance)

@@ -45,7 +45,8 @@ namespace BrineNo.ViewModels.Payments
             // are not shown while the new ones load.
             MessagingCenter.Subscribe<object, ItemListType>(this, "SelectedAccountChanged", async (sender, itemListType) =>//note itemlist type not needed for topup
             {
-                Purses.Clear();
+                // Purses is still null when the first load has not succeeded.
+                Purses?.Clear();
                 OnPropertyChanged(nameof(Purses));
                 await LoadPurses();
 

@@ -1,11 +1,9 @@
 namespace BrineNo.ViewModels.Payments
 {
-	using BrineNo.Extensions;
 	using BrineNo.RestService;
 	using BrineNo.Resources;
 	using BrineNo.Resources.Messages;
 	using BrineNo.Views.Base;
-	using BrineNo.Views.Clients;
 	using BrineNo.Views.Payments;
 
 	using System;

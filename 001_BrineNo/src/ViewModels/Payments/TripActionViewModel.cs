@@ -247,8 +247,8 @@ namespace BrineNo.ViewModels.Payments
 			if (GlobalResources.Instance.IsConnected)
 			{
 				this.IsBusy = true;
-				// The button is hidden during the call to stop a second request and always
-				// restored in finally, even after success.
+				// The button is hidden during the call to stop a second request and restored in
+				// finally unless the place was secured.
 				this.ShowSecurePlace = false;
 
 				try
@@ -291,7 +291,7 @@ namespace BrineNo.ViewModels.Payments
 				finally
 				{
 					this.IsBusy = false;
-					this.ShowSecurePlace = true;
+					this.ShowSecurePlace = !this.TripListItem.OnTrip;
 				}
 			}
 			else

@@ -10,6 +10,7 @@ using BrineNo.Models.User;
 using Xamarin.Essentials;
 using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;
+using PermissionStatus = Plugin.Permissions.Abstractions.PermissionStatus;
 using Plugin.Calendars;
 using Plugin.Calendars.Abstractions;
 using BrineNo.RestService;
@@ -203,9 +204,9 @@ namespace BrineNo.ViewModels.Payments
 
             // The indexer throws if the id was not stored by LoadTripDetails.
             bool oldValue = _tripCheckBoxValues[tcb.CheckBoxId];
-            // When the value already matches the stored one nothing is sent, so binding echoes do
-            // not trigger a server call.
-            if (oldValue == tcb.Checked)
+            // When the switch value already matches the stored one nothing is sent, so binding
+            // echoes do not trigger a server call.
+            if (oldValue == tcb.Toggled)
             {
                 return;
             }
@@ -227,7 +228,6 @@ namespace BrineNo.ViewModels.Payments
                     // unticked.
                     masterCheckbox.Toggled = (response.Data.HasValue) && (response.Data.Value == 1);
 
-                    TripDetails.CheckBoxes.Add(masterCheckbox);
                     _tripCheckBoxValues[masterCheckbox.CheckBoxId] = masterCheckbox.Toggled;
                 }
                 catch (HttpCodeException)

@@ -123,7 +123,7 @@ namespace BrineNo.ViewModels.Settings
             ChangeEmailCommand = new Command(async () =>
             {
                 await DoChangeEmailAddress();
-            });
+            }, () => CanProceed);
 
             SendActivationEmailCommand = new Command(async () =>
             {
@@ -175,7 +175,7 @@ namespace BrineNo.ViewModels.Settings
                         {
                             // Credentials are stored before InitializeData so the saved login
                             // matches the account whose data is being loaded.
-                            SecureAccountStorage.StoreCredentials(NewEmail, CurrentPassword);
+                            await SecureAccountStorage.StoreCredentials(NewEmail, CurrentPassword);
 
                             await App.InitializeData(NewEmail);
                         }
@@ -283,6 +283,7 @@ namespace BrineNo.ViewModels.Settings
         private void CheckCanProceed()
         {
             CanProceed = !IsBusy && IsNewEmailValid && IsConfirmNewEmailValid && IsCurrentPasswordValid;
+            (ChangeEmailCommand as Command)?.ChangeCanExecute();
         }
     }
 }

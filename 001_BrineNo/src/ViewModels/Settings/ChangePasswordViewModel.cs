@@ -113,7 +113,8 @@ namespace BrineNo.ViewModels.Settings
         }
 
         /// <summary>
-        /// Expression-bodied, so each read of the property returns a new Command.
+        /// Expression-bodied, so each read of the property returns a new Command; CheckCanProceed
+        /// makes a bound button read it again.
         /// </summary>
         public ICommand ChangePasswordCommand => new Command(async () =>
         {
@@ -131,6 +132,8 @@ namespace BrineNo.ViewModels.Settings
             try
             {
                 await UserService.ChangeUsernameOrPasswordAsync(GlobalResources.Instance.Username, CurrentPassword, "", NewPassword);
+                // The stored password is the one the next automatic sign-in uses.
+                await SecureAccountStorage.StoreCredentials(GlobalResources.Instance.Username, NewPassword);
 
                 // Assumes MainPage is a RootMasterDetailPage; leaves the page after success.
                 await ((RootMasterDetailPage) Application.Current.MainPage).Detail.Navigation.PopAsync();
@@ -205,6 +208,7 @@ namespace BrineNo.ViewModels.Settings
         private void CheckCanProceed()
         {
             CanProceed = !IsBusy && IsCurrentPasswordValid && IsNewPasswordValid && IsConfirmPasswordValid;
+            OnPropertyChanged(nameof(ChangePasswordCommand));
         }
     }
 }

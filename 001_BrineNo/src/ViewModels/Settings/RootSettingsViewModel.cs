@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Plugin.Calendars;
 using BrineNo.Resources.Messages;
 using BrineNo.ViewModels.Base;
 using BrineNo.Views.Alerts;
@@ -25,13 +24,13 @@ namespace BrineNo.ViewModels.Settings
 
             var list = new List<ListViewGrouping<RootSettingsMenuItem>>();
 
-            var yourDetailsGroup = new ListViewGrouping<RootSettingsMenuItem>(Messages.SettingsMenuYourDetails, hasIconColumn: true, hasArrowColumn: true);
+            var yourDetailsGroup = new ListViewGrouping<RootSettingsMenuItem>(Messages.SettingsMenuYourDetails, true, true);
 
-            var paymentsGroup = new ListViewGrouping<RootSettingsMenuItem>(Messages.SettingsMenuPayments, hasIconColumn: true, hasArrowColumn: true);
+            var paymentsGroup = new ListViewGrouping<RootSettingsMenuItem>(Messages.SettingsMenuPayments, true, true);
 
-            var linkedAccountsGroup = new ListViewGrouping<RootSettingsMenuItem>(Messages.SettingsMenuLinkedAccountsGroup, hasIconColumn: true, hasArrowColumn: true);
+            var linkedAccountsGroup = new ListViewGrouping<RootSettingsMenuItem>(Messages.SettingsMenuLinkedAccountsGroup, true, true);
 
-            var otherGroup = new ListViewGrouping<RootSettingsMenuItem>(Messages.SettingsMenuOther, hasIconColumn: true, hasArrowColumn: true);
+            var otherGroup = new ListViewGrouping<RootSettingsMenuItem>(Messages.SettingsMenuOther, true, true);
 
             yourDetailsGroup.Add(new RootSettingsMenuItem
             {

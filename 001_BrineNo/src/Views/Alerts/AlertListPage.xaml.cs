@@ -1,4 +1,4 @@
-using BrineNo.Models.Alert;
+using static BrineNo.Models.Alert;
 using BrineNo.ViewModels.Alerts;
 using Xamarin.Forms;
 

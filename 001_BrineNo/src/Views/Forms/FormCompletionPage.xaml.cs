@@ -3,7 +3,6 @@ using Xamarin.Forms.Xaml;
 
 using BrineNo.Models;
 using BrineNo.Views.Base;
-using BrineNo.Resx;
 using BrineNo.ViewModels.Forms;
 
 namespace BrineNo.Views.Forms

@@ -2,23 +2,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using BrineNo.ViewModels.Home;
 using BrineNo.Resources;
-using BrineNo.Services;
-using BrineNo.Views.Authentication;
-using BrineNo.Models.Accounts;
-using BrineNo.Views.Transactions;
 using Xamarin.Essentials;
-using Microsoft.AppCenter.Analytics;
-
-using ZXing.Net.Mobile.Forms;
-using BrineNo.Views.Schedule;
-using BrineNo.Views.Store;
-using BrineNo.ViewModels.Store;
-using BrineNo.Views.Filter;
-using BrineNo.Views.Store.Popup;
-using BrineNo.Models.Store;
 using BrineNo.Utility;
-using BrineNo.Views.Store.SellPaidOut;
-using BrineNo.ViewModels.View;
 
 namespace BrineNo.Views.Home
 {

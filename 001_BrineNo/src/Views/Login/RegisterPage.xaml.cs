@@ -3,8 +3,6 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using ZXing.Net.Mobile.Forms;
-
 using BrineNo.Behaviors;
 using BrineNo.ViewModels;
 using BrineNo.Views;

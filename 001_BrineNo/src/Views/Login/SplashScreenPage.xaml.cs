@@ -1,5 +1,3 @@
-using BrineNo.Model;
-using BrineNo.Model.User;
 using BrineNo.ViewModels.Login;
 using BrineNo.Views.Base;
 using Xamarin.Forms.Xaml;

@@ -2,22 +2,11 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using BrineNo.Utility;
-using BrineNo.Helpers;
-using BrineNo.Services;
 using BrineNo.Models;
-using BrineNo.ZxingCustomisations;
-using ZXing;
-using BrineNo.Modals;
-using BrineNo.Services.Dialog;
 using BrineNo.Resources;
 using Newtonsoft.Json;
 using BrineNo.ViewModels;
-using BrineNo.ViewModels.Messages;
-using BrineNo.Helpers.WalletProvider;
-using BrineNo.Helpers.WalletProvider.LocalWallet;
-using BrineNo.Helpers.WalletProvider.WalletServices;
 using BrineNo.Views.Base;
-using BrineNo.Views.Wallets;
 using Xamarin.Essentials;
 
 namespace BrineNo.Views.Payments
@@ -26,6 +15,9 @@ namespace BrineNo.Views.Payments
     {
         private sealed partial class ct
         {
+            // Values from the enclosing scope; the page is looked up among them.
+            internal object[] parentValues;
+
             /// <summary>
             /// Builds the new-card list cell: a 4-row grid inside a fixed 400x200 frame. Row 0 is
             /// left empty as top spacing, row 1 holds the card tile, row 2 the save switch, row 3

@@ -13,6 +13,9 @@ namespace BrineNo.Views.Payments
             // Every XAML binding on this page, including the connection popup, reads from this
             // view model.
             BindingContext = viewModel;
+            // Proceeding from this page sets up a recurring agreement, however the page was
+            // reached.
+            viewModel.IsRecurringPayment = true;
         }
     }
 }

@@ -8,6 +8,10 @@ namespace BrineNo.Views.Payments
 {
     public partial class MultipleCheckoutPage : BaseContentPage
     {
+        // Named elements that a XAML page would get as generated fields.
+        private MultipleCheckoutPage MultipleCheckout;
+        private BindableStackLayout BasketList;
+
         /// <summary>
         /// Builds the page in code; the four status templates must be added to Resources before the
         /// selector is built, since it reads them back by key.
@@ -136,5 +140,16 @@ namespace BrineNo.Views.Payments
 
             return default(T);
         }
+
+        // Cell factories for the templates above, one per status template and one per site row.
+        private object LoadCompletedTemplate() => CreateGroupHeaderDataTemplate().CreateContent();
+
+        private object LoadPendingTemplate() => CreateBasketGroupTemplate().CreateContent();
+
+        private object LoadFailedTemplate() => CreateFailedGroupTemplate().CreateContent();
+
+        private object LoadIncompleteTemplate() => CreateCheckoutGroupTemplate().CreateContent();
+
+        private object LoadBasketGroupTemplate() => CreateSiteBasketTemplate().CreateContent();
     }
 }

@@ -1,11 +1,9 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using BrineNo.Extensions;
 
 namespace BrineNo.Views.Payments
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MultipleCheckoutPage : Views.Base.BaseContentPage
     {
         public DataTemplate CreateGroupHeaderDataTemplate()
@@ -24,7 +22,7 @@ namespace BrineNo.Views.Payments
 				{
 					Margin = new Thickness(0, 15),
 					LineBreakMode = LineBreakMode.WordWrap,
-					Style = (Style)Resources["HeadingLabelStyle"],
+					Style = (Style)FindResource("HeadingLabelStyle"),
 					HorizontalOptions = LayoutOptions.StartAndExpand,
 					VerticalTextAlignment = TextAlignment.Center,
 				};
@@ -34,7 +32,7 @@ namespace BrineNo.Views.Payments
 				// The "U" parameter asks the converter for upper case.
 				textLabel.SetBinding(Label.TextProperty, new Binding
 				{
-					Converter = (IValueConverter)Resources["StringCaseConverter"],
+					Converter = (IValueConverter)FindResource("StringCaseConverter"),
 					ConverterParameter = "U",
 					Path = "GroupName",
 				});
@@ -45,7 +43,7 @@ namespace BrineNo.Views.Payments
 				{
 					Margin = new Thickness(5, 15),
 					FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
-					Style = (Style)Resources["BaseLabelStyle"],
+					Style = (Style)FindResource("BaseLabelStyle"),
 					HorizontalOptions = LayoutOptions.End,
 				};
 
@@ -55,11 +53,11 @@ namespace BrineNo.Views.Payments
 				// below.
 				checkmarkLabel.SetBinding(Label.TextProperty, new Binding
 				{
-					Converter = (IValueConverter)Resources["CurrencyConverter"],
+					Converter = (IValueConverter)FindResource("CurrencyConverter"),
 					Path = "BasketTotal",
 				});
 
-				checkmarkLabel.TextColor = (Color)Resources["BrinenoMediumBlue"];
+				checkmarkLabel.TextColor = (Color)FindResource("BrinenoMediumBlue");
 				checkmarkLabel.VerticalOptions = LayoutOptions.CenterAndExpand;
 				checkmarkLabel.VerticalTextAlignment = TextAlignment.Center;
 				labelTextView.Children.Add(checkmarkLabel);
@@ -81,8 +79,8 @@ namespace BrineNo.Views.Payments
 				{
 					Margin = new Thickness(20),
 					HorizontalOptions = LayoutOptions.Fill,
-					Style = (Style)Resources["SecondaryButtonStyle"],
-					Text = "MultipleCheckoutPageViewReceipt".Translate(),
+					Style = (Style)FindResource("SecondaryButtonStyle"),
+					Text = Translate("MultipleCheckoutPageViewReceipt"),
 				};
 
 				// The cell's BindingContext is the group, which has no ViewReceiptCommand, so the

@@ -1,4 +1,3 @@
-using BrineNo.PlatformUtilities;
 using BrineNo.Utility;
 using BrineNo.ViewModels.Payments;
 using BrineNo.Views.Base;
@@ -7,65 +6,8 @@ using Xamarin.Forms.Xaml;
 
 namespace BrineNo.Views.Payments
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MultipleCheckoutPage : BaseContentPage
     {
-        private MultipleCheckoutViewModel vm;
-
-        public MultipleCheckoutPage()
-        {
-            InitializeComponent();
-
-            vm = new MultipleCheckoutViewModel(Navigation);
-            BindingContext = vm;
-
-            // The processing panel is taller when the page is not modal: 200 rather than 160.
-            ProcessingStackLayout.HeightRequest =
-                vm.IsNotModal ? 200d : 160d;
-            // The status panel is shown only on a modal page, but both panels get the same text
-            // below, so either presentation reads the same.
-            StatusStackLayout.IsVisible =
-                vm.IsModal;
-
-            // The order of the checks sets precedence: a queued Android checkout shows as queued
-            // even if a success, unknown or error flag is also set.
-            if (vm.MultipleCheckout.IsAndroidQueued)
-            {
-                StatusImage.Source = ImageSource.FromFile("NotificationQueued");
-                // The chained assignment gives the processing and status titles the same localized
-                // string.
-                ProcessingTitle.Text = StatusTitle.Text = vm["MultipleCheckoutPageQueued"];
-                ProcessingDetails.Text = StatusDetails.Text = vm["MultipleCheckoutPageQueuedDescription"];
-            }
-            else if (vm.MultipleCheckout.IsSuccess)
-            {
-                StatusImage.Source = ImageSource.FromFile("NotificationSuccess");
-                ProcessingTitle.Text = StatusTitle.Text = vm["MultipleCheckoutPageAuthorised"];
-                ProcessingDetails.Text = StatusDetails.Text = vm["MultipleCheckoutPageAuthorisedDescription"];
-            }
-            else if (vm.MultipleCheckout.IsUnknown)
-            {
-                StatusImage.Source = ImageSource.FromFile("NotificationType6");
-                ProcessingTitle.Text = StatusTitle.Text = vm["MultipleCheckoutPageAuthorising"];
-                ProcessingDetails.Text = StatusDetails.Text = vm["MultipleCheckoutPageAuthorisingDescription"];
-            }
-            else if (vm.MultipleCheckout.IsError)
-            {
-                StatusImage.Source = ImageSource.FromFile("NotificationWarning");
-                ProcessingTitle.Text = StatusTitle.Text = vm["MultipleCheckoutPageError"];
-                ProcessingDetails.Text = StatusDetails.Text = vm["MultipleCheckoutPageErrorDescription"];
-            }
-            else
-            {
-                StatusImage.Source = ImageSource.FromFile("NotificationType3");
-            }
-        }
-
-        protected override void OnAppearing()
-        {
-            base.OnAppearing();
-        }
-
         /// <summary>
         /// Builds a fresh cell for every basket group row: the group view, then a processing
         /// header, then a description.

@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace BrineNo.Views.Payments
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MultipleCheckoutPage : BrineNo.Views.Base.BaseContentPage
     {
         /// <summary>
@@ -68,21 +67,6 @@ namespace BrineNo.Views.Payments
 
                 return new ViewCell { View = cellLayout };
             });
-        }
-
-        private object FindResource(string key)
-        {
-            // Page resources win over application resources; a key found in neither makes the
-            // indexer throw.
-            if (Resources != null && Resources.TryGetValue(key, out var value))
-                return value;
-            return Application.Current.Resources[key];
-        }
-
-        private static string Translate(string key)
-        {
-            // Called with no service provider, so the translation can depend only on the key.
-            return (string)((IMarkupExtension)new TranslateExtension { Text = key }).ProvideValue(null);
         }
 	}
 }

@@ -1,17 +1,12 @@
-using BrineNo.Models.Basket;
-using BrineNo.Services.Payment;
 using BrineNo.Utility;
 using BrineNo.ViewModels;
-using BrineNo.ViewModels.Basket;
 using BrineNo.ViewModels.Payments;
 using BrineNo.Views.Base;
-using BrineNo.Views.Basket;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace BrineNo.Views.Payments
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MultipleCheckoutPage : BaseContentPage
     {
         /// <summary>

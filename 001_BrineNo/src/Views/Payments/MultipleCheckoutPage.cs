@@ -4,7 +4,6 @@ using BrineNo.Views.Base;
 
 namespace BrineNo.Views.Payments
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MultipleCheckoutPage : BaseContentPage
     {
         // Row for one site: a heading with the site name, then its basket groups.

@@ -37,7 +37,7 @@ namespace BrineNo.Views.Payments
             {
                 // Parks the panel so only its 50-unit header shows above the parent's bottom edge;
                 // the duration of 1 makes the move effectively instant.
-                this.TranslateTo(0, Parent.Height - 50, 1);
+                this.TranslateTo(0, ((VisualElement)Parent).Height - 50, 1);
             });
         }
 
@@ -46,7 +46,7 @@ namespace BrineNo.Views.Payments
             Device.BeginInvokeOnMainThread(() => {
                 // Re-docks against the new parent height and clears IsShowing so the arrow matches
                 // the collapsed state.
-                this.TranslateTo(0, Parent.Height - 50, 1);
+                this.TranslateTo(0, ((VisualElement)Parent).Height - 50, 1);
                 ((PurseCalendarKeyViewModel)BindingContext).IsShowing = false; 
             });
         }
@@ -58,7 +58,7 @@ namespace BrineNo.Views.Payments
             // Panel rises by its content height but never above 80% of the parent's height; the
             // extra 50 keeps the header visible. Example: Height 600, keyHeight 300, parent 500
             // gives max(300, 200) - 50 = 250.
-            var translate = Math.Max(this.Height - keyHeight, this.Height - (Parent.Height * 0.8)) - 50;
+            var translate = Math.Max(this.Height - keyHeight, this.Height - (((VisualElement)Parent).Height * 0.8)) - 50;
 
             await this.TranslateTo(0, translate, 300, Easing.CubicOut);
 
@@ -67,7 +67,7 @@ namespace BrineNo.Views.Payments
 
         public async Task HideView()
         {
-            await this.TranslateTo(0, Parent.Height - 50, 300, Easing.CubicOut);
+            await this.TranslateTo(0, ((VisualElement)Parent).Height - 50, 300, Easing.CubicOut);
         }
     }
 

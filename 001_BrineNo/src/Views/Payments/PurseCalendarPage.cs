@@ -1,13 +1,8 @@
-using BrineNo.Viewmodels.Payments;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
-using BrineNo.Views.Payments.Order;
-using BrineNo.Views.Native;
 using BrineNo.Utility;
 using System.Xml.XPath;
-using BrineNo.Viewmodels;
-using Microsoft.AppCenter.Analytics;
 
 namespace BrineNo.Views.Payments
 {

@@ -1,21 +1,11 @@
-using Plugin.Calendars;
-using Plugin.Calendars.Abstractions;
-using BrineNo.Core.Model;
 using BrineNo.Utility;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace BrineNo.Views.Payments
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
-    [XamlFilePath("Views/Calendar/PurseCalendarPage.xaml")]
     public partial class PurseCalendarPage : Base.BaseContentPage
     {
-        public PurseCalendarPage()
-        {
-            InitializeComponent();
-        }
-
         private object FindResource(string key)
         {
             if (Resources != null && Resources.TryGetValue(key, out var value))
@@ -36,7 +26,7 @@ namespace BrineNo.Views.Payments
         /// Builds the cell template for one week; unqualified bindings resolve against that week's
         /// item.
         /// </summary>
-        private ViewCell CreateWeekCell()
+        private ViewCell LoadWeekTemplate()
         {
             // Looked up on the page first, then in the application resources; a missing key throws
             // there.

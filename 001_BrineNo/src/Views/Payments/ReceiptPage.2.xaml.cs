@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 
 namespace BrineNo.Views.Payments
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ReceiptPage : BaseContentPage
     {
         private DataTemplate CreateReceiptItemTemplate()

@@ -1,9 +1,5 @@
-using Plugin.Calendars;
-using Plugin.Calendars.Abstractions;
-using BrineNo.Extensions.Helpers;
 using BrineNo.ViewModels.Base;
 using BrineNo.ViewModels.Payments;
-using BrineNo.Views.Activity;
 using BrineNo.Views.Base;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -13,7 +9,7 @@ namespace BrineNo.Views.Payments
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ReceiptPage : BaseContentPage
     {
-        private BaseContentPage receiptPageRef;
+        private bool viewInitialized;
         public ReceiptPage(int transactionID, int siteCustomerID, int siteID)
         {
             // The view model is bound before the layout is built.
@@ -22,12 +18,18 @@ namespace BrineNo.Views.Payments
 
         public void InitializeView()
         {
+            // The layout is built once, however often the receipt load is retried.
+            if (viewInitialized)
+                return;
+            viewInitialized = true;
             Device.BeginInvokeOnMainThread(() =>
             {
                 // InitializeComponent runs only when InitializeView is called, not in the
                 // constructor, and is posted to the main thread so it may be called from a
                 // background thread.
                 InitializeComponent();
+                ItemsLayout.ItemTemplate = CreateReceiptItemTemplate();
+                VatLayout.ItemTemplate = CreateVatLineTemplate();
             });
         }
     }

@@ -1,4 +1,3 @@
-using Plugin.Calendars.Abstractions;
 using Xamarin.Forms.Xaml;
 using BrineNo.Interfaces;
 using BrineNo.Utility;
@@ -11,8 +10,8 @@ namespace BrineNo.Views.Payments
     {
         /// <summary>
         /// Builds the cell for one stock item row and returns it as a ViewCell. Every style, colour
-        /// and converter is looked up by key in this view's Resources, so each key must be defined
-        /// there; the direct casts throw if a key holds the wrong type.
+        /// and converter is looked up by key in the application's Resources, so each key must be
+        /// defined there; the direct casts throw if a key holds the wrong type.
         /// </summary>
         object LoadDataTemplate()
         {
@@ -23,7 +22,7 @@ namespace BrineNo.Views.Payments
                                 HorizontalOptions = LayoutOptions.Start,
                                 LineBreakMode = LineBreakMode.TailTruncation,
                                 MaxLines = 2,
-                                Style = (Style)Resources["HeadingLabelStyle"],
+                                Style = (Style)Application.Current.Resources["HeadingLabelStyle"],
                                 Triggers =
                                 {
                                     new DataTrigger (typeof(Label))
@@ -38,7 +37,7 @@ namespace BrineNo.Views.Payments
                                             new Setter
                                             {
                                                 Property = Label.TextColorProperty,
-                                                Value = (Color)Resources["BrinenoLightBlue"]
+                                                Value = (Color)Application.Current.Resources["BrinenoLightBlue"]
                                             }
                                         }
                                     }
@@ -52,7 +51,7 @@ namespace BrineNo.Views.Payments
             // The "U" parameter is passed to StringCaseConverter so the name is shown in capitals.
             // If the resource is not an IValueConverter, the as-cast yields null and the raw name
             // is bound instead.
-            nameLabel.SetBinding(Label.TextProperty, new Binding("Name", converter: Resources["StringCaseConverter"] as IValueConverter, converterParameter: "U"));
+            nameLabel.SetBinding(Label.TextProperty, new Binding("Name", converter: Application.Current.Resources["StringCaseConverter"] as IValueConverter, converterParameter: "U"));
 
             // Hidden by default; only the two triggers below make it visible, so an item with
             // neither flag set shows an empty second row.
@@ -63,8 +62,8 @@ namespace BrineNo.Views.Payments
                                  HorizontalOptions = LayoutOptions.Start,
                                  IsVisible = false,
                                  LineBreakMode = LineBreakMode.TailTruncation,
-                                 Style = (Style)Resources["BaseLabelStyle"],
-                                 TextColor = (Color)Resources["BrinenoRed"],
+                                 Style = (Style)Application.Current.Resources["BaseLabelStyle"],
+                                 TextColor = (Color)Application.Current.Resources["BrinenoRed"],
                                  VerticalTextAlignment = Xamarin.Forms.TextAlignment.Center,
                                  VerticalOptions = LayoutOptions.Center,
                                  Triggers =
@@ -138,7 +137,7 @@ namespace BrineNo.Views.Payments
                              {
                                  FontSize = Xamarin.Forms.Device.GetNamedSize(NamedSize.Large, typeof(Label)),
                                  HorizontalOptions = LayoutOptions.End,
-                                 Style = (Style)Resources["BaseLabelStyle"],
+                                 Style = (Style)Application.Current.Resources["BaseLabelStyle"],
                                  VerticalTextAlignment = Xamarin.Forms.TextAlignment.Center,
                                  VerticalOptions = LayoutOptions.Center,
                                  Triggers =
@@ -154,7 +153,7 @@ namespace BrineNo.Views.Payments
                                              new Setter
                                              {
                                                  Property = Label.TextColorProperty,
-                                                 Value = (Color)Resources["BrinenoLightBlue"]
+                                                 Value = (Color)Application.Current.Resources["BrinenoLightBlue"]
                                              }
                                          }
                                      }
@@ -163,7 +162,7 @@ namespace BrineNo.Views.Payments
             AutomationProperties.SetIsInAccessibleTree(priceLabel, true);
             // The price difference is formatted by CurrencyConverter. A missing or wrongly typed
             // converter resource leaves the raw value bound.
-            priceLabel.SetBinding(Label.TextProperty, new Binding("PriceDifference", converter: Resources["CurrencyConverter"] as IValueConverter));
+            priceLabel.SetBinding(Label.TextProperty, new Binding("PriceDifference", converter: Application.Current.Resources["CurrencyConverter"] as IValueConverter));
 
             // Grid layout: the name sits in row 0, column 0, the stock warning in row 1, column 0,
             // and the price in row 0, column 1. Because the price column is Auto and the name

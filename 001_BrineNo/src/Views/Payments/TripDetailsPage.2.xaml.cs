@@ -5,17 +5,21 @@ using Xamarin.Forms.Xaml;
 using BrineNo.Resources;
 using BrineNo.Utility;
 using BrineNo.Views.Base;
-using BrineNo.Constants;
-using BrineNo.PageModels;
 
 namespace BrineNo.Views.Payments
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TripDetailsPage : BaseContentPage
     {
-        public TripDetailsPage ()
+        /// <summary>
+        /// Loader of the payment schedule row template, called by InitializeComponent's
+        /// DataTemplate for each row.
+        /// </summary>
+        class PaymentScheduleDataTemplate
         {
-            InitializeComponent ();
+            internal object[] parentValues;
+            internal TripDetailsPage root;
+
+            internal object LoadDataTemplate() => root.CreatePaymentItemTemplate().CreateContent();
         }
 
         private DataTemplate CreatePaymentItemTemplate ()

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Linq;
 using BrineNo.Behaviors;
 using BrineNo.Views.Base;
@@ -7,16 +6,25 @@ using Xamarin.Forms.Xaml;
 
 namespace BrineNo.Views.Payments
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TripDetailsPage : BaseContentPage
     {
         /// <summary>
-        /// Builds the trip list's row template in code after the XAML is loaded.
+        /// Loader of the trip requirement (checkbox) row template, called by InitializeComponent's
+        /// DataTemplate for each row.
         /// </summary>
-        public TripDetailsPage()
+        class CheckBoxDataTemplate
         {
-            InitializeComponent();
+            internal object[] parentValues;
+            internal TripDetailsPage root;
 
+            internal object LoadDataTemplate() => root.CreateCheckBoxTemplate().CreateContent();
+        }
+
+        /// <summary>
+        /// Builds the trip requirement row template in code.
+        /// </summary>
+        private DataTemplate CreateCheckBoxTemplate()
+        {
             var dataTemplate = new DataTemplate(() =>
             {
                 var selectableStack = new StackLayout { Spacing = 10, Orientation = StackOrientation.Horizontal };
@@ -86,7 +94,7 @@ namespace BrineNo.Views.Payments
                 return new ViewCell() { View = selectableStack };
             });
 
-            GenericTripsListView.ItemTemplate = dataTemplate;
+            return dataTemplate;
         }
         
     }

@@ -3,7 +3,6 @@ using Xamarin.Forms.Xaml;
 using BrineNo.Models;
 using BrineNo.Interfaces;
 using BrineNo.Views.Base;
-using BrineNo.Services;
 using System;
 using BrineNo.ViewModels.Payments;
 using BrineNo.Resources;

@@ -9,29 +9,13 @@ namespace BrineNo.Views.Payments {
     /// </summary>
     public partial class TripDetailsPage : BrineNo.Views.Base.BaseContentPage {
         
+        private TripDetailsPage DetailsPage;
+        private QuickPayView QuickPayView;
+        private TripActionView TripActionView;
+        private ConsentActionView ConsentActionView;
+
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
         private void InitializeComponent() {
-            if (global::Xamarin.Forms.Internals.ResourceLoader.IsEnabled)
-            {
-                var resourceLoader = new global::Xamarin.Forms.Internals.ResourceLoader.ResourceLoadingQuery
-                {
-                    AssemblyName = typeof(global::BrineNo.Views.Payments.TripDetailsPage).GetTypeInfo().Assembly.GetName(),
-                    ResourcePath = "Views/Payments/TripDetailsPage.xaml",
-                    Instance = this
-                };
-                if (global::Xamarin.Forms.Internals.ResourceLoader.CanProvideContentFor(resourceLoader))
-                {
-                    __InitComponentRuntime();
-                    return;
-                }
-            }
-            if (global::Xamarin.Forms.Xaml.Internals.XamlLoader.XamlFileProvider != null &&
-                    global::Xamarin.Forms.Xaml.Internals.XamlLoader.XamlFileProvider(GetType()) != null)
-            {
-                __InitComponentRuntime();
-                return;
-            }
-
             const string dateFormat = "dd/MM/yyyy";
 
             var failedConnectionPopupView = new BrineNo.Views.Base.FailedConnectionPopupView();

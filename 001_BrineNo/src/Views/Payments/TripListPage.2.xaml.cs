@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using BrineNo.Logic;
 using BrineNo.Models;
 using BrineNo.Views.Base;
 using System.Diagnostics;
@@ -10,39 +9,14 @@ using BrineNo.Utility;
 
 namespace BrineNo.Views.Payments
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TripListPage : BaseContentPage
     {
-        #region Constructors
-        public TripListPage()
-        {
-            try
-            {
-                InitializeComponent();
-
-                // The checkout items are set from the current LCID before the page is used.
-                CheckOutListController.SetCheckOutItems(CheckOutListController.LCID);
-
-                ((App)Application.Current).Analytics.ViewOpened("Ferry List Page", this.Title);
-            }
-            catch (Exception ex)
-            {
-                // Any failure in building the page or recording analytics is caught here. The user
-                // sees the general failure message, and the exception is logged and tracked
-                // instead of crashing the page.
-                ShowMessage(GeneralFailureMessage);
-                Debug.WriteLine(ex);
-                App.AppInsightsClient.TrackError(ex);
-            }
-        }
-        #endregion
-
         #region Templates
         private DataTemplate CreateEligibleItemTemplate()
         {
             // A fresh cell is built for each use by the factory delegate, so no views are shared
             // between rows.
-            return new DataTemplate(LoadEligibleItemCell);
+            return new DataTemplate(LoadEligibleTripTemplate);
         }
 
         /// <summary>
@@ -50,7 +24,7 @@ namespace BrineNo.Views.Payments
         /// span the full width. Dates, place, and form or consent go in the left column. The cost
         /// heading and amount go in the right column.
         /// </summary>
-        private ViewCell LoadEligibleItemCell()
+        private ViewCell LoadEligibleTripTemplate()
         {
             var grid = new Grid
             {

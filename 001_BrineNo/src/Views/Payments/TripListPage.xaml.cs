@@ -1,7 +1,6 @@
 using BrineNo.Models;
 using BrineNo.ViewModels;
 using BrineNo.ViewModels.Payments;
-using BrineNo.Services.Authentication;
 using BrineNo.Views.Base;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

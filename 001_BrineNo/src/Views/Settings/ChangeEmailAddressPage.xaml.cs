@@ -1,9 +1,7 @@
 using System;
 using Xamarin.Forms.Xaml;
 using BrineNo.Resources;
-using BrineNo.Services.Navigation;
 using BrineNo.Views.Base;
-using BrineNo.Views.User;
 using BrineNo.ViewModels.Settings;
 
 namespace BrineNo.Views.Settings

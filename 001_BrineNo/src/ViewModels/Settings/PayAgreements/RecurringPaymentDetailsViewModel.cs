@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Microsoft.AppCenter.Crashes;
@@ -23,6 +24,13 @@ namespace BrineNo.ViewModels.Settings.PayAgreements
         /// Must be set before delete is run; the cancel call reads its IDs from here.
         /// </summary>
         public RecurringPaymentDetails RecurringPaymentDetails { get; set; }
+
+        /// <summary>
+        /// How often the payment is taken, e.g. "Every 2 Weeks", from the interval and its unit.
+        /// </summary>
+        public string FrequencyText => string.Format(Messages.RecurringPaymentDetailsEvery,
+            RecurringPaymentDetails?.IntervalMultiplier,
+            RecurringPaymentDetails.TimeUnits.FirstOrDefault(u => u.Key == RecurringPaymentDetails?.IntervalUnitID).Value);
 
         public RecurringPaymentDetailsViewModel()
         {

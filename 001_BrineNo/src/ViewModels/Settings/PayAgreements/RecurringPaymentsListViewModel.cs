@@ -54,9 +54,9 @@ namespace BrineNo.ViewModels.Settings.PayAgreements
 
         protected override void OnAppearing()
         {
-            // Runs off the UI thread so the page can show right away; the IsBusy guard stops
-            // overlapping loads.
-            Task.Run(async () => await DoLoadRecurringPaymentDetailsAsync());
+            // Posted to the main thread so the page can show right away and the list changes on
+            // the UI thread; the IsBusy guard stops overlapping loads.
+            Device.BeginInvokeOnMainThread(async () => await DoLoadRecurringPaymentDetailsAsync());
         }
 
         public ObservableCollection<RecurringPaymentDetails> RecurringPaymentDetails

@@ -15,7 +15,7 @@ namespace BrineNo.Views.Settings.PayAgreements
         public RecurringPaymentDetailsPage (RecurringPaymentDetails recurringPaymentDetails)
         {
 			InitializeComponent ();
-			Title = Resources.Messages.Messages.RecurringPaymentDetailsTitle;
+			Title = BrineNo.Resources.Messages.Messages.RecurringPaymentDetailsTitle;
             // The view model is set only after InitializeComponent, so XAML bindings resolve
             // against it.
             BindingContext = new RecurringPaymentDetailsViewModel()

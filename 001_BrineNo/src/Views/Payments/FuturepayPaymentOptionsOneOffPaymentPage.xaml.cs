@@ -1,6 +1,7 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
+using BrineNo.Utility;
 using BrineNo.Views.Base;
 using BrineNo.ViewModels.Payments;
 namespace BrineNo.Views.Payments
@@ -15,6 +16,15 @@ namespace BrineNo.Views.Payments
         public FuturepayPaymentOptionsOneOffPaymentPage (PaymentOptionsViewModel viewModel)
 		{
 			InitializeComponent ();
+
+			// The card cells and group headings are built in code; they replace the placeholder
+			// templates of the XAML resources.
+			var cardTemplateSelector = (FuturepayCardTemplateSelector)Resources["FuturepayCardTemplateSelector"];
+			cardTemplateSelector.NewCardTemplate = new DataTemplate(new ct { parentValues = new object[] { this } }.LoadDataTemplate);
+			cardTemplateSelector.SavedCardTemplate = LoadDataTemplate();
+			var headingTemplateSelector = (GroupHeadingTemplateSelector)Resources["GroupHeadingTemplateSelector"];
+			headingTemplateSelector.EmptyHeadingTemplate = new DataTemplate(CreateSpacerCell);
+			headingTemplateSelector.TitleHeadingTemplate = new DataTemplate(CreateGroupHeaderCell);
 
 			// Set after InitializeComponent so bindings declared in XAML resolve against this view
 			// model.
