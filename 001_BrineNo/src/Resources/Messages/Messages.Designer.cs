@@ -2838,11 +2838,38 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Some days could not be changed. Please check the calendar..
+        /// </summary>
+        public static string PurseCalendarPasteError {
+            get {
+                return ResourceManager.GetString("PurseCalendarPasteError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Some days were not booked because there is not enough money in the balance. Please top up the balance first..
+        /// </summary>
+        public static string PurseCalendarPasteNegativeBalanceError {
+            get {
+                return ResourceManager.GetString("PurseCalendarPasteNegativeBalanceError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Tap.
         /// </summary>
         public static string PurseCalendarPasteOne {
             get {
                 return ResourceManager.GetString("PurseCalendarPasteOne", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Some days were not booked because the session is full..
+        /// </summary>
+        public static string PurseCalendarPasteSessionFullError {
+            get {
+                return ResourceManager.GetString("PurseCalendarPasteSessionFullError", resourceCulture);
             }
         }
         

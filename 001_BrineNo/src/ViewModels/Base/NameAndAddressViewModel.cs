@@ -21,9 +21,6 @@ namespace BrineNo.ViewModels.Base
     /// </summary>
     public class NameAndAddressViewModel : BaseViewModel
     {
-        private const string NAME_AND_ADDRESS = OnlinePath.GATEWAYDATAURL + "/mobile/username/{username}/nameAndAddress";
-        private const string COUNTRIES = OnlinePath.GATEWAYDATAURL + "/mobile/countries";
-
         private string _title;
         private string _firstName;
         private string _lastName;
@@ -55,13 +52,8 @@ namespace BrineNo.ViewModels.Base
             IsRetryVisible = false;
             try
             {
-                var requestHandler = new RequestHandler();
-                Countries = await requestHandler.SendRequestAsync<List<Country>>(COUNTRIES) ?? new List<Country>();
-
-                string url = new OnlinePathBuilder(NAME_AND_ADDRESS)
-                    .SetPathVariable("username", GlobalResources.Instance.Username)
-                    .Build();
-                var details = await requestHandler.SendRequestAsync<CheckoutData>(url);
+                Countries = await NameAndAddressService.GetCountriesAsync() ?? new List<Country>();
+                var details = await NameAndAddressService.GetNameAndAddressAsync(GlobalResources.Instance.Username);
 
                 Title = details?.UserInfo?.Title;
                 FirstName = details?.UserInfo?.FirstName;
@@ -99,10 +91,7 @@ namespace BrineNo.ViewModels.Base
                     FirstName = FirstName,
                     LastName = LastName
                 };
-                string url = new OnlinePathBuilder(NAME_AND_ADDRESS)
-                    .SetPathVariable("username", GlobalResources.Instance.Username)
-                    .Build();
-                await new RequestHandler().SendRequestAsync<object>(url, new CheckoutData { UserInfo = userInfo, Address = Address }, RequestHandler.RequestType.PUT);
+                await NameAndAddressService.UpdateNameAndAddressAsync(GlobalResources.Instance.Username, new CheckoutData { UserInfo = userInfo, Address = Address });
 
                 // Checkout sends the name from the login data, so it is kept in step here.
                 var customerLoginData = GlobalResources.Instance.CustomerLoginData;
