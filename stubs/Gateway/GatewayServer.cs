@@ -184,7 +184,7 @@ namespace BrineNo.Gateway
     /// Everything the gateway knows: seed.json as JSON (one top-level key per area, changed in place), plus the
     /// sign-in bookkeeping (rememberMe keys, token signing key).
     /// </summary>
-    public class GatewayState
+    public partial class GatewayState
     {
         public const int MaxFailedLogins = 5;
         public static readonly TimeSpan LockDuration = TimeSpan.FromMinutes(15);
