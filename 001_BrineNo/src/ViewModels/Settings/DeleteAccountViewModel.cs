@@ -38,6 +38,7 @@ namespace BrineNo.ViewModels.Settings
                 await DeleteAccount();
             },
             () => IsCurrentEmailPopulated && IsCurrentPasswordPopulated && !IsBusy);
+            RetryPopupCommand = DeleteAccountCommand;
         }
 
         public string CurrentEmail
