@@ -102,12 +102,12 @@ namespace BrineNo.Tests
             return Phone.Screen();
         }
 
+        /// <summary>From Welcome: the password's Done key signs in, as on a phone.</summary>
         public string LogIn(string username = Parent, string password = Password)
         {
             Tap("button: Sign in");
             Type("Email address", username);
-            Type("Password", password);
-            return Tap("button: Sign in");
+            return Type("Password", password);
         }
 
         /// <summary>Logs in with the seeded parent and waits for the home page.</summary>

@@ -29,15 +29,16 @@ namespace BrineNo.Tests
                 session.Tap("button: Sign in");
                 Assert.Contains("Please enter your email address and password", session.Tap("button: Sign in"));
 
-                for (var attempt = 1; attempt <= 3; attempt++)
-                {
-                    session.LogIn(password: "wrong");
-                    session.Do("back");
-                }
+                session.Type("Email address", Session.Parent);
+                session.Type("Password", "wrong");
+                session.Phone.WaitUntil("is not correct");
+                session.Type("Password", "wrong");
+                session.Phone.WaitUntil("is not correct");
+                session.Type("Password", "wrong");
+                session.Phone.WaitUntil("3 failed attempts");
 
-                Assert.Contains("3 failed", session.Phone.WaitUntil("failed"));
-                session.Do("back");
-                var home = session.Home();
+                session.Type("Password", Session.Password);
+                var home = session.Phone.WaitUntil("[RootHomePage]");
                 Assert.Contains("Hello Pat".ToUpperInvariant(), home.ToUpperInvariant());
                 Assert.Contains("] Trips", home);
             }
@@ -53,10 +54,10 @@ namespace BrineNo.Tests
                 session.Type("Last name", "Newman");
                 session.Type("Email", "nina@example.com");
                 session.Type("Password", "short");
-                Assert.Contains("at least", session.Screen);
+                session.Type("Confirm", "short");
+                Assert.Contains("Register (disabled)", session.Type("Link code", "NEWMAN-202"));
                 session.Type("Password", "Secret123");
                 session.Type("Confirm", "Secret123");
-                session.Type("Link code", "NEWMAN-202");
                 session.Tap("button: Register");
                 Assert.Contains("nina@example.com", session.Phone.WaitUntil("alert"));
                 session.Do("answer OK");
@@ -76,6 +77,7 @@ namespace BrineNo.Tests
                 session.Tap("button: Reset");
                 var sent = session.State.Area("user")["sentEmails"];
                 Assert.Empty(sent);
+                Assert.Contains("[ForgottenPassword]", session.Screen);
                 session.Type("Email", Session.Parent);
                 session.Tap("button: Reset");
                 session.Phone.WaitUntil("alert");
