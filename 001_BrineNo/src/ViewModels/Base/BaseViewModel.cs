@@ -241,6 +241,10 @@ namespace BrineNo.ViewModels.Base
                 OnPropertyChanged("Initialized");
             }
         }
+
+        public bool IsPhone => Device.Idiom == TargetIdiom.Phone;
+
+        public bool IsTablet => Device.Idiom == TargetIdiom.Tablet;
         #endregion
     }
 }
