@@ -109,7 +109,7 @@ namespace BrineNo.Phone
         public string Screen() => Invoke(Render);
 
         /// <summary>
-        /// Runs one command (tap N, type N text, pick N choice, toggle N, back, answer BUTTON,
+        /// Runs one command (tap N, type N text, pick N choice, toggle N, pull N, back, answer BUTTON,
         /// wait TEXT, sleep, resume, quit) and waits until the phone is quiet again.
         /// </summary>
         public void Do(string command)
@@ -403,6 +403,15 @@ namespace BrineNo.Phone
             if (element is VisualElement visual && !visual.IsPlatformEnabled)
             {
                 visual.IsPlatformEnabled = true;
+                if (element is IScrollViewController scroll)
+                {
+                    // A scroll view's renderer scrolls where asked and reports it done, which ends ScrollToAsync.
+                    scroll.ScrollToRequested += (sender, e) =>
+                    {
+                        scroll.SetScrolledPosition(e.ScrollX, e.ScrollY);
+                        scroll.SendScrollFinished();
+                    };
+                }
             }
         }
 
@@ -438,6 +447,7 @@ namespace BrineNo.Phone
             {
                 case "tap":
                 case "toggle":
+                case "pull":
                     Act(verb, rest, null);
                     break;
                 case "type":
@@ -460,7 +470,7 @@ namespace BrineNo.Phone
                     Quit();
                     break;
                 default:
-                    throw new ArgumentException($"unknown command \"{command}\" (tap N, type N text, pick N choice, toggle N, back, answer BUTTON, wait TEXT, sleep, resume, quit)");
+                    throw new ArgumentException($"unknown command \"{command}\" (tap N, type N text, pick N choice, toggle N, pull N, back, answer BUTTON, wait TEXT, sleep, resume, quit)");
             }
         }
 

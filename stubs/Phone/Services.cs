@@ -14,7 +14,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using BrineNo.Interfaces;
-using Newtonsoft.Json;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 
@@ -163,29 +162,41 @@ namespace BrineNo.Phone
     }
 
     /// <summary>
-    /// Application.Properties, kept as JSON in properties.json in the device folder.
+    /// Application.Properties, kept in properties.xml in the device folder as a phone platform keeps them: by a
+    /// DataContractSerializer, so each value keeps its type (an int stays an int).
     /// </summary>
     internal class PhoneProperties : IDeserializer
     {
+        private static readonly System.Runtime.Serialization.DataContractSerializer Serializer =
+            new System.Runtime.Serialization.DataContractSerializer(typeof(Dictionary<string, object>));
+
         private readonly string path;
 
         public PhoneProperties(string folder)
         {
-            path = Path.Combine(folder, "properties.json");
+            path = Path.Combine(folder, "properties.xml");
         }
 
         public Task<IDictionary<string, object>> DeserializePropertiesAsync()
         {
-            IDictionary<string, object> properties = File.Exists(path)
-                ? JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(path), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })
-                : new Dictionary<string, object>();
+            IDictionary<string, object> properties = new Dictionary<string, object>();
+            if (File.Exists(path))
+            {
+                using (var stream = File.OpenRead(path))
+                {
+                    properties = (IDictionary<string, object>)Serializer.ReadObject(stream);
+                }
+            }
             return Task.FromResult(properties);
         }
 
         public Task SerializePropertiesAsync(IDictionary<string, object> properties)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, JsonConvert.SerializeObject(properties, Formatting.Indented));
+            using (var stream = File.Create(path))
+            {
+                Serializer.WriteObject(stream, new Dictionary<string, object>(properties));
+            }
             return Task.CompletedTask;
         }
     }
@@ -242,7 +253,9 @@ namespace BrineNo.Phone
             host.Busy(1);
             try
             {
-                using (var response = await PhoneHost.Http.GetAsync(url))
+                // The app's session goes with the request, as the platform's download request carries it.
+                using (var request = new HttpRequestMessage(HttpMethod.Get, url) { Headers = { { "rememberMeKey", BrineNo.RestService.RequestHandler.rememberMeKey } } })
+                using (var response = await PhoneHost.Http.SendAsync(request))
                 {
                     response.EnsureSuccessStatusCode();
                     var name = response.Content.Headers.ContentDisposition?.FileNameStar?.Trim('"')

@@ -59,6 +59,8 @@ namespace BrineNo.Tests
         /// <summary>The app's static state of an earlier test's run, as a new process would have it.</summary>
         private static void ResetAppState()
         {
+            // No page of an earlier run's App still listens to the resources.
+            typeof(GlobalResources).GetField("PropertyChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(GlobalResources.Instance, null);
             RequestHandler.ClearRememberMeKey();
             GlobalTestResources.Instance.IsInTestMode = false;
             GlobalResources.Instance.CustomerLoginData = null;

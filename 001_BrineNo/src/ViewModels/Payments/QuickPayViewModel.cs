@@ -36,15 +36,14 @@ namespace BrineNo.ViewModels.Payments
         {
             this.quickPayView = quickPayView;
 
-            // Both tap commands just flip PayInFull, so each toggles the mode; neither forces it
-            // to one value.
+            // Each tap chooses its own mode.
             TapPayInFullCommand = new Command(() =>
             {
-                PayInFull = !PayInFull;
+                PayInFull = true;
             });
             TapPayCustomCommand = new Command(() =>
             {
-                PayInFull = !PayInFull;
+                PayInFull = false;
             });
             AddToBasketCommand = new Command(async () => await AddToBasket());
             CloseViewCommand = new Command(async () => await DoCloseView());
