@@ -89,8 +89,9 @@ from their children's schools.</p>
 
         /// <summary>
         /// The body is a LoginRequest with the new username and/or password ("" keeps that one). A new username must
-        /// not belong to another customer. A new password signs the customer's other sessions out (their
-        /// rememberMe keys stop working). Answers true when anything changed.
+        /// not belong to another customer; it leaves the account inactive and a verification e-mail goes to it. A new
+        /// password signs the customer's other sessions out (their rememberMe keys stop working). Answers true when
+        /// anything changed.
         /// </summary>
         private static IResult ChangeCredentials(GatewayState state, JObject customer, JObject body)
         {
@@ -107,6 +108,8 @@ from their children's schools.</p>
                 }
 
                 customer["username"] = newUsername;
+                customer["activated"] = false;
+                UserEndpoints.RecordEmail(state, "verification", customer);
                 changed = true;
             }
 

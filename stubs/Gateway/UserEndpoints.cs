@@ -279,7 +279,7 @@ namespace BrineNo.Gateway
             });
         }
 
-        private static void RecordEmail(GatewayState state, string kind, JObject customer)
+        public static void RecordEmail(GatewayState state, string kind, JObject customer)
         {
             ((JArray)state.Area("user")["sentEmails"]).Add(new JObject
             {

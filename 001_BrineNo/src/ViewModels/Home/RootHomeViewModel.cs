@@ -2,6 +2,7 @@ using System.Windows.Input;
 using BrineNo.Resources.Messages;
 using BrineNo.ViewModels.Base;
 using BrineNo.Views.Alerts;
+using BrineNo.Views.Help;
 using BrineNo.Views.Home;
 using BrineNo.Views.ParentsEvening;
 using BrineNo.Views.Payments;
@@ -10,7 +11,8 @@ using Xamarin.Forms;
 namespace BrineNo.ViewModels.Home
 {
     /// <summary>
-    /// The home page's tiles, which open the same pages as the menu, and its menu and help buttons.
+    /// The home page's tiles, which open the same pages as the menu, its menu button, and its help
+    /// button, which lists the help links (the menu's Help item opens the parent information link).
     /// </summary>
     public class RootHomeViewModel : BaseViewModel
     {
@@ -34,7 +36,7 @@ namespace BrineNo.ViewModels.Home
         {
             PageTitle = Messages.MenuHome;
             MenuTapped = new Command(() => ((RootMasterDetailPage)Application.Current.MainPage).IsPresented = true);
-            HelpTapped = new Command(async () => await App.OpenHelpPage());
+            HelpTapped = new Command(async () => await ((RootMasterDetailPage)Application.Current.MainPage).Detail.Navigation.PushAsync(new HelpPage()));
             AccountBalancesTileItem = new RootHomePageTileItem { Title = Messages.MenuBalances, Icon = "HomeBalances.png", TargetType = typeof(RootPaymentsPage), Parameters = new object[] { typeof(PurseListPage) } };
             TripsTileItem = new RootHomePageTileItem { Title = Messages.MenuTrips, Icon = "HomeTrips.png", TargetType = typeof(RootPaymentsPage), Parameters = new object[] { typeof(TripListPage) } };
             ProductsTileItem = new RootHomePageTileItem { Title = Messages.MenuProducts, Icon = "HomeProducts.png", TargetType = typeof(RootPaymentsPage), Parameters = new object[] { typeof(StockItemListPage) } };

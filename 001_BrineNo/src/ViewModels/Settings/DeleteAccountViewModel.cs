@@ -104,9 +104,8 @@ namespace BrineNo.ViewModels.Settings
                 IsRetryVisible = false;
                 IsBusy = true;
 
-                // Ordinal, case-sensitive comparison, so an address differing only in case is
-                // rejected.
-                if (!string.Equals(CurrentEmail, GlobalResources.Instance.Username))
+                // E-mail addresses are compared ignoring case, as the server does.
+                if (!string.Equals(CurrentEmail, GlobalResources.Instance.Username, StringComparison.OrdinalIgnoreCase))
                 {
                     ErrorMessage = Messages.DeleteAccountMismatchingEmail;
                     IsBusy = false;
