@@ -88,12 +88,19 @@ namespace BrineNo.Gateway
                         return Results.StatusCode((int)HttpStatusCode.Forbidden);
                     }
 
+                    // The app's view-only notes page sends the note it was given back: nothing changes.
+                    string note = GatewayServer.Text(notes, "parentNote")?.Trim() ?? "";
+                    if (note == ((string)booking?["parentNote"] ?? ""))
+                    {
+                        return GatewayServer.Json(Done);
+                    }
+
                     if (booking == null || !(bool)meeting["allowParentsNotes"])
                     {
                         return GatewayServer.Json(Failed);
                     }
 
-                    booking["parentNote"] = GatewayServer.Text(notes, "parentNote")?.Trim() ?? "";
+                    booking["parentNote"] = note;
                     return GatewayServer.Json(Done);
                 });
             });

@@ -62,7 +62,7 @@ namespace BrineNo.Phone
             if (toolbar.Count > 0)
             {
                 Line(1, "toolbar: " + string.Join("  ", toolbar.Select(item =>
-                    Number(null, ("tap", _ => Activate(item))) + item.Text + (item.IsEnabled ? string.Empty : " (disabled)"))));
+                    Number(null, ("tap", _ => Activate(item))) + item.Text + Badge(item) + (item.IsEnabled ? string.Empty : " (disabled)"))));
             }
             WalkPage(leaf, 1);
             foreach (var flyout in chain.OfType<FlyoutPage>().Where(f => f.Flyout != null))
@@ -144,6 +144,10 @@ namespace BrineNo.Phone
             targets.Add(target);
             return $"[{targets.Count}] ";
         }
+
+        /// <summary>A badge toolbar item's icon (e.g. cart3.png: three in the basket), as the phone draws it.</summary>
+        private static string Badge(ToolbarItem item) =>
+            item is BrineNo.Views.Base.BadgeToolbarItem && item.IconImageSource is FileImageSource icon ? " (" + icon.File + ")" : string.Empty;
 
         private static string TitleOf(Page page) => string.IsNullOrWhiteSpace(page.Title) ? "(untitled)" : page.Title.Trim();
 
@@ -359,6 +363,11 @@ namespace BrineNo.Phone
             {
                 var tap = tapRow;
                 verbs.Add(("tap", _ => tap()));
+            }
+            if (list != null && list.IsPullToRefreshEnabled)
+            {
+                // Dragging the list down from this row: pull to refresh.
+                verbs.Add(("pull", _ => ((IListViewController)list).SendRefreshing()));
             }
             Line(indent, Number(list, verbs.ToArray()) + (line.Length > 0 ? line : "(row)"));
             if (view != null)

@@ -309,6 +309,15 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Are you sure you want to delete this alert?.
+        /// </summary>
+        public static string AlertDeleteConfirmation {
+            get {
+                return ResourceManager.GetString("AlertDeleteConfirmation", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Received {0}.
         /// </summary>
         public static string AlertDetailsMessageReceived {
@@ -2010,7 +2019,7 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Order total.
+        ///   Looks up a localized string similar to Order total: .
         /// </summary>
         public static string MultipleCheckoutPageOrderTotal {
             get {
@@ -2811,7 +2820,7 @@ namespace BrineNo.Resources.Messages {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Your choices may be seen by the school's staff and their suppliers to provide this service..
+        ///   Looks up a localized string similar to Calendars older than seven years are not kept, in line with data protection rules..
         /// </summary>
         public static string PurseCalendarPageGdprWarning {
             get {

@@ -152,6 +152,12 @@ namespace BrineNo.ViewModels.Alerts
                 return;
             }
 
+            // The parent confirms first; Cancel keeps the alert.
+            if (!await Application.Current.MainPage.DisplayAlert(Messages.AlertToolBarDelete, Messages.AlertDeleteConfirmation, Messages.AlertToolBarDelete, Messages.MiscCancel))
+            {
+                return;
+            }
+
             IsBusy = true;
 
             bool deleted = await SafeHttpSender.SafeCallHttpFunction(async () =>

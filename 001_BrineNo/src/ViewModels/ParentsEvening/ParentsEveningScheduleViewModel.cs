@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using System.Web;
 using System.Windows.Input;
 using Microsoft.AppCenter.Crashes;
 using BrineNo.Exceptions;
@@ -282,7 +281,7 @@ namespace BrineNo.ViewModels.ParentsEvening
 					.SetSiteID(siteId)
 					.SetPathVariable("meetingID", meetingId)
 					.SetPathVariable("siteUserID", siteUserId)
-					.SetPathVariable("fileName", $"{HttpUtility.UrlEncode(MeetingName)}{Messages.ScheduleFileNameEnding}.pdf")
+					.SetPathVariable("fileName", $"{Uri.EscapeDataString(MeetingName)}{Messages.ScheduleFileNameEnding}.pdf")
 					.Build();
 
 				Downloading = true;

@@ -140,15 +140,23 @@ namespace BrineNo.Views.Alerts
                 ? index
                 : Math.Max(index - 1, 0);
 
-            // Removal can raise OnCurrentPageChanged before CurrentPage is set below.
+            // Removal makes the first page current; that must not count as a page change, which
+            // would mark the first alert read.
+            Initialized = false;
             Children.Remove(CurrentPage);
+            Initialized = true;
 
             // With no alerts left there is nothing to show, so the page pops itself off the detail
             // navigation stack.
             if (Children.Count == 0)
                 await ((RootMasterDetailPage)Application.Current.MainPage).Detail.Navigation.PopAsync();
             else
+            {
+                // Cleared first, so the target page runs the page change even when the removal
+                // already made it current.
+                CurrentPage = null;
                 CurrentPage = Children[targetIndex];
+            }
         }
 
         /// <summary>
