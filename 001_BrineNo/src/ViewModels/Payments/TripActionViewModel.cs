@@ -265,11 +265,11 @@ namespace BrineNo.ViewModels.Payments
 					}
 					else
 					{
-						// Updates the local item and broadcasts ConsentChanged so every
-						// subscriber, this instance included, recomputes its options.
+						// Updates the local item, recomputes this instance's options and broadcasts
+						// TripPlaceSecured so the trip list and details refresh.
 						this.TripListItem.OnTrip = true;
-						this.OnPropertyChanged("TripListItem");
-						MessagingCenter.Send<object, TripListItem>(this, "ConsentChanged", this.TripListItem);
+						this.Initialize(this.TripListItem);
+						MessagingCenter.Send<object, TripListItem>(this, "TripPlaceSecured", this.TripListItem);
 
 						if (this.ActionView != null)
 						{
