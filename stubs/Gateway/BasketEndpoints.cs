@@ -335,7 +335,7 @@ namespace BrineNo.Gateway
             else
             {
                 int minimum = Math.Max(1, (int?)line["minAmount"] ?? 1);
-                int? maximum = (int?)line["maxAmount"];
+                int? maximum = (int?)line["maxAmount"] ?? PurseMaximum(state, line);
                 if (!int.TryParse(GatewayServer.Text(body, "paymentAmount"), out int amount) || amount < minimum || amount > maximum)
                 {
                     return GatewayServer.Json(BasketRules.Validation(BasketRules.BasketOf(state, customer), maximum == null
@@ -347,6 +347,15 @@ namespace BrineNo.Gateway
             }
 
             return GatewayServer.Json(BasketRules.Validation(BasketRules.BasketOf(state, customer)));
+        }
+
+        /// <summary>
+        /// A purse top-up line may go up to the purse's maximum top-up, as when it was added; null for other lines.
+        /// </summary>
+        private static int? PurseMaximum(GatewayState state, JObject line)
+        {
+            return (string)line["itemType"] != "purse" ? null : (int?)state.Area("payments")["purses"].Cast<JObject>()
+                .FirstOrDefault(p => (int)p["siteID"] == (int)line["siteId"] && (int)p["itemID"] == (int)line["itemID"])?["maximumTopup"];
         }
 
         /// <summary>

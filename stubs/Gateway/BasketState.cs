@@ -43,13 +43,14 @@ namespace BrineNo.Gateway
 
         /// <summary>
         /// The customer's transactions still in the basket (quick top-ups are paid at once and are not listed), all of
-        /// them or one site customer's.
+        /// them or one site customer's. A transaction handed to the processor (pending) stays in the basket until the
+        /// processor settles it, so a payment page the parent leaves without paying or cancelling keeps its items.
         /// </summary>
         public IEnumerable<JObject> OpenTransactions(JObject customer, int? siteCustomerID = null)
         {
             return Transactions.Cast<JObject>().Where(t =>
                 (int)t["userID"] == (int)customer["userID"]
-                && (int)t["statusID"] == TransactionStatusBasket
+                && ((int)t["statusID"] == TransactionStatusBasket || (int)t["statusID"] == TransactionStatuses.Pending)
                 && !(bool)t["quickTopup"]
                 && (siteCustomerID == null || (int)t["siteCustomerID"] == siteCustomerID));
         }

@@ -1,9 +1,10 @@
 // Stands in for the card processor's payment page that the app opens in its web view (PaymentProcessorPage):
 // the page at the payment request's Url (GET with the Params in the query, or a form POST of them) shows what is
 // paid and asks for a card; Pay leads to /paymentComplete.html (or /orderConfirmation for the SecureTrading
-// methods) and Cancel to /paymentReturned.html, the addresses the app watches for. It is a billing stand-in:
-// every payment is declined unless a test in the same process sets state.ProcessorPays. A paid payment that asks
-// to save the card, or that sets up a regular payment, makes the saved card or the agreement active.
+// methods; a declined payment through a page saying so) and Cancel to /paymentReturned.html, the addresses the
+// app watches for. It is a billing stand-in: every payment is declined unless a test in the same process sets
+// state.ProcessorPays. A paid payment that asks to save the card, or that sets up a regular payment, makes the
+// saved card or the agreement active.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -182,7 +183,9 @@ namespace BrineNo.Gateway
                 bool saveCard = agreement == null && CanSaveCard(transaction) && Value(fields, "saveCard") == "true";
                 bool paid = CardProcessor.Charge(state, transaction, agreement, cardNumber.Substring(cardNumber.Length - 4), saveCard, Value(fields, "cardReference"));
                 string target = CardProcessor.IsSecureTrading(transaction) ? "/orderConfirmation" : "/paymentComplete.html";
-                return Results.Redirect(target + "?transactionID=" + transaction["transactionID"] + "&saveCardDetails=" + (paid && saveCard ? "true" : "false"));
+                target += "?transactionID=" + transaction["transactionID"] + "&saveCardDetails=" + (paid && saveCard ? "true" : "false");
+                // A declined card is shown on the processor's page first; its link returns to the school's app.
+                return paid ? Results.Redirect(target) : Html("Payment declined", "<h1>Payment declined</h1><p>Your card was declined and nothing was taken.</p><p><a href=\"" + target + "\">Return to the school</a></p>");
             });
 
             app.MapMethods(PagePath + "/cancel", new[] { "GET", "POST" }, async (HttpContext context, GatewayState state) =>

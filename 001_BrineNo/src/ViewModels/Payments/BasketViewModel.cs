@@ -36,9 +36,10 @@ namespace BrineNo.ViewModels.Payments
 
             ItemSelected = new Command<object>(async trxItm => await ShowItemEditScreen((TransactionItem)trxItm), trxItm => !IsBusy);
 
-            // The basket and the login data decide whether checkout can run, so it is re-evaluated
-            // whenever they change.
+            // The basket, the login data and IsBusy decide whether checkout can run, so it is
+            // re-evaluated whenever they change.
             GlobalResources.Instance.PropertyChanged += OnGlobalResourcesChanged;
+            PropertyChanged += OnGlobalResourcesChanged;
         }
 
         private void OnGlobalResourcesChanged(object sender, PropertyChangedEventArgs e)

@@ -181,8 +181,9 @@ namespace BrineNo.Views.Payments
                 // finished
                 done = true;
 
-                // we are done, so pop all the checkout pages
-                if (GlobalResources.Instance.ActiveBasket == null || GlobalResources.Instance.ActiveBasket.BasketItemGroups.Count == 0 || quickTopup)
+                // we are done, so pop all the checkout pages; the cancelled group is back in the
+                // server's basket, which the basket and multiple checkout pages reload
+                if (quickTopup)
                 {
                     await ((BaseNavigationPage)((RootMasterDetailPage)Application.Current.MainPage).Detail).PopToHome();
                 }
@@ -190,6 +191,7 @@ namespace BrineNo.Views.Payments
                 {
                     await ((BaseNavigationPage)((RootMasterDetailPage)Application.Current.MainPage).Detail).PopToFirstPageOfType(new List<Type>
                     {
+                        typeof(BasketPage),
                         typeof(MultipleCheckoutPage),
                         typeof(RootHomePage)
                     }, false);
