@@ -194,7 +194,7 @@ namespace BrineNo.Tests
                 Entry(session, Lighthouse)["consentGivenDate"] = Day(-1);
                 OpenDetails(session, "Lighthouse walk");
                 session.Tap("button: Secure place");
-                session.Phone.WaitUntil("button: Place secured");
+                Assert.DoesNotContain("button: Secure place", session.Phone.WaitUntil("button: Place secured"));
                 Assert.True((bool)Entry(session, Lighthouse)["onTrip"]);
 
                 session.Do("back");
@@ -263,6 +263,17 @@ namespace BrineNo.Tests
             {
                 Input(session);
                 OpenDetails(session, "Aquarium visit");
+
+                // A check of the form that fails (the school has taken it down) says so and goes back.
+                var forms = session.State.Area("forms")["forms"];
+                session.State.Area("forms")["forms"] = new JArray();
+                session.Tap("button: Complete form");
+                Assert.Contains("The form could not be loaded.", session.Phone.WaitUntil("alert: "));
+                session.Do("answer OK");
+                session.Phone.WaitUntil("[TripDetailsPage]");
+                Assert.Empty(session.Phone.Errors);
+                session.State.Area("forms")["forms"] = forms;
+
                 session.Tap("button: Complete form");
                 var form = session.Phone.WaitUntil("[Submit]");
                 Assert.Contains("submit-form?siteId=1&accountId=101&formId=401&siteUserId=11&accessToken=", form);
@@ -342,6 +353,12 @@ namespace BrineNo.Tests
                 var screen = session.Phone.WaitUntil("Your change could not be saved");
                 Assert.Contains("switch: off\n  My child can swim", screen);
                 Assert.Null(Entry(session, Sailing)["checkBoxValues"]["11"]);
+
+                // Once the school allows it again, Retry sends the change that was refused.
+                Payments(session)["trips"].First(t => (int)t["tripID"] == Sailing)["checkBoxes"][0]["canEdit"] = true;
+                session.Tap("Retry");
+                Eventually(() => (bool?)Entry(session, Sailing)["checkBoxValues"]["11"] == true);
+                session.Phone.WaitUntil("switch: on\n  My child can swim");
             }
         }
 
@@ -354,7 +371,7 @@ namespace BrineNo.Tests
                 OpenTrip(session, "Lighthouse walk");
                 Payments(session)["trips"].First(t => (int)t["tripID"] == Lighthouse)["otherPlacesTaken"] = 12;
                 session.Tap("button: Secure place");
-                Assert.Contains("A place could not be secured", session.Phone.WaitUntil("alert: "));
+                Assert.Contains("There are no places left on Lighthouse walk.", session.Phone.WaitUntil("alert: "));
                 Assert.Contains("button: Secure place", session.Do("answer OK"));
                 Assert.False((bool)Entry(session, Lighthouse)["onTrip"]);
             }

@@ -77,12 +77,8 @@ namespace BrineNo.ViewModels.Payments
                 IsBusy = true;
                 try
                 {
-                    // The local notes are overwritten only when the trip already had notes; the
-                    // server call always sends the entered notes.
-                    if (!string.IsNullOrEmpty(TripListItem.ConsentNotes))
-                    {
-                        TripListItem.ConsentNotes = ConsentNotes;
-                    }
+                    // The local notes take the entered notes, which the server call sends.
+                    TripListItem.ConsentNotes = ConsentNotes;
                     var res = await TripService.ProvideConsentOnTrip(TripListItem.ItemID, ConsentNotes);
                     if (res.Data)
                     {

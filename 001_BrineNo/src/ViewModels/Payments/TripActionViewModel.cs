@@ -281,7 +281,7 @@ namespace BrineNo.ViewModels.Payments
 				{
 					// Only a retryable HTTP failure offers Retry; other errors show a plain OK
 					// alert.
-					await this.HandleSecurePlaceFailure(httpCodeException.ShouldRetry, this.SecurePlace, Messages.TripAllocatePlaceFail);
+					await this.HandleSecurePlaceFailure(httpCodeException.ShouldRetry, this.SecurePlace, httpCodeException.ShouldRetry ? Messages.TripAllocatePlaceFail : Messages.TripAllocatePlaceFailRetry);
 				}
 				catch (Exception exception)
 				{
@@ -308,20 +308,19 @@ namespace BrineNo.ViewModels.Payments
 		/// <param name="message">Message.</param>
 		private async Task HandleSecurePlaceFailure(bool retry, Func<Task> retryFunction, string message)
 		{
-			// Without both the retry flag and a function, the given message is ignored and the
-			// generic failure text is shown.
+			// Without both the retry flag and a function, the given message is shown with OK only.
 			if (retry && retryFunction != null)
 			{
 				if (await Application.Current.MainPage.DisplayAlert(string.Empty, message, Messages.MiscRetry, Messages.MiscCancel))
 				{
-					// The retry runs on a worker thread, while SecurePlace sets bindable
-					// properties and shows alerts.
-					await Task.Run(() => retryFunction());
+					// The retry runs on this thread, since SecurePlace sets bindable properties and
+					// shows alerts.
+					await retryFunction();
 				}
 			}
 			else
 			{
-				await Application.Current.MainPage.DisplayAlert(string.Empty, Messages.TripAllocatePlaceFailRetry, Messages.MiscOk);
+				await Application.Current.MainPage.DisplayAlert(string.Empty, message, Messages.MiscOk);
 			}
 		}
 

@@ -60,6 +60,8 @@ namespace BrineNo.ViewModels.Payments
             {
                 _trip = value;
                 OnPropertyChanged(nameof(Trip));
+                OnPropertyChanged(nameof(ShowCheckboxes));
+                OnPropertyChanged(nameof(ShowConsent));
             }
         }
 
@@ -157,11 +159,10 @@ namespace BrineNo.ViewModels.Payments
             try {
                 TripDetails = await TripService.GetTripDetailsAsync(Trip.ItemID);
 
-                // Add throws on a checkbox id that is already stored, so a second successful load
-                // on the same instance falls into the generic catch.
+                // A second successful load on the same instance overwrites the stored values.
                 foreach (TripCheckBox tcb in TripDetails.CheckBoxes)
                 {
-                    _tripCheckBoxValues.Add(tcb.CheckBoxId, tcb.Checked);
+                    _tripCheckBoxValues[tcb.CheckBoxId] = tcb.Checked;
                 }
 
                 DoneInitialLoad = true;
@@ -214,6 +215,9 @@ namespace BrineNo.ViewModels.Payments
             TripCheckBox masterCheckbox = TripDetails.CheckBoxes.FirstOrDefault<TripCheckBox>(cb => (cb.CheckBoxId == tcb.CheckBoxId));
 
             IsBusy = true;
+            // A retry passes a copy holding the wanted value, while the live box was reverted. Set
+            // once busy, so the switch's own change does not run this command again.
+            masterCheckbox.Toggled = tcb.Toggled;
             IsRetryVisible = false;
             // ControlsEnabled depends on IsBusy, so it is raised by hand to disable the checkboxes
             // while the request runs.
@@ -347,7 +351,7 @@ namespace BrineNo.ViewModels.Payments
                             var selected = await Application.Current.MainPage.DisplayActionSheet(Messages.CalendarSelectHeading, Messages.MiscCancel, null,
                                 editableCalendars.Select<Plugin.Calendars.Abstractions.Calendar, string>(c => (c.Name)).ToArray<string>());
 
-                            if (selected.Equals(Messages.MiscCancel))
+                            if (selected == null || selected.Equals(Messages.MiscCancel))
                             {
                                 return;
                             }

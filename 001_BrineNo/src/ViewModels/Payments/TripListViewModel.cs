@@ -111,7 +111,8 @@ namespace BrineNo.ViewModels.Payments
             TapToRefreshViewMessage = Messages.ItemListPageTapToRefreshMessage;
 
             RetryEnabled = e.ShouldRetry;
-            // Throws if Items is null, as when the first load fails before any list arrives.
+            // Items is never null here: the base constructor sets an empty list and the service
+            // answers an empty list for no trips.
             int itemCount = Items.Count;
 
             if (RetryEnabled) {

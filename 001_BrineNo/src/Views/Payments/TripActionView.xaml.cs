@@ -14,13 +14,16 @@ namespace BrineNo.Views.Payments
     public partial class TripActionView : ContentView, IActionView
 #pragma warning restore 612
     {
-        public static readonly BindableProperty QuickPayViewProperty = BindableProperty.Create("QuickPayView", typeof(QuickPayView), typeof(QuickPayView), null, BindingMode.OneWay);
+        // A value set from markup or a binding skips the property setter, so the view model gets
+        // it here.
+        public static readonly BindableProperty QuickPayViewProperty = BindableProperty.Create("QuickPayView", typeof(QuickPayView), typeof(TripActionView), null, BindingMode.OneWay,
+            propertyChanged: (bindable, oldValue, newValue) => ((TripActionViewModel)((TripActionView)bindable).BindingContext).QuickPayView = (QuickPayView)newValue);
 
         public TripActionView()
         {
             InitializeComponent();
             // QuickPayView and ConsentActionView are still unset here, so the view model gets
-            // their defaults; the property setters push the real views later when XAML or a caller
+            // their defaults; the properties push the real views later when XAML or a caller
             // assigns them.
             BindingContext = new TripActionViewModel() { ActionView = this, QuickPayView = QuickPayView, ConsentActionView = ConsentActionView };
             IsVisible = false;
@@ -29,11 +32,11 @@ namespace BrineNo.Views.Payments
         public QuickPayView QuickPayView
         {
             get { return (QuickPayView)GetValue(QuickPayViewProperty); }
-            // Also forwards the value to the view model, which holds its own reference.
+            // The property's change callback forwards the value to the view model, which holds its
+            // own reference.
             set
             {
                 SetValue(QuickPayViewProperty, value);
-                ((TripActionViewModel)BindingContext).QuickPayView = value;
             }
         }
 
@@ -42,7 +45,8 @@ namespace BrineNo.Views.Payments
             ((TripActionViewModel)BindingContext).Initialize(tripListItem);
         }
 
-        public static readonly BindableProperty ConsentActionViewProperty = BindableProperty.Create("ConsentActionView", typeof(ConsentActionView), typeof(ConsentActionView), null, BindingMode.OneWay);
+        public static readonly BindableProperty ConsentActionViewProperty = BindableProperty.Create("ConsentActionView", typeof(ConsentActionView), typeof(TripActionView), null, BindingMode.OneWay,
+            propertyChanged: (bindable, oldValue, newValue) => ((TripActionViewModel)((TripActionView)bindable).BindingContext).ConsentActionView = (ConsentActionView)newValue);
 
         public ConsentActionView ConsentActionView
         {
@@ -50,7 +54,6 @@ namespace BrineNo.Views.Payments
             set
             {
                 SetValue(ConsentActionViewProperty, value);
-                ((TripActionViewModel)BindingContext).ConsentActionView = value;
             }
         }
 
