@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using BrineNo.Gateway;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -24,6 +25,7 @@ namespace BrineNo.Tests
                 Assert.Contains("Refund: Brinecombe Outdoor Centre residential (Ben Parker) | (£60.00)", screen);
                 Assert.Equal(15, Rows(screen).Count(r => r.Contains("Parker)")));
 
+                session.WaitWhileBusy();
                 session.Tap("BRINECOMBE PRIMARY SCHOOL");
                 session.Tap("SALTMARSH ACADEMY");
                 screen = session.Phone.WaitUntil("04/09/24 07:55");
@@ -35,6 +37,13 @@ namespace BrineNo.Tests
                 // The next receipt in the carousel is the next payment down the list.
                 session.Do("tap 2");
                 Assert.Contains("Transaction: 5020", session.Phone.WaitUntil("Transaction: 5020"));
+
+                // A receipt swiped to while the receipts around another are still loading is loaded after them.
+                session.State.Gate.Wait();
+                session.Do("tap 5");
+                session.Do("tap 8");
+                session.State.Gate.Release();
+                Assert.Contains("Paid by", session.Phone.WaitUntil("Transaction: 4905"));
             }
         }
 
@@ -79,10 +88,19 @@ namespace BrineNo.Tests
                 session.Home();
                 session.Menu("History");
                 session.Phone.WaitUntil("08/01/25 08:15");
-                var paid = PaidTransaction(session, DateTime.UtcNow.AddMinutes(-1), "Breakfast club", 302, 1800);
+                var row = session.Find("20/11/25 08:10");
+                session.WaitWhileBusy();
 
-                session.Do($"pull {session.Find("20/11/25 08:10")}");
+                // Pulled again while the first pull's load still waits for the gateway: no second load starts.
+                session.State.Gate.Wait();
+                session.Do($"pull {row}");
+                session.Do($"pull {row}");
+                session.Do($"pull {row}");
+                var paid = PaidTransaction(session, DateTime.UtcNow.AddMinutes(-1), "Breakfast club", 302, 1800);
+                session.State.Gate.Release();
                 var screen = session.Phone.WaitUntil("Breakfast club (Amy Parker) | £18.00");
+                Thread.Sleep(1000);
+                screen = session.Screen;
                 Assert.Contains("Breakfast club (Amy Parker) | £18.00", Rows(screen).First(r => Regex.IsMatch(r, @"\d\d/\d\d/\d\d")));
                 Assert.Equal(16, Rows(screen).Count(r => r.Contains("Parker)")));
 

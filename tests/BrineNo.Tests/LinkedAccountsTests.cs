@@ -156,8 +156,14 @@ namespace BrineNo.Tests
             {
                 session.Home();
                 session.Menu("History");
+                session.Phone.WaitUntil("08/01/25 08:15");
+                session.WaitWhileBusy();
                 session.Tap("BRINECOMBE PRIMARY SCHOOL");
+                // The other school is chosen while a load for the first one still waits for the gateway.
+                session.State.Gate.Wait();
+                session.Do($"pull {session.Find("20/11/25 08:10")}");
                 session.Tap("SALTMARSH ACADEMY");
+                session.State.Gate.Release();
                 var screen = session.Phone.WaitUntil("Canteen account (Chloe Parker)");
                 Assert.Contains("SALTMARSH ACADEMY (tap)", screen);
                 Assert.DoesNotContain("Ben Parker", screen);

@@ -2,11 +2,14 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using BrineNo.Gateway;
 using BrineNo.Phone;
 using BrineNo.Resources;
 using BrineNo.RestService;
+using BrineNo.ViewModels.Base;
 using Microsoft.AspNetCore.Builder;
+using Xamarin.Forms;
 using Xunit;
 
 namespace BrineNo.Tests
@@ -117,6 +120,22 @@ namespace BrineNo.Tests
         {
             LogIn();
             return Phone.WaitUntil("[RootHomePage]");
+        }
+
+        /// <summary>
+        /// Lets what the screen started begin, then waits until the view model of the page on top has no load
+        /// running (a busy page ignores some taps, such as a list's header).
+        /// </summary>
+        public void WaitWhileBusy()
+        {
+            Phone.Settle();
+            var page = ((FlyoutPage)Phone.App.MainPage).Detail.Navigation.NavigationStack.Last();
+            var end = DateTime.Now.AddSeconds(20);
+            while (((BaseViewModel)page.BindingContext).IsBusy)
+            {
+                Assert.True(DateTime.Now < end, "the page's load did not end");
+                Thread.Sleep(100);
+            }
         }
 
         /// <summary>Opens a menu item from the home page's flyout.</summary>

@@ -95,6 +95,10 @@ namespace BrineNo.ViewModels.Payments
         {
             if (newSiteId != SiteId)
             {
+                // A load still running for the old site finishes first, so its payments are cleared
+                // below and the new site's load is not skipped as busy.
+                while (IsBusy)
+                    await Task.Delay(100);
                 SiteId = newSiteId;
                 _receiptPage.IsBusy = true;
                 // Old-site receipt pages are removed together with Items, so the carousel never
@@ -140,6 +144,8 @@ namespace BrineNo.ViewModels.Payments
 
         public async Task DoLoadOlderPaymentsAsync()
         {
+            // Only the call that set IsBusy clears it, so a skipped call leaves a running load busy.
+            var loading = false;
             try
             {
                 if (GlobalResources.Instance.IsConnected)
@@ -148,7 +154,7 @@ namespace BrineNo.ViewModels.Payments
                     // same payments.
                     if (CanLoadMoreAlerts && !IsBusy)
                     {
-                        IsBusy = true;
+                        IsBusy = loading = true;
                         // Older payments are paged from the oldest date shown. With an empty list
                         // there is nothing to page from, so the method returns, and finally still
                         // clears IsBusy.
@@ -179,7 +185,8 @@ namespace BrineNo.ViewModels.Payments
             }
             finally
             {
-                IsBusy = false;
+                if (loading)
+                    IsBusy = false;
             }
         }
         
@@ -231,13 +238,15 @@ namespace BrineNo.ViewModels.Payments
 
         public override async Task LoadMoreItems()
         {
+            // As for older payments, only the call that set IsBusy clears it.
+            var loading = false;
             try
             {
                 if (GlobalResources.Instance.IsConnected)
                 {
                     if (!IsBusy)
                     {
-                        IsBusy = true;
+                        IsBusy = loading = true;
 
                         // Newer payments are fetched after the latest date shown. This is null
                         // while the list is empty.
@@ -262,7 +271,8 @@ namespace BrineNo.ViewModels.Payments
             }
             finally
             {
-                IsBusy = false;
+                if (loading)
+                    IsBusy = false;
             }
         }
 

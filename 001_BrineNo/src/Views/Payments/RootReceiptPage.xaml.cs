@@ -27,10 +27,11 @@ namespace BrineNo.Views.Payments
         {
             base.OnCurrentPageChanged();
             // Keeps this async void handler to one load pass at a time; page changes during a pass
-            // return at once.
+            // return at once and are caught up when it ends.
             if (IsBusy)
                 return;
             IsBusy = true;
+            var shownPage = this.CurrentPage;
             // More receipts are fetched only when the last page is shown.
             if (LoadMoreFunction != null && this.Children.IndexOf(this.CurrentPage) == this.Children.Count - 1)
             {
@@ -43,6 +44,9 @@ namespace BrineNo.Views.Payments
             await LoadReceipt(currentIndex);
             await LoadReceipt(currentIndex + 1);
             IsBusy = false;
+            // A page shown while this pass ran gets a pass of its own.
+            if (this.CurrentPage != shownPage)
+                OnCurrentPageChanged();
         }
         public async Task LoadReceipt(int pageOffset)
         {
