@@ -7,8 +7,10 @@ using System.Threading.Tasks;
 using BrineNo.Exceptions;
 using BrineNo.Gateway;
 using BrineNo.RestService;
+using BrineNo.Views.Payments;
 using Newtonsoft.Json.Linq;
 using Xamarin.Essentials;
+using Xamarin.Forms;
 using Xunit;
 
 namespace BrineNo.Tests
@@ -390,6 +392,29 @@ namespace BrineNo.Tests
                 Assert.Contains("[RootHomePage]", session.Screen);
                 Assert.Equal(TransactionStatuses.Failed, (int)TransactionOf(session, canteen)["statusID"]);
                 Assert.Empty(BasketLines(session));
+            }
+        }
+
+        [Fact]
+        public void BackWhileAPaymentThatReachedTheCompletionPageIsCheckedDoesNotOfferToCancelIt()
+        {
+            using (var session = new Session())
+            {
+                Canteen(session);
+                OpenBasket(session);
+                session.Tap("button: Checkout");
+                ProceedFromAddress(session);
+                session.Phone.WaitUntil("cardholderName");
+
+                // The processor sends the web view to its completion page while the payment is still pending, so
+                // the app checks the status again after a pause; back during the checks leaves it be.
+                var page = (PaymentProcessorPage)((FlyoutPage)session.Phone.App.MainPage).Detail.Navigation.NavigationStack.Last();
+                var url = session.Url + "/paymentComplete.html";
+                Device.BeginInvokeOnMainThread(() => page.FindByName<WebView>("PaymentsWebView").SendNavigating(
+                    new WebNavigatingEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url)));
+                session.Phone.Settle();
+                Assert.DoesNotContain("Are you sure you want to cancel this payment?", session.Do("back"));
+                Assert.Contains("Your payment is being processed", session.Phone.WaitUntil("alert: "));
             }
         }
 

@@ -168,6 +168,7 @@ namespace BrineNo.ViewModels.Payments
                 catch (Exception e)
                 {
                     Microsoft.AppCenter.Crashes.Crashes.TrackError(e);
+                    await ((RootMasterDetailPage)Application.Current.MainPage).Detail.DisplayAlert(string.Empty, Messages.GenericError, Messages.MiscOk);
                     return;
                 }
                 finally

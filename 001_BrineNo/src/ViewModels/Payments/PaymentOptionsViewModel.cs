@@ -402,6 +402,7 @@ namespace BrineNo.ViewModels.Payments
                         catch (Exception ex)
                         {
                             Crashes.TrackError(ex);
+                            ErrorText = Messages.GenericError;
                         }
                     }
                     else
@@ -441,6 +442,7 @@ namespace BrineNo.ViewModels.Payments
                             catch (Exception ex)
                             {
                                 Crashes.TrackError(ex);
+                                ErrorText = Messages.GenericError;
                             }
                         }
                         else

@@ -68,6 +68,9 @@ namespace BrineNo.Views.Payments
             // forwarding page
             if (args.Url.Contains(FORWARDING_URL) || args.Url.Contains(ORDER_CONFIRMATION_URL))
             {
+                // Set before the status check, so the back button no longer offers to cancel a
+                // payment that has already reached the provider's completion page.
+                done = true;
                 PaymentsWebView.IsVisible = false;
 
                 // A missing or unparsable saveCardDetails value leaves the flag false, so card
@@ -130,10 +133,6 @@ namespace BrineNo.Views.Payments
                             () => { });
                     }
                 }
-
-                // Setting this before navigating away stops the back button from offering to
-                // cancel a payment that has already reached the provider's completion page.
-                done = true;
 
                 // if there are no basket items left, we are done
                 if (GlobalResources.Instance.ActiveBasket == null || GlobalResources.Instance.ActiveBasket.BasketItemGroups.Count == 0 || quickTopup)
