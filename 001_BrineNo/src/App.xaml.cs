@@ -86,8 +86,8 @@ namespace BrineNo
             Device.BeginInvokeOnMainThread(async () =>
             {
                 // A null account list counts as having no accounts. The linked-accounts page is
-                // rebuilt when its IsNoAccounts flag differs from that count check.
-                if (GlobalResources.Instance.SelectedAccount == null && (!(Application.Current.MainPage is RootLinkedAccountsDetailPage) || ((RootLinkedAccountsDetailPage)Application.Current.MainPage).IsNoAccounts != GlobalResources.Instance.CustomerLoginData?.JoinedAccountData?.Count > 0))
+                // rebuilt when its IsNoAccounts flag no longer matches that count check.
+                if (GlobalResources.Instance.SelectedAccount == null && (!(Application.Current.MainPage is RootLinkedAccountsDetailPage) || ((RootLinkedAccountsDetailPage)Application.Current.MainPage).IsNoAccounts != !(GlobalResources.Instance.CustomerLoginData?.JoinedAccountData?.Count > 0)))
                 {
                     Application.Current.MainPage = new RootLinkedAccountsDetailPage();
                 }

@@ -171,6 +171,14 @@ namespace BrineNo.Tests
                 session.Tap("button: Save");
                 session.Tap("button: Save");
                 session.Phone.WaitUntil("3 failed attempts");
+
+                // A sign-in elsewhere clears the count: the next refusal no longer shows the warning.
+                Assert.NotNull(session.State.CheckPassword(Session.Parent, Session.Password));
+                session.Tap("button: Save");
+                session.Phone.WaitUntil("the current password is incorrect");
+                session.Tap("button: Save");
+                session.Tap("button: Save");
+                session.Phone.WaitUntil("3 failed attempts");
                 session.Tap("button: Save");
                 session.Tap("button: Save");
                 session.Phone.WaitUntil("Your account is locked");

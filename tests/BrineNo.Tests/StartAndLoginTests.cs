@@ -67,6 +67,25 @@ namespace BrineNo.Tests
         }
 
         [Fact]
+        public void RegisteringWhileTheServerCannotBeReachedSaysSo()
+        {
+            using (var session = new Session())
+            {
+                session.Tap("button: Register");
+                session.Type("First name", "Nina");
+                session.Type("Last name", "Newman");
+                session.Type("Email", "nina@example.com");
+                session.Type("Password", "Secret123");
+                session.Type("Confirm", "Secret123");
+                session.Gateway.StopAsync().Wait();
+                session.Type("Link code", "NEWMAN-202");
+                session.Phone.WaitUntil("The server could not complete your request.");
+                Assert.Contains("[RegisterPage]", session.Screen);
+                Assert.Empty(session.Phone.Errors);
+            }
+        }
+
+        [Fact]
         public void AForgottenPasswordNeedsAValidEmailAndAsksTheGatewayToSendTheReset()
         {
             using (var session = new Session())

@@ -85,10 +85,12 @@ namespace BrineNo.Behaviors
         /// </summary>
         void HandleTextChanged(object sender, TextChangedEventArgs e)
         {
-            HasMinCharacters = PassedRule1(e.NewTextValue);
-            HasLowerCase = PassedRule2(e.NewTextValue);
-            HasUpperCase = PassedRule3(e.NewTextValue);
-            HasNumber = PassedRule4(e.NewTextValue);
+            // Text cleared to null counts as empty.
+            var password = e.NewTextValue ?? string.Empty;
+            HasMinCharacters = PassedRule1(password);
+            HasLowerCase = PassedRule2(password);
+            HasUpperCase = PassedRule3(password);
+            HasNumber = PassedRule4(password);
 
             // All four rules must pass. For example, "abcdefG1" is valid, while "abcdefgh" fails
             // the upper-case and number rules.

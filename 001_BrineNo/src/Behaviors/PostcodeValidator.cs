@@ -32,13 +32,15 @@ namespace BrineNo.Behaviors
         Picker _countryPicker;
         /// <summary>
         /// Assigning the picker subscribes to its selection changes, so switching country
-        /// re-validates the text already entered.
+        /// re-validates the text already entered; a picker replaced here is let go.
         /// </summary>
         public Picker CountryPicker
         {
             get => _countryPicker;
             set
             {
+                if (_countryPicker != null)
+                    _countryPicker.SelectedIndexChanged -= HandleCountryChanged;
                 _countryPicker = value;
                 _countryPicker.SelectedIndexChanged += HandleCountryChanged;
             }
@@ -80,6 +82,8 @@ namespace BrineNo.Behaviors
         {
             base.OnDetachingFrom(bindable);
             bindable.TextChanged -= HandleTextChanged;
+            if (_countryPicker != null)
+                _countryPicker.SelectedIndexChanged -= HandleCountryChanged;
         }
     }
 }

@@ -75,6 +75,8 @@ namespace BrineNo.Utility
 
             if (CompareToEntry != null)
             {
+                // The property setter may have subscribed already; one subscription is kept.
+                CompareToEntry.TextChanged -= CompareToValueChanged;
                 CompareToEntry.TextChanged += CompareToValueChanged;
             }
 

@@ -162,6 +162,8 @@ namespace BrineNo.ViewModels.Settings
         {
             if (e.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
+                // Text left from an earlier failure must not stand in for this one.
+                RetryMessage = null;
                 try
                 {
                     // With two or fewer failed attempts no warning is set, so the access-denied
@@ -186,8 +188,7 @@ namespace BrineNo.ViewModels.Settings
                     Crashes.TrackError(getUserLockException);
                 }
 
-                // RetryMessage is not cleared before this method runs, so text left over from an
-                // earlier failure suppresses the fallback.
+                // Without a lock-out message above, the access-denied message is shown.
                 if (string.IsNullOrEmpty(RetryMessage))
                 {
                     RetryMessage = Messages.ChangePasswordPageAccessDenied;

@@ -46,9 +46,9 @@ namespace BrineNo.ViewModels.Settings
 
         protected override void OnAppearing()
         {
-            // Runs on a worker task so the page can appear without waiting for the network call;
-            // property changes raised from here come from that task.
-            Task.Run(async () => await DoLoadJoinedAccountDataAsync());
+            // Posted to the main thread so the page can appear without waiting for the network
+            // call, and the IsBusy check and the list changes run on the UI thread.
+            Device.BeginInvokeOnMainThread(async () => await DoLoadJoinedAccountDataAsync());
         }
 
         public ICommand LoadJoinedAccountData { get; protected set; }

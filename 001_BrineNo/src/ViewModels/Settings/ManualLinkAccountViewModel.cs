@@ -84,6 +84,10 @@ namespace BrineNo.ViewModels.Settings
 
         private async Task CheckManualLinkAccountCodeAsync()
         {
+            // A second tap while a check runs does nothing, as the bound button may still be enabled.
+            if (IsBusy)
+                return;
+
             if (GlobalResources.Instance.IsConnected)
             {
                 IsBusy = true;

@@ -9,9 +9,9 @@ namespace BrineNo.Views.Home
 
         public RootLinkedAccountsDetailPage() : base(new LinkedAccountsPage(), false)
         {
-            // True only when the joined-accounts list exists and holds at least one entry. Null
-            // login data or a null list gives false.
-            IsNoAccounts = GlobalResources.Instance.CustomerLoginData?.JoinedAccountData?.Count > 0;
+            // False only when the joined-accounts list exists and holds at least one entry. Null
+            // login data or a null list gives true.
+            IsNoAccounts = !(GlobalResources.Instance.CustomerLoginData?.JoinedAccountData?.Count > 0);
         }
     }
 }
