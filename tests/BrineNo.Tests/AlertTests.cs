@@ -125,6 +125,8 @@ namespace BrineNo.Tests
                 GiveAlerts(session, 5, 2, 3, 4, 5);
                 OpenAlerts(session);
                 Tap(session, "All");
+                // The phone's remember-me key has expired: the status change signs in again with the stored credentials.
+                session.State.ForgetRememberMeKeys(session.State.FindCustomer(Session.Parent));
                 Tap(session, "Notice 04");
                 var carousel = session.Phone.WaitUntil("] Mark as unread");
                 Assert.Contains("[AlertDetailsPage]", carousel);

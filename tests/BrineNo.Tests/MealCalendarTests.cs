@@ -308,6 +308,10 @@ namespace BrineNo.Tests
             using (var session = new Session())
             {
                 OpenDinnerMoney(session, DateTime.Today);
+                // Opened a second time: the first attachments page no longer answers to downloads.
+                session.Tap("button: ATTACHMENTS");
+                session.Phone.WaitUntil("Allergen information");
+                session.Do("back");
                 session.Tap("button: ATTACHMENTS");
                 var screen = session.Phone.WaitUntil("Allergen information");
                 Assert.Contains("Lunch menu " + Month(DateTime.Today), screen);
@@ -315,7 +319,8 @@ namespace BrineNo.Tests
 
                 session.Tap("Lunch menu");
                 Until(session, s => session.Phone.Notes.Any(n => n.StartsWith("opened file ")));
-                var opened = session.Phone.Notes.First(n => n.StartsWith("opened file ")).Substring("opened file ".Length);
+                Thread.Sleep(500);
+                var opened = Assert.Single(session.Phone.Notes.Where(n => n.StartsWith("opened file "))).Substring("opened file ".Length);
                 Assert.StartsWith(Path.Combine(session.DeviceFolder, "Downloads", "Dinner money"), opened);
                 Assert.StartsWith("%PDF", File.ReadAllText(opened));
 

@@ -272,6 +272,10 @@ namespace BrineNo.Tests
                 Assert.Contains("-- " + Day(session, 2).ToString("dddd, dd MMMM yyyy") + " --\n    [1] 17:00 - 17:10  Ms White", schedule.Replace("\r", ""));
                 Assert.Contains("-- " + Day(session, 2, 1).ToString("dddd, dd MMMM yyyy") + " --\n    [2] 17:30 - 17:40  Mr Black", schedule.Replace("\r", ""));
                 Assert.Contains("Ms White | Chloe Parker | Maths room M2", session.Tap("Ms White"));
+                // Opened a second time: the first schedule page no longer answers to downloads.
+                session.Do("back");
+                session.Tap("button: Schedule");
+                session.Phone.WaitUntil("Mr Black");
 
                 session.Tap("button: Download schedule");
                 var file = Path.Combine(session.DeviceFolder, "Downloads", "ParentsEvening", "Year 9 progress evening_Schedule.pdf");
@@ -282,6 +286,11 @@ namespace BrineNo.Tests
                         return session.Phone.Notes.Contains("opened file " + file);
                     }
                 });
+                Thread.Sleep(500);
+                lock (session.Phone.Notes)
+                {
+                    Assert.Single(session.Phone.Notes, n => n == "opened file " + file);
+                }
                 var pdf = Encoding.ASCII.GetString(File.ReadAllBytes(file));
                 Assert.StartsWith("%PDF", pdf);
                 Assert.Contains("17:30 - 17:40: Mr Black about Chloe Parker", pdf);

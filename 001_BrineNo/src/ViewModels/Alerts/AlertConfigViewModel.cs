@@ -63,7 +63,9 @@ namespace BrineNo.ViewModels.Alerts
         protected override void Initialize()
         {
             base.Initialize();
-            Task.Run(async () => await LoadConfigAsync());
+            // Posted to the main thread, so the settings reach the bound switches and texts on the
+            // UI thread once the page is shown.
+            Device.BeginInvokeOnMainThread(async () => await LoadConfigAsync());
         }
 
         #region Properties

@@ -59,9 +59,9 @@ namespace BrineNo.ViewModels.ParentsEvening
 		{
 			base.Initialize();
 			
-			// Runs off the UI thread; property changes raised from here reach the view from a
-			// background thread.
-			Task.Run(async () => { await LoadScheduleAsync(); });
+			// Posted to the main thread, so the page shows first and the list changes on the UI
+			// thread.
+			Device.BeginInvokeOnMainThread(async () => { await LoadScheduleAsync(); });
 		}
 
 		#region Public Properties
@@ -125,9 +125,9 @@ namespace BrineNo.ViewModels.ParentsEvening
 						() => { }
 					);
 
-				// A null or empty result leaves the previous groups in place, so a failed reload
-				// keeps showing earlier data.
-				if (schedule != null && schedule.Count > 0)
+				// A null result (a failed load) leaves the previous groups in place, so a failed
+				// reload keeps showing earlier data; an empty one clears them.
+				if (schedule != null)
 				{
 
 					List<Group<ParentsEveningScheduleSimplifiedBookingPresentation>> groupedBookings = new List<Group<ParentsEveningScheduleSimplifiedBookingPresentation>>();

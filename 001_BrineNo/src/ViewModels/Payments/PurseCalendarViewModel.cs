@@ -446,7 +446,7 @@ namespace BrineNo.ViewModels.Payments
                 {
                     WrappedResponse<List<PurseCalendarSessionData>> response = await SafeHttpSender.SafeCallHttpFunction(
                         doHttpRequestAction: async () => { return await PurseCalendarService.SubmitBatchSessionCodeRequestAsync(siteId, accountId, sessionBatchRequests); },
-                        handlerFn: (HttpCodeException httpCodeException) => { return; },
+                        handlerFn: (HttpCodeException httpCodeException) => { errorMessage = Messages.PurseCalendarPasteError; },
                         exceptionFn: (Exception exception) => { Crashes.TrackError(exception); },
                         failedConnectionFn: () => { IsFailedConnectionPopUpVisible = true; },
                         noInternetFn: () => { return; });
@@ -485,9 +485,14 @@ namespace BrineNo.ViewModels.Payments
 
                 ProcessingBatchRequest = false;
                 // Removing and reinserting the same row makes the collection raise change events
-                // for that row. Building a new collection afterwards also rebinds every week.
-                Weeks.RemoveAt(weekIndex); //CollectionViewItemView Value of 0 caused by having equal values in an observable collection - very funny issue having to do something like this
-                Weeks.Insert(weekIndex, weekRow);
+                // for that row. Building a new collection afterwards also rebinds every week. A
+                // refresh or month change during the request has replaced the rows, so then there
+                // is no row to redraw.
+                if (weekIndex < Weeks.Count && Weeks[weekIndex] == weekRow)
+                {
+                    Weeks.RemoveAt(weekIndex); //CollectionViewItemView Value of 0 caused by having equal values in an observable collection - very funny issue having to do something like this
+                    Weeks.Insert(weekIndex, weekRow);
+                }
                 //do this to refresh the weeks as we delete all again
                 Weeks = new ObservableCollection<PurseCalendarWeekRow>(Weeks);
 

@@ -44,7 +44,8 @@ namespace BrineNo.Views.Alerts
             base.OnCurrentPageChanged();
 
             // IsBusy guards against reentry: setting CurrentPage during the awaits below raises
-            // this handler again, and those calls are dropped until the first one finishes.
+            // this handler again, and those calls are dropped until the first one finishes, which
+            // then runs again for the page shown last.
             if (!Initialized || IsBusy || CurrentPage == null)
             {
                 return;
@@ -52,6 +53,7 @@ namespace BrineNo.Views.Alerts
 
             // We are about to page around, and can't do it while we are busy loading
             IsBusy = true;
+            var shownPage = CurrentPage;
 
             // Load more data if we are on the last page
             if (LoadMoreFunction != null && Children.IndexOf(CurrentPage) == Children.Count - 1)
@@ -82,6 +84,8 @@ namespace BrineNo.Views.Alerts
                 Children.IndexOf(CurrentPage) < Children.Count - 1;
 
             IsBusy = false;
+            if (CurrentPage != shownPage)
+                OnCurrentPageChanged();
         }
 
         /// <summary>
@@ -102,7 +106,7 @@ namespace BrineNo.Views.Alerts
 
             if (CurrentPage != null && ((AlertDetailsViewModel) CurrentPage.BindingContext).Alert.MessageStatus !=
                 Alert.AlertMessageStatus.IGNORED)
-                Task.Run(async () =>
+                Device.BeginInvokeOnMainThread(async () =>
                 {
                     await ((AlertCarouselViewModel) BindingContext).MarkAsReadAsync();
                     ((AlertCarouselViewModel) BindingContext).UpdateReadStatusActionText(((AlertDetailsViewModel)CurrentPage.BindingContext).Alert);
