@@ -153,7 +153,16 @@ namespace BrineNo.Tests
             {
                 Input(session);
                 session.Home();
+                // The child is changed before the first child's purses have arrived: the new child's are loaded.
+                session.State.Gate.Wait();
                 session.Menu("Quick top-up");
+                session.Tap("AMY PARKER");
+                session.Tap("CHLOE PARKER");
+                session.State.Gate.Release();
+                session.Phone.WaitUntil("picker (Choose an account): Canteen account");
+                Assert.Empty(session.Phone.Errors);
+                session.Tap("CHLOE PARKER");
+                session.Tap("AMY PARKER");
                 var page = session.Phone.WaitUntil("picker (Choose an account): Breakfast club");
                 Assert.Contains("entry: 3", page);
                 session.Do($"pick {session.Find("picker")} Wraparound care");

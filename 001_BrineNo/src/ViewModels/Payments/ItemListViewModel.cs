@@ -87,12 +87,13 @@ namespace BrineNo.ViewModels.Payments
         protected override void Initialize()
         {
             base.Initialize();
-            // Loads on a background task; Initialized becomes true only after the first page
-            // finishes, so reappearing mid-load starts another load.
+            // Marked at once, so a load still running when the page disappears (which clears the
+            // mark) cannot mark it again and make the reappearing page skip its reload.
+            Initialized = true;
+            // Loads on a background task.
             Task.Run(async () =>
             {
                 await LoadMoreItems();
-                Initialized = true;
             });
         }
 

@@ -38,6 +38,8 @@ namespace BrineNo.ViewModels.Payments
             // Checkout can only run while no load or checkout is in progress and the customer's
             // login is activated.
             CheckoutCommand = new Command(async () => await CheckoutAsync(), () => !IsBusy && GlobalResources.Instance.CustomerLoginData.Activated);
+            // IsBusy decides whether checkout can run, so the button is told when it changes.
+            PropertyChanged += (sender, e) => { if (e.PropertyName == nameof(IsBusy)) ((Command)CheckoutCommand).ChangeCanExecute(); };
             TapToRefreshViewCommand = new Command(async () => await LoadPurses());
 
 
@@ -57,9 +59,9 @@ namespace BrineNo.ViewModels.Payments
         protected override void Initialize()
         {
             base.Initialize();
-            // Loading runs on a background task so page initialisation does not wait for the
-            // server.
-            Task.Run(async () => await LoadPurses());
+            // Posted to the main thread so page initialisation does not wait for the server, and
+            // this load and one started by a change of account set the list on the UI thread in turn.
+            Device.BeginInvokeOnMainThread(async () => await LoadPurses());
         }
 
         public override void Cleanup()
@@ -256,8 +258,9 @@ namespace BrineNo.ViewModels.Payments
         /// </summary>
         protected void ProcessItemQuantity()
         {
-            // An empty list shows the refresh screen with a "no purses" message and enables retry.
-            if (Purses.Count > 0)
+            // An empty list, or none loaded yet, shows the refresh screen with a "no purses" message
+            // and enables retry.
+            if (Purses?.Count > 0)
             {
                 // hide any tap to refresh screen
                 TapToRefreshAvailable = false;
@@ -290,7 +293,7 @@ namespace BrineNo.ViewModels.Payments
             {
                 // When retry is not allowed, the refresh screen stays available only if some
                 // purses are already listed.
-                TapToRefreshAvailable = Purses.Count > 0;
+                TapToRefreshAvailable = Purses?.Count > 0;
             }
         }
 

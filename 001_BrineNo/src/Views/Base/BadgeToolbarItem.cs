@@ -8,7 +8,7 @@ namespace BrineNo.Views.Base
         /// The default of 0 matches the plain-icon case, so no badge is shown until a value above
         /// zero is assigned.
         /// </summary>
-        private static BindableProperty BadgeValueProperty = BindableProperty.Create("BadgeValue", typeof(int), typeof(BadgeToolbarItem), 0, BindingMode.TwoWay);
+        public static readonly BindableProperty BadgeValueProperty = BindableProperty.Create("BadgeValue", typeof(int), typeof(BadgeToolbarItem), 0, BindingMode.TwoWay, propertyChanged: OnBadgeValueChanged);
 
         public string IconName { get; set; }
 
@@ -17,38 +17,40 @@ namespace BrineNo.Views.Base
         public int BadgeValue
         {
             get => (int)GetValue(BadgeValueProperty);
-            set
-            {
-                // The icon is only recomputed when the value changes through this setter, so
-                // assigning the current value again leaves the icon as it is.
-                if (value != BadgeValue)
-                {
-                    SetValue(BadgeValueProperty, value);
-                    string iconSource;
-                    // For example, with IconName "cart" and MaxValue 9, a value of 3 gives
-                    // "cart3.png" and 12 gives "cartPlus.png".
-                    if (value <= 0)
-                    {
-                        iconSource = $"{IconName}.png";
-                    }
-                    else if (value > MaxValue)
-                    {
-                        iconSource = $"{IconName}Plus.png";
-                    }
-                    else
-                    {
-                        iconSource = $"{IconName}{value}.png";
-                    }
+            set => SetValue(BadgeValueProperty, value);
+        }
 
-                    // The icon change is queued to the main thread so the setter can be called
-                    // from any thread.
-                    Device.BeginInvokeOnMainThread(() =>
-                    {
-                        SetValue(MenuItem.IconImageSourceProperty, iconSource);
-                    });
-                    SetValue(MenuItem.TextProperty, IconName);
-                }
+        /// <summary>
+        /// Runs for a value set here or through a binding. The icon is only recomputed when the value
+        /// changes, so assigning the current value again leaves the icon as it is.
+        /// </summary>
+        private static void OnBadgeValueChanged(BindableObject bindable, object oldValue, object newValue)
+        {
+            var item = (BadgeToolbarItem)bindable;
+            var value = (int)newValue;
+            string iconSource;
+            // For example, with IconName "cart" and MaxValue 9, a value of 3 gives
+            // "cart3.png" and 12 gives "cartPlus.png".
+            if (value <= 0)
+            {
+                iconSource = $"{item.IconName}.png";
             }
+            else if (value > item.MaxValue)
+            {
+                iconSource = $"{item.IconName}Plus.png";
+            }
+            else
+            {
+                iconSource = $"{item.IconName}{value}.png";
+            }
+
+            // The icon change is queued to the main thread so the value can be set from any
+            // thread.
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                item.SetValue(MenuItem.IconImageSourceProperty, iconSource);
+            });
+            item.SetValue(MenuItem.TextProperty, item.IconName);
         }
     }
 }

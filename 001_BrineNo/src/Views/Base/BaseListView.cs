@@ -48,7 +48,7 @@ namespace BrineNo.Views.Base
         {
             // After running the command, the selection is cleared so the row does not stay
             // highlighted and the same row can be tapped again.
-            if (e.Item != null && ItemClickCommand != null && ItemClickCommand.CanExecute(e))
+            if (e.Item != null && ItemClickCommand != null && ItemClickCommand.CanExecute(e.Item))
             {
                 ItemClickCommand.Execute(e.Item);
                 SelectedItem = null;

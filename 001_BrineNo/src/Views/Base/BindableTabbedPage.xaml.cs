@@ -41,6 +41,11 @@ namespace BrineNo.Views.Base
                                                         ctrl.Children.Remove((Page)item);
                                                     }
                                                 }
+                                                // Clear raises a reset, which names no old items.
+                                                if (args.Action == NotifyCollectionChangedAction.Reset)
+                                                {
+                                                    ctrl.Children.Clear();
+                                                }
                                             };
                                         }
                                         // A null value leaves the current tabs unchanged. Every

@@ -20,7 +20,7 @@ namespace BrineNo.Views.Payments
 		/// <summary>
 		/// Defaults to None; this value is sent with "SelectedAccountChanged".
 		/// </summary>
-		public static readonly BindableProperty ItemListTypeProperty = BindableProperty.Create("ItemListType", typeof(ItemListType), typeof(ItemListType), ItemListType.None, BindingMode.OneWay);
+		public static readonly BindableProperty ItemListTypeProperty = BindableProperty.Create("ItemListType", typeof(ItemListType), typeof(SwitchAccountView), ItemListType.None, BindingMode.OneWay);
 
 		public SwitchAccountView ()
 		{
