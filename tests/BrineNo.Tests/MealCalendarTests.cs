@@ -320,7 +320,7 @@ namespace BrineNo.Tests
                 session.Tap("Lunch menu");
                 Until(session, s => session.Phone.Notes.Any(n => n.StartsWith("opened file ")));
                 Thread.Sleep(500);
-                var opened = Assert.Single(session.Phone.Notes.Where(n => n.StartsWith("opened file "))).Substring("opened file ".Length);
+                var opened = Assert.Single(session.Phone.Notes, n => n.StartsWith("opened file ")).Substring("opened file ".Length);
                 Assert.StartsWith(Path.Combine(session.DeviceFolder, "Downloads", "Dinner money"), opened);
                 Assert.StartsWith("%PDF", File.ReadAllText(opened));
 
