@@ -10,9 +10,7 @@ using Xamarin.Forms.Xaml;
 namespace BrineNo.Views.Payments
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-#pragma warning disable 612
     public partial class TripActionView : ContentView, IActionView
-#pragma warning restore 612
     {
         // A value set from markup or a binding skips the property setter, so the view model gets
         // it here.
