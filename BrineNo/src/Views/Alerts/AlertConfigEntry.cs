@@ -33,8 +33,7 @@ namespace BrineNo.Views.Alerts
 			// A null setting leaves the previous bindings in place.
 			if (newValue != null)
 			{
-				var alertsEntry = (AlertConfigEntry)bindable;
-				alertsEntry.OnMessageConfigSettingPropertyChanged((Models.Alerts.MessageConfigSetting)newValue);
+				((AlertConfigEntry)bindable).OnMessageConfigSettingPropertyChanged((Models.Alerts.MessageConfigSetting)newValue);
 			}
 		}
 
