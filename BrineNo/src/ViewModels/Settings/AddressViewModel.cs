@@ -60,7 +60,7 @@ namespace BrineNo.ViewModels.Settings
         {
             // The cast assumes the main page is a RootMasterDetailPage; any other main page throws
             // here.
-            await ((RootMasterDetailPage)(object)App.Current.MainPage).Detail.Navigation.PopAsync();
+            await ((RootMasterDetailPage)App.Current.MainPage).Detail.Navigation.PopAsync();
         }
 
         private async Task DoSaveAddress()
