@@ -277,7 +277,7 @@ namespace BrineNo.ViewModels.ParentsEvening
 		    if (await AttachmentsListViewModel.HasPermission(Permission.Storage, Messages.PermissionStorageMessageHeading,
 			    Messages.PermissionStorageMessageBody) && !Downloading)
 		    {
-				string url = new OnlinePathBuilder("/GatewayWebapp/data/sites/{siteID}/mobile/parentsevening/meetings/{meetingID}/parent/{siteUserID}/downloadParentScheduleReport/{fileName}")
+				string url = new OnlinePathBuilder(ParentsEveningService.PARENTS_EVENING_SCHEDULE_DOWNLOAD)
 					.SetSiteID(siteId)
 					.SetPathVariable("meetingID", meetingId)
 					.SetPathVariable("siteUserID", siteUserId)
