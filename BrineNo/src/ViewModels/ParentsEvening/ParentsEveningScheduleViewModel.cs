@@ -135,12 +135,12 @@ namespace BrineNo.ViewModels.ParentsEvening
 					// Groups by the formatted date string, so bookings on the same calendar day
 					// share a group and group order follows the order the server returns bookings
 					// in.
-					foreach (IGrouping<string, ParentsEveningScheduleSimplifiedBookingPresentation> peb in schedule.GroupBy(peb => peb.FromTime.ToString("dddd, dd MMMM yyyy")))
+					foreach (IGrouping<string, ParentsEveningScheduleSimplifiedBookingPresentation> dayBookings in schedule.GroupBy(booking => booking.FromTime.ToString("dddd, dd MMMM yyyy")))
 					{
 						groupedBookings.Add(new Group<ParentsEveningScheduleSimplifiedBookingPresentation>
 						{
-							GroupName = peb.Key,
-							ItemDetails = peb.ToList()
+							GroupName = dayBookings.Key,
+							ItemDetails = dayBookings.ToList()
 						});
 					}
 
@@ -255,15 +255,15 @@ namespace BrineNo.ViewModels.ParentsEvening
 
 		public void ExpandBooking(ParentsEveningScheduleSimplifiedBookingPresentation bookingTapped)
 		{
-			foreach(ListViewGrouping<ParentsEveningScheduleSimplifiedBookingPresentation> peb in GroupedBookings)
+			foreach(ListViewGrouping<ParentsEveningScheduleSimplifiedBookingPresentation> dayBookings in GroupedBookings)
 			{
-				foreach(ParentsEveningScheduleSimplifiedBookingPresentation schedulePeb in peb)
+				foreach(ParentsEveningScheduleSimplifiedBookingPresentation booking in dayBookings)
 				{
 					// Toggles only the first matching booking; the match depends on how the
 					// booking type defines Equals.
-					if (schedulePeb.Equals(bookingTapped))
+					if (booking.Equals(bookingTapped))
 					{
-						schedulePeb.Expanded = !schedulePeb.Expanded;
+						booking.Expanded = !booking.Expanded;
 						return;
 					}
 				}
