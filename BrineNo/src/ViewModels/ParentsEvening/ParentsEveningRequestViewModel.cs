@@ -91,7 +91,7 @@ namespace BrineNo.ViewModels.ParentsEvening
                         // booking; it decides whether confirming moves that booking or creates a
                         // new one.
                         var groupWithBooking = parentsEveningRequest.Meeting.MeetingTimeslots
-                            .FirstOrDefault(q => q.ItemDetails.Any(id => id.Status == BookingAvailability.Booked));
+                            .FirstOrDefault(group => group.ItemDetails.Any(slot => slot.Status == BookingAvailability.Booked));
 
                         // Both HasBooking and a Booked slot in the timeslots are required before
                         // treating this as a move; if either is missing the request is shown as a
@@ -100,7 +100,7 @@ namespace BrineNo.ViewModels.ParentsEvening
                         {
                             // Move meeting
                             var existingBookingDate = groupWithBooking.GroupName;
-                            var bookedSlot = groupWithBooking.ItemDetails.First(q => q.Status == BookingAvailability.Booked);
+                            var bookedSlot = groupWithBooking.ItemDetails.First(slot => slot.Status == BookingAvailability.Booked);
 
                             SubTitle = Messages.ParentsEveningMoveBooking;
                             // Times use the "hh\:mm" TimeSpan format, so a start of 17:05 shows as
@@ -191,7 +191,7 @@ namespace BrineNo.ViewModels.ParentsEvening
                         case BookingAvailability.ContinuationAvailable:
                             // Booking update
                             var groupWithBooking = parentsEveningRequest.Meeting.MeetingTimeslots
-                                .FirstOrDefault(q => q.ItemDetails.Any(id => id.Status == BookingAvailability.Booked));
+                                .FirstOrDefault(group => group.ItemDetails.Any(slot => slot.Status == BookingAvailability.Booked));
                             
                             // Move sends the date and slot of the existing booking along with the
                             // new slot.
@@ -199,7 +199,7 @@ namespace BrineNo.ViewModels.ParentsEvening
                             {
                                 // Move meeting
                                 var existingBookingDate = groupWithBooking.GroupName;
-                                var bookedSlot = groupWithBooking.ItemDetails.First(q => q.Status == BookingAvailability.Booked);
+                                var bookedSlot = groupWithBooking.ItemDetails.First(slot => slot.Status == BookingAvailability.Booked);
                                 result = await SafeHttpSender.SafeCallHttpFunction(async () => await ParentsEveningService.MoveParentsEveningBookingAsync(siteId, meetingId, parentsEveningRequest, notes, existingBookingDate, bookedSlot), HandleHttpCallFailureSubmittingRequest, HandleCallExceptionSubmittingRequest, HandleFailedConnectivity, () => { });
                             }
                             else
