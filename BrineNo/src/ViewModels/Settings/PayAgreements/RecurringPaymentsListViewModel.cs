@@ -114,13 +114,13 @@ namespace BrineNo.ViewModels.Settings.PayAgreements
             var result = await PayAgreementService.GetRecurringPaymentDetailsAllSitesAsync();
             // Builds a new collection and replaces the property in one step, so the binding gets
             // one change instead of one per item.
-            var recurringPaymens = new ObservableCollection<RecurringPaymentDetails>();
+            var recurringPayments = new ObservableCollection<RecurringPaymentDetails>();
             // Throws if the service returns null; that goes to HandleRequestException.
             foreach (var r in result)
             {
-                recurringPaymens.Add(r);
+                recurringPayments.Add(r);
             }
-            RecurringPaymentDetails = recurringPaymens;
+            RecurringPaymentDetails = recurringPayments;
 
             ProcessListQuantity(RecurringPaymentDetails.Count, false);
         }
