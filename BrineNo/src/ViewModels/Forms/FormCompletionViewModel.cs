@@ -73,13 +73,13 @@ namespace BrineNo.ViewModels.Forms
 
                 // Several forms open the list route; a single form goes straight to the submit
                 // route.
-                var tempPageUrl = _tripListItem.HasMultipleFormsToComplete ? 
+                var pageUrl = _tripListItem.HasMultipleFormsToComplete ? 
                     urlDto.BrinenoNgWebappUrl + "/mobile/forms"
                     : urlDto.BrinenoNgWebappUrl + "/mobile/submit-form";
 
                 // The site user id is looked up from the selected account's site id, so the
                 // selected account must be set here.
-                var urlBuilder = new OnlinePathBuilder(tempPageUrl)
+                var urlBuilder = new OnlinePathBuilder(pageUrl)
                     .AddRequestParameter("siteId", GlobalResources.Instance.SelectedAccount.SiteID)
                     .AddRequestParameter("accountId",
                         GlobalResources.Instance.SelectedAccount.AccountID.ToString())
