@@ -149,10 +149,9 @@ namespace BrineNo.ViewModels.Settings
 
         private BasicAccountResponse _userInfo;
         /// <summary>
-        /// `new` hides a base-class UserInfo of possibly different type; bindings to this view
-        /// model see this one.
+        /// The account being linked; the view shows its full name.
         /// </summary>
-        public new BasicAccountResponse UserInfo
+        public BasicAccountResponse UserInfo
         {
             get => _userInfo;
             set
