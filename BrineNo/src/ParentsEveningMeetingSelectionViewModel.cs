@@ -111,9 +111,8 @@ namespace BrineNo
                 // with several meetings is listed instead.
                 var group = fetchedSiteGroups[0];
                 var items = group.GetItems();
-                int itemCount = items.Count;
 
-                if(itemCount == 1)
+                if(items.Count == 1)
                 {
                     // shortcut due to there being only this one option
                     await GoToSchedulePage(items[0], true);
