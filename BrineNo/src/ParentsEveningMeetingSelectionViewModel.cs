@@ -148,7 +148,7 @@ namespace BrineNo
         /// Opens the schedule grid for the meeting's site and meeting id. With
         /// removeSelectionPageFromStack set, it replaces this selection page in the stack.
         /// </summary>
-        private static async Task GoToSchedulePage(ParentsEveningMeetingListItem datum, bool removeSelectionPageFromStack = false)
+        private static async Task GoToSchedulePage(ParentsEveningMeetingListItem meeting, bool removeSelectionPageFromStack = false)
         {
             if(removeSelectionPageFromStack == true)
             {
@@ -159,13 +159,13 @@ namespace BrineNo
                 var parentsEveningMeetingSelectionPage = navigation.NavigationStack.LastOrDefault();
                 Device.BeginInvokeOnMainThread(async () =>
                 {
-                    await navigation.PushAsync(new ParentsEveningMeetingGridPage(datum.SiteId, datum.ParentsEveningMeetingId));
+                    await navigation.PushAsync(new ParentsEveningMeetingGridPage(meeting.SiteId, meeting.ParentsEveningMeetingId));
                     navigation.RemovePage(parentsEveningMeetingSelectionPage);
                 });
             }
             else
             {
-                await ((FlyoutPage)Application.Current.MainPage).Detail.Navigation.PushAsync(new ParentsEveningMeetingGridPage(datum.SiteId, datum.ParentsEveningMeetingId));
+                await ((FlyoutPage)Application.Current.MainPage).Detail.Navigation.PushAsync(new ParentsEveningMeetingGridPage(meeting.SiteId, meeting.ParentsEveningMeetingId));
             }            
         }
 
