@@ -35,9 +35,9 @@ namespace BrineNo.ViewModels.Alerts
         /// </summary>
         private bool CanLoadMoreAlerts { get; set; } = true;
 
-        public AlertListViewModel(AlertMessageStatus? AlertStatus)
+        public AlertListViewModel(AlertMessageStatus? alertStatus)
         {
-            _alertStatus = AlertStatus;
+            _alertStatus = alertStatus;
             RetryMessage = Messages.Messages.AlertListPageRetryMessage;
             PageTitle = _alertStatus == AlertMessageStatus.NEW ? Messages.Messages.UnreadOnlyAlertListPageTitle : Messages.Messages.UnfilteredAlertListPageTitle;
             Alerts = new ObservableCollection<Alert>();
