@@ -448,8 +448,7 @@ namespace BrineNo.ViewModels.Alerts
                 _alertCarouselPage.SelectCurrentPage(alert);
                 // Assumes the main page is a RootMasterDetailPage. Any other type throws an
                 // InvalidCastException.
-                RootMasterDetailPage mainPage = (RootMasterDetailPage)Application.Current.MainPage;
-                mainPage.Detail.Navigation.PushAsync(_alertCarouselPage);
+                ((RootMasterDetailPage)Application.Current.MainPage).Detail.Navigation.PushAsync(_alertCarouselPage);
             }
         }
 
