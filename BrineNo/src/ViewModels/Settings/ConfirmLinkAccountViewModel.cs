@@ -30,16 +30,16 @@ namespace BrineNo.ViewModels.Settings
 
         /// <summary>
         /// Called each time the view is reused; resets the error state from any earlier attempt.
-        /// TryAgainCommand is passed back on cancel so the previous view can restart with it.
+        /// tryAgainCommand is passed back on cancel so the previous view can restart with it.
         /// </summary>
-        public void Initialize(string siteName, BasicAccountResponse accountResponse, string linkCode, ICommand TryAgainCommand = null)
+        public void Initialize(string siteName, BasicAccountResponse accountResponse, string linkCode, ICommand tryAgainCommand = null)
         {
             SiteName = siteName;
             UserInfo = accountResponse;
             LinkCode = linkCode;
             InvalidLinkCode = false;
             ErrorMessage = "";
-            this.TryAgainCommand = TryAgainCommand;
+            _tryAgainCommand = tryAgainCommand;
         }
 
         public ICommand LinkAccountCommand => new Command(
@@ -110,7 +110,7 @@ namespace BrineNo.ViewModels.Settings
 
         private async Task CancelRequest()
         {
-            await _view.PreviousView(TryAgainCommand);
+            await _view.PreviousView(_tryAgainCommand);
         }
 
         private readonly ConfirmLinkAccountView _view;
@@ -172,6 +172,6 @@ namespace BrineNo.ViewModels.Settings
             }
         }
 
-        private ICommand TryAgainCommand;
+        private ICommand _tryAgainCommand;
     }
 }
