@@ -34,9 +34,9 @@ namespace BrineNo.ViewModels.Payments
             this.basketGroup = basketGroup;
             // PaymentProcessorID is read through .Value, so a basket group with no processor ID
             // throws here.
-            if (basketGroup.PaymentProcessorID.Value == 13)
+            if (basketGroup.PaymentProcessorID.Value == (int)PaymentProcessorType.VMS)
             {
-                // The remember-me key is only copied for processor 13; for every other processor
+                // The remember-me key is only copied for the VMS processor; for every other processor
                 // RememberMeKey stays null.
                 RememberMeKey = RequestHandler.rememberMeKey;
             }
