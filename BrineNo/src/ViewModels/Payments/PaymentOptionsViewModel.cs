@@ -575,7 +575,7 @@ namespace BrineNo.ViewModels.Payments
                                     // Only these two status values lead to a receipt. Any other
                                     // value, including one from a failed status call, shows the
                                     // processing notice.
-                                    if (status == 2 || status == 3)
+                                    if (status == (int)TransactionStatus.Complete || status == (int)TransactionStatus.FuturePayTemplate)
                                     {
                                         await ((RootMasterDetailPage)Application.Current.MainPage).Detail.Navigation.PushAsync(new RootReceiptPage(_basketGroup.TransactionID, _basketGroup.SiteCustomerID, _basketGroup.SiteID));
                                     }
