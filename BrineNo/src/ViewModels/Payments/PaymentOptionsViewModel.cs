@@ -640,11 +640,11 @@ namespace BrineNo.ViewModels.Payments
             int? numPayments = null;
             if (!string.IsNullOrWhiteSpace(SelectedNumberOfPayments))
             {
-                bool isNumber = int.TryParse(SelectedNumberOfPayments, out int numberConvert);
+                bool isNumber = int.TryParse(SelectedNumberOfPayments, out int parsedNumber);
                 // A blank selection leaves numPayments null, which IsRecurringPaymentDetailsValid
                 // rejects. A non-numeric entry, which is the continuous option, becomes 0 and
                 // passes validation.
-                numPayments = isNumber ? numberConvert : 0;
+                numPayments = isNumber ? parsedNumber : 0;
             }
 
             return new RecurringPaymentDetails()
@@ -665,7 +665,7 @@ namespace BrineNo.ViewModels.Payments
 
         SavedCardDetails CreateSavedCardDetails(SavedCardDetails selected)
         {
-            var cardDetails = new SavedCardDetails()
+            return new SavedCardDetails()
             {
                 DateCreated = DateTime.Now,
                 Active = false,
@@ -674,7 +674,6 @@ namespace BrineNo.ViewModels.Payments
                 LastUsed = null,
                 CustomerRef = selected != null ? selected.CustomerRef : string.Empty
             };
-            return cardDetails;
         }
 
         bool IsSavedCardDetailsValid(SavedCardDetails cardDetails, out string errorText)
