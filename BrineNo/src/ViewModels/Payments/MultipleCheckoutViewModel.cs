@@ -30,7 +30,7 @@ namespace BrineNo.ViewModels.Payments
 
         private readonly List<SubBasketGroup> unsortedGroup;
 
-        private ObservableCollection<SiteSubBasketGroup> _multipleSubBasketGroups;
+        private ObservableCollection<SiteSubBasketGroup> _siteBasketGroups;
 
         public MultipleCheckoutViewModel(BindableStackLayout basketList)
         {
@@ -140,7 +140,7 @@ namespace BrineNo.ViewModels.Payments
 
         private async Task DoCheckout(SubBasketGroup basketGroup)
         {
-            await ((FlyoutPage)(RootMasterDetailPage)Application.Current.MainPage).Detail.Navigation.PushAsync(new CheckoutAddressPage(basketGroup, false));
+            await ((RootMasterDetailPage)Application.Current.MainPage).Detail.Navigation.PushAsync(new CheckoutAddressPage(basketGroup, false));
         }
 
         private async Task DoViewReceipt(SubBasketGroup basketGroup)
@@ -148,15 +148,15 @@ namespace BrineNo.ViewModels.Payments
             // The receipt covers every transaction in the same transaction group, passed as
             // (TransactionID, SiteCustomerID, SiteID).
             var transactions = unsortedGroup.Where(g => g.TransactionGroupID == basketGroup.TransactionGroupID).Select(g => new Tuple<int, int, int>(g.TransactionID, g.SiteCustomerID, g.SiteID)).ToList();
-            await ((FlyoutPage)(RootMasterDetailPage)Application.Current.MainPage).Detail.Navigation.PushAsync(new RootReceiptPage(transactions));
+            await ((RootMasterDetailPage)Application.Current.MainPage).Detail.Navigation.PushAsync(new RootReceiptPage(transactions));
         }
 
         public ObservableCollection<SiteSubBasketGroup> SiteBasketGroups
         {
-            get => _multipleSubBasketGroups;
+            get => _siteBasketGroups;
             set
             {
-                _multipleSubBasketGroups = value;
+                _siteBasketGroups = value;
                 OnPropertyChanged(nameof(SiteBasketGroups));
             }
         }
