@@ -68,16 +68,16 @@ namespace BrineNo.ViewModels.Payments
             {
                 // Items is swapped for a new collection once, rather than adding to the bound list
                 // one purse at a time.
-                var IllItemSource = new ObservableCollection<PurseListItem>();
+                var purseItems = new ObservableCollection<PurseListItem>();
 
                 if (GlobalResources.Instance.IsConnected)
                 {
                     var allPurses = await PurseService.GetAllPursesForCurrentSelectedAccountAsync();
-                    foreach (PurseListItem purses in allPurses)
+                    foreach (PurseListItem purse in allPurses)
                     {
-                        IllItemSource.Add(purses);
+                        purseItems.Add(purse);
                     }
-                    this.Items = IllItemSource;
+                    this.Items = purseItems;
                 }
                 else
                 {
@@ -92,7 +92,7 @@ namespace BrineNo.ViewModels.Payments
 
                 IsRetryVisible = false;
 
-                IllItemSource = null;
+                purseItems = null;
             }
             catch (HttpCodeException exception)
             {
