@@ -28,13 +28,13 @@ namespace BrineNo.ViewModels.Payments
             _basketEdit = basketEdit;
             PageTitle = Messages.BasketPageTitle;
 
-            ValidBasketConverter vbc = new ValidBasketConverter();
+            ValidBasketConverter validBasketConverter = new ValidBasketConverter();
             // Checkout is enabled only when not busy, the basket converter reports a valid basket
             // and the customer's login is activated.
             CheckoutCommand = new Command(async () => await DoLoadCheckout(),
-                () => !IsBusy && (bool) vbc.Convert(GlobalResources.Instance.BasketItems,null,null,null) && GlobalResources.Instance.CustomerLoginData.Activated);
+                () => !IsBusy && (bool) validBasketConverter.Convert(GlobalResources.Instance.BasketItems,null,null,null) && GlobalResources.Instance.CustomerLoginData.Activated);
 
-            ItemSelected = new Command<object>(async trxItm => await ShowItemEditScreen((TransactionItem)trxItm), trxItm => !IsBusy);
+            ItemSelected = new Command<object>(async item => await ShowItemEditScreen((TransactionItem)item), item => !IsBusy);
 
             // The basket, the login data and IsBusy decide whether checkout can run, so it is
             // re-evaluated whenever they change.
