@@ -29,7 +29,7 @@ namespace BrineNo.ViewModels.Payments
         private SwitchSiteView SwitchSitePopUp { get; set; }
         private readonly RootReceiptPage _receiptPage;
         private bool _isFiltered = true;
-        private bool CanLoadMoreAlerts { get; set; } = true;
+        private bool CanLoadOlderPayments { get; set; } = true;
         
         public PaymentHistoryViewModel(int siteId, int accountId, int itemId, string itemName, SwitchSiteView switchSitePopUp)
         {
@@ -62,7 +62,7 @@ namespace BrineNo.ViewModels.Payments
             LoadOlderPayments = new Command(async () => await DoLoadOlderPaymentsAsync(), () => !IsBusy);
             ItemClickCommand = new Command<object>(async phd => await OpenReceiptCarousel((PaymentHistoryDetails)phd), phd => !IsBusy);
             ShowSiteSelectionView = new Command(async () => await SwitchSitePopUp.ShowView(),() => !IsBusy);
-            MessagingCenter.Subscribe<object, int>(this, "SiteSelectedChanged", async (sender, newSiteid) => await SiteChanged(newSiteid));
+            MessagingCenter.Subscribe<object, int>(this, "SiteSelectedChanged", async (sender, newSiteId) => await SiteChanged(newSiteId));
         }
 
         public Command LoadOlderPayments { get; protected set; }
@@ -125,8 +125,8 @@ namespace BrineNo.ViewModels.Payments
                 // joined sites.
                 _siteCustomerID = GlobalResources.Instance.CustomerLoginData.JoinedAccountData.First(a => a.SiteID == SiteId).SiteCustomerID;
                 // A new site starts with paging allowed again.
-                CanLoadMoreAlerts = true;
-                OnPropertyChanged(nameof(CanLoadMoreAlerts));
+                CanLoadOlderPayments = true;
+                OnPropertyChanged(nameof(CanLoadOlderPayments));
                 OnPropertyChanged(nameof(SiteId));
                 OnPropertyChanged(nameof(SiteName));
             }
@@ -152,7 +152,7 @@ namespace BrineNo.ViewModels.Payments
                 {
                     // Skips the call while another load runs, so two requests never append the
                     // same payments.
-                    if (CanLoadMoreAlerts && !IsBusy)
+                    if (CanLoadOlderPayments && !IsBusy)
                     {
                         IsBusy = loading = true;
                         // Older payments are paged from the oldest date shown. With an empty list
@@ -165,7 +165,7 @@ namespace BrineNo.ViewModels.Payments
                         var olderPayments = await PaymentHistoryService.GetOlderPaymentsAsync(SiteId, siteCustomerId, fromDate, _accountId, _itemId);
                         // An empty batch stops further older loads. Only setting SiteId turns them
                         // back on.
-                        CanLoadMoreAlerts = olderPayments.Count != 0;
+                        CanLoadOlderPayments = olderPayments.Count != 0;
                         AddPaymentsToEndOfList(olderPayments);
                         IsRetryVisible = false;
                     }
@@ -220,19 +220,19 @@ namespace BrineNo.ViewModels.Payments
 
         private void AddPaymentsToTheStartOfTheList(IList<PaymentHistoryDetails> paymentsToAdd)
         {
-            var newPhgs = Items;
+            var updatedList = Items;
 
             // Walks the batch backwards and inserts each item at index 0, so the batch keeps its
             // own order at the top. For example, [C, B, A] becomes C, B, A, followed by the old
             // items. Receipt pages get the same inserts, so page index matches item index.
             for (var i = paymentsToAdd.Count - 1; i >= 0; i--)
             {
-                newPhgs.Insert(0, paymentsToAdd[i]);
+                updatedList.Insert(0, paymentsToAdd[i]);
                 _receiptPage.Children.Insert(0,
                     new ReceiptPage(paymentsToAdd[i].TransactionId, _siteCustomerID, paymentsToAdd[i].SiteId));
             }
             
-            Items = newPhgs;
+            Items = updatedList;
             ProcessItemQuantity(Messages.PaymentHistoryNoTransactionsToShow);
         }
 
