@@ -302,7 +302,7 @@ namespace BrineNo.ViewModels.Payments
 
                 // On iOS a denied permission cannot be requested again, so the user is only
                 // offered the settings page.
-                if (permission == PermissionStatus.Denied && Device.RuntimePlatform == "iOS")
+                if (permission == PermissionStatus.Denied && Device.RuntimePlatform == Device.iOS)
                 {
                     Device.BeginInvokeOnMainThread(async () =>
                     {
