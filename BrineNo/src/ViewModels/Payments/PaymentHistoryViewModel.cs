@@ -60,7 +60,7 @@ namespace BrineNo.ViewModels.Payments
             RefreshCommand = new Command(async () => await LoadMoreItems(), () => !IsBusy);
             TapToRefreshViewCommand = new Command(async () => await LoadMoreItems(), () => RetryEnabled);
             LoadOlderPayments = new Command(async () => await DoLoadOlderPaymentsAsync(), () => !IsBusy);
-            ItemClickCommand = new Command<object>(async phd => await OpenReceiptCarousel((PaymentHistoryDetails)phd), phd => !IsBusy);
+            ItemClickCommand = new Command<object>(async payment => await OpenReceiptCarousel((PaymentHistoryDetails)payment), payment => !IsBusy);
             ShowSiteSelectionView = new Command(async () => await SwitchSitePopUp.ShowView(),() => !IsBusy);
             MessagingCenter.Subscribe<object, int>(this, "SiteSelectedChanged", async (sender, newSiteId) => await SiteChanged(newSiteId));
         }
@@ -69,14 +69,14 @@ namespace BrineNo.ViewModels.Payments
         public Command ItemClickCommand { get; protected set; }
 
         public Command ShowSiteSelectionView { get; set; }
-        public async Task OpenReceiptCarousel(PaymentHistoryDetails selectedPhd)
+        public async Task OpenReceiptCarousel(PaymentHistoryDetails selectedPayment)
         {
             try
             {
                 IsBusy = true;
                 // The carousel is moved to the tapped payment before it is pushed, so it opens on
                 // that receipt.
-                _receiptPage.SelectCurrentPage(selectedPhd.TransactionId, SiteId, _siteCustomerID);
+                _receiptPage.SelectCurrentPage(selectedPayment.TransactionId, SiteId, _siteCustomerID);
                 await ((RootMasterDetailPage)Application.Current.MainPage).Detail.Navigation.PushAsync(_receiptPage);
             }
             finally
