@@ -116,7 +116,7 @@ namespace BrineNo
             {
                 // Stored as JSON of (AccountID, SiteID), so Item1 is the account and Item2 is the
                 // site.
-                lastSelectedAccount = (Tuple<int, int>)Application.Current.Properties["SelectedAccount"].ToString().DeserializeFromJson<Tuple<int, int>>();
+                lastSelectedAccount = Application.Current.Properties["SelectedAccount"].ToString().DeserializeFromJson<Tuple<int, int>>();
             }
 
             // Search all linked accounts to initialize the available selections
@@ -262,7 +262,7 @@ namespace BrineNo
             {
                 // The whole map is round-tripped as one JSON string in Properties, so each save
                 // rewrites every trip's entry.
-                tripCalendars = (Dictionary<string, CalendarEvent>)Application.Current.Properties["TripCalendarEvents"].ToString().DeserializeFromJson<Dictionary<string, CalendarEvent>>();
+                tripCalendars = Application.Current.Properties["TripCalendarEvents"].ToString().DeserializeFromJson<Dictionary<string, CalendarEvent>>();
             }
 
             var key = CreateTripCalendarDictionaryKey(tripID, calendarName);
@@ -284,7 +284,7 @@ namespace BrineNo
             var key = CreateTripCalendarDictionaryKey(tripID, calendarName);
             if (Application.Current.Properties.ContainsKey("TripCalendarEvents"))
             {
-                var tripCalendars = (Dictionary<string, CalendarEvent>)Application.Current.Properties["TripCalendarEvents"].ToString().DeserializeFromJson<Dictionary<string, CalendarEvent>>();
+                var tripCalendars = Application.Current.Properties["TripCalendarEvents"].ToString().DeserializeFromJson<Dictionary<string, CalendarEvent>>();
                 if (tripCalendars.ContainsKey(key))
                 {
                     return tripCalendars[key];
