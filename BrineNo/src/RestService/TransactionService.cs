@@ -17,77 +17,77 @@ namespace BrineNo.RestService
         /// <summary>
         /// Gets all the accounts on the current basket.
         /// </summary>
-        public static readonly string MOBILE_BASKETS_GATEWAY = "/GatewayWebapp/data" + "/mobile/baskets";
+        public static readonly string MOBILE_BASKETS_GATEWAY = OnlinePath.GATEWAYDATAURL + "/mobile/baskets";
 
         /// <summary>
         /// Gets the details of the items in the current basket for a single account.
         /// </summary>
-        public static readonly string MOBILE_BASKET = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/basket";
+        public static readonly string MOBILE_BASKET = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/basket";
 
         /// <summary>
         /// Adds a purse to the current basket for a single account.
         /// </summary>
-        public static readonly string MOBILE_BASKET_ADD_PURSE = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/purse/{itemID}";
+        public static readonly string MOBILE_BASKET_ADD_PURSE = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/purse/{itemID}";
 
         /// <summary>
         /// Adds a product to the current basket for a single account.
         /// </summary>
-        public static readonly string MOBILE_BASKET_ADD_PRODUCT = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/product/{itemID}";
+        public static readonly string MOBILE_BASKET_ADD_PRODUCT = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/product/{itemID}";
 
         /// <summary>
         /// Adds a trip to the current basket for a single account.
         /// </summary>
-        public static readonly string MOBILE_BASKET_ADD_TRIP = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/trip/{itemID}";
+        public static readonly string MOBILE_BASKET_ADD_TRIP = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/trip/{itemID}";
 
         /// <summary>
         /// Removes an item from a basket.
         /// </summary>
-        public static readonly string MOBILE_BASKET_REMOVE_ITEM = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactionItems/{transactionItemID}";
+        public static readonly string MOBILE_BASKET_REMOVE_ITEM = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactionItems/{transactionItemID}";
 
         /// <summary>
         /// Prepares the transaction for payment
         /// </summary>
-        public static readonly string MOBILE_BASKET_PREPARE = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/{transactionID}/prepare";
+        public static readonly string MOBILE_BASKET_PREPARE = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/{transactionID}/prepare";
 
         /// <summary>
         /// Checks the validity of a basket. 
         /// </summary>
 
-        public static readonly string MOBILE_BASKET_VALIDITY = "/GatewayWebapp/data" + "/mobile/basketValid";
+        public static readonly string MOBILE_BASKET_VALIDITY = OnlinePath.GATEWAYDATAURL + "/mobile/basketValid";
 
         /// <summary>
         /// Checks the validity of a transaction. 
         /// </summary>
 
-        public static readonly string MOBILE_TRANSACTION_VALIDITY = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/{transactionID}/transactionValid";
+        public static readonly string MOBILE_TRANSACTION_VALIDITY = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/{transactionID}/transactionValid";
 
         /// <summary>
         /// Gets a payment request for the remote
         /// </summary>
 
-        public static readonly string MOBILE_BASKET_PAYMENT_REQUEST = "/GatewayWebapp/data" + "/mobile/sites/{siteID}/sitecustomers/{siteCustomerID}/carts/{transactionID}/paymentrequest";
+        public static readonly string MOBILE_BASKET_PAYMENT_REQUEST = OnlinePath.GATEWAYDATAURL + "/mobile/sites/{siteID}/sitecustomers/{siteCustomerID}/carts/{transactionID}/paymentrequest";
 
         /// <summary>
         /// Gets and updates the transaction status
         /// </summary>
-        public static readonly string MOBILE_TRANSACTION_STATUS = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/{transactionID}/status";
+        public static readonly string MOBILE_TRANSACTION_STATUS = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/{transactionID}/status";
 
         /// <summary>
         /// Updates an item in a basket.
         /// </summary>
-        public static readonly string MOBILE_BASKET_UPDATE = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactionItem/{transactionItemId}";
+        public static readonly string MOBILE_BASKET_UPDATE = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactionItem/{transactionItemId}";
 
         /// <summary>
         /// Used by CheckTransactionForCompletion, which POSTs here and returns the gateway's
         /// integer status code rather than a typed object.
         /// </summary>
-        public static readonly string MOBILE_TRANSACTION_COMPLETION_CHECK = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/{transactionID}/complete";
+        public static readonly string MOBILE_TRANSACTION_COMPLETION_CHECK = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/{transactionID}/complete";
 
         /// <summary>
         /// Gets the receipt of a transaction
         /// </summary>
 
-        public static readonly string MOBILE_TRANSACTION_RECEIPT = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/{transactionID}/receipt";
+        public static readonly string MOBILE_TRANSACTION_RECEIPT = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/transactions/{transactionID}/receipt";
 
 
 

@@ -16,28 +16,28 @@ namespace BrineNo.RestService
         /// <summary>
         /// Returns trips grouped by the gateway; GetTripListItemsAsync flattens them.
         /// </summary>
-        public static readonly string TRIPLISTITEMS = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/accounts/{accountID}/tripDetails";
+        public static readonly string TRIPLISTITEMS = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/accounts/{accountID}/tripDetails";
 
         /// <summary>
         /// Gets a trip's details
         /// </summary>
-        public static readonly string TRIPDETAILS = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/accounts/{accountID}/trips/{tripID}/details";
+        public static readonly string TRIPDETAILS = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/accounts/{accountID}/trips/{tripID}/details";
 
         /// <summary>
         /// Updates trip's checkbox value
         /// </summary>
-        public static readonly string TRIPCHECKBOXUPDATE = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/tripdata/{tripID}/account/{accountID}/checkboxValue";
+        public static readonly string TRIPCHECKBOXUPDATE = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/tripdata/{tripID}/account/{accountID}/checkboxValue";
 
         /// <summary>
         /// consentNotes is posted as the body; the tripID and accountID placeholders are filled by
         /// dedicated builder setters.
         /// </summary>
-        public static readonly string PROVIDECONSENT = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/items/trip/{tripID}/consent/{accountID}";
+        public static readonly string PROVIDECONSENT = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/sitecustomers/{siteCustomerID}/items/trip/{tripID}/consent/{accountID}";
 
         /// <summary>
         /// The v2 path is used for enrolling the selected account in a trip.
         /// </summary>
-        public static readonly string ADDTOTRIP = "/GatewayWebapp/data" + "/sites/{siteID}/mobile/v2/sitecustomers/{siteCustomerID}/items/trips/{tripID}/accounts/{accountID}";
+        public static readonly string ADDTOTRIP = OnlinePath.GATEWAYDATAURL + "/sites/{siteID}/mobile/v2/sitecustomers/{siteCustomerID}/items/trips/{tripID}/accounts/{accountID}";
 
         /// <summary>
         /// Flattens the grouped response into one list in group order, discarding the grouping.
