@@ -2,7 +2,6 @@ using BrineNo.Models.ParentsEvening;
 using BrineNo.Models.Payments;
 using BrineNo.Models.User;
 using BrineNo.Resources;
-using BrineNo.Serialisation;
 using BrineNo.Views.Base;
 using System;
 using System.Collections.Generic;
@@ -118,7 +117,6 @@ namespace BrineNo.RestService
         public static async Task<int> CreateParentsEveningBookingAsync(int siteId, int meetingId, ParentsEveningRequest parentsEveningRequest, ParentsEveningNotes parentsEveningNotes)
         {
             DateTime meetingDate = DateTime.Parse(parentsEveningRequest.MeetingDate);
-            _ = new EpochDateTimeConverter();
             // Start and end are the meeting's calendar date plus the slot's time of day, then
             // marked UTC without shifting, e.g. date 2024-03-05 and start 18:30 give
             // "2024-03-05T18:30:00.0000000Z".
@@ -149,7 +147,6 @@ namespace BrineNo.RestService
             // Parsed separately because the existing booking may fall on a different date from the
             // requested one.
             DateTime bookingDate = DateTime.Parse(existingBookingDate);
-            _ = new EpochDateTimeConverter();
             OnlinePathBuilder pathBuilder = new OnlinePathBuilder(PARENTS_EVENING_UPDATE_BOOKING)
                 .SetSiteID(siteId)
                 .SetPathVariable("meetingId", meetingId.ToString())
@@ -175,7 +172,6 @@ namespace BrineNo.RestService
         public static async Task<int> DeleteParentsEveningBookingAsync(int siteId, int meetingId, ParentsEveningRequest parentsEveningRequest)
         {
             DateTime meetingDate = DateTime.Parse(parentsEveningRequest.MeetingDate);
-            _ = new EpochDateTimeConverter();
             OnlinePathBuilder pathBuilder = new OnlinePathBuilder(PARENTS_EVENING_UPDATE_BOOKING)
                 .SetSiteID(siteId)
                 .SetPathVariable("meetingId", meetingId.ToString())
