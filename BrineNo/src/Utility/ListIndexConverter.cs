@@ -40,7 +40,7 @@ namespace BrineNo.Utility
                 var index = 0;
 
                 // We use a different number for each site
-                var lastSite = value as SubBasketGroup;
+                var basketGroup = value as SubBasketGroup;
                 // Numbers run on across sites. With sites of 3 and 2 groups, the second group of
                 // the second site gets 3 + 2 = 5.
                 foreach (var site in dataSource)
@@ -48,7 +48,7 @@ namespace BrineNo.Utility
                     if (site.BasketGroups.Contains(value))
                     {
                         // So we find how many have come in this group and add that to the currently iterated group
-                        index += site.BasketGroups.IndexOf(lastSite) + 1;
+                        index += site.BasketGroups.IndexOf(basketGroup) + 1;
                         break;
                     }
 
