@@ -112,11 +112,11 @@ namespace BrineNo
             var lastSelectedSiteUsed = false;
 
             // Check if the the user has selected an account previously
-            if (Application.Current.Properties.ContainsKey("SelectedAccount"))
+            if (Application.Current.Properties.ContainsKey(AppConstants.SELECTED_ACCOUNT_PROPERTY))
             {
                 // Stored as JSON of (AccountID, SiteID), so Item1 is the account and Item2 is the
                 // site.
-                lastSelectedAccount = Application.Current.Properties["SelectedAccount"].ToString().DeserializeFromJson<Tuple<int, int>>();
+                lastSelectedAccount = Application.Current.Properties[AppConstants.SELECTED_ACCOUNT_PROPERTY].ToString().DeserializeFromJson<Tuple<int, int>>();
             }
 
             // Search all linked accounts to initialize the available selections
@@ -186,7 +186,7 @@ namespace BrineNo
             {
                 // Replacing the map drops cached site info for sites no longer linked.
                 GlobalResources.Instance.SiteInfo = newSiteInfo;
-                MessagingCenter.Send<object>(Application.Current, "SiteInfoChanged");
+                MessagingCenter.Send<object>(Application.Current, AppConstants.SITEINFO_CHANGED);
             }
 
             if (selectedAccount != null)
@@ -197,16 +197,16 @@ namespace BrineNo
                 if (!lastSelectedAccountUsed)
                 {
                     // Save the selected account to the application properties if it does not already have the lastSelectedAccount stored
-                    Application.Current.Properties["SelectedAccount"] = new Tuple<int, int>(selectedAccount.AccountID, selectedAccount.SiteID).SerializeToJson();
-                    MessagingCenter.Send<object, ItemListType>(Application.Current, "SelectedAccountChanged", ItemListType.None);
+                    Application.Current.Properties[AppConstants.SELECTED_ACCOUNT_PROPERTY] = new Tuple<int, int>(selectedAccount.AccountID, selectedAccount.SiteID).SerializeToJson();
+                    MessagingCenter.Send<object, ItemListType>(Application.Current, AppConstants.SELECTED_ACCOUNT_CHANGED, ItemListType.None);
                 }
             }
             else
             {
                 // Clear the last selected account if one shouldn't have been remembered
-                if (Application.Current.Properties.ContainsKey("SelectedAccount"))
+                if (Application.Current.Properties.ContainsKey(AppConstants.SELECTED_ACCOUNT_PROPERTY))
                 {
-                    Application.Current.Properties.Remove("SelectedAccount");
+                    Application.Current.Properties.Remove(AppConstants.SELECTED_ACCOUNT_PROPERTY);
                 }
             }
 
@@ -236,20 +236,20 @@ namespace BrineNo
             var device = DeviceInfo.Name + " - " + DeviceInfo.Model;
             // Each token is sent only if one was stored, and a failure is swallowed so sign-in
             // continues.
-            if (Preferences.ContainsKey("FirebaseRegistrationToken"))
+            if (Preferences.ContainsKey(AppConstants.FIREBASE_REGISTRATION_TOKEN))
             {
                 await SafeHttpSender.SafeCallHttpFunction(async () =>
                 {
-                    await UserService.StoreFirebaseTokenAsync(GlobalResources.Instance.Username, device, Preferences.Get("FirebaseRegistrationToken", string.Empty));
+                    await UserService.StoreFirebaseTokenAsync(GlobalResources.Instance.Username, device, Preferences.Get(AppConstants.FIREBASE_REGISTRATION_TOKEN, string.Empty));
                 }, HandleRequestHttpFailure, HandleRequestException, () => { }, () => { });
             }
 
-            if (Preferences.ContainsKey("AWSRegistrationToken"))
+            if (Preferences.ContainsKey(AppConstants.AWS_REGISTRATION_TOKEN))
             {
                 await SafeHttpSender.SafeCallHttpFunction(async () =>
                 {
                     // The device type falls back to 1 when none was stored.
-                    await UserService.StoreAwsTokenAsync(GlobalResources.Instance.Username, device, Preferences.Get("AWSRegistrationToken", string.Empty), (MobileDeviceType)Preferences.Get("DeviceType", 1));
+                    await UserService.StoreAwsTokenAsync(GlobalResources.Instance.Username, device, Preferences.Get(AppConstants.AWS_REGISTRATION_TOKEN, string.Empty), (MobileDeviceType)Preferences.Get(AppConstants.DEVICE_TYPE, 1));
                 }, HandleRequestHttpFailure, HandleRequestException, () => { }, () => { });
             }
         }
@@ -258,11 +258,11 @@ namespace BrineNo
         {
             var tripCalendars = new Dictionary<string, CalendarEvent>();
 
-            if (Application.Current.Properties.ContainsKey("TripCalendarEvents"))
+            if (Application.Current.Properties.ContainsKey(AppConstants.TRIP_CALENDAR_EVENTS_PROPERTY))
             {
                 // The whole map is round-tripped as one JSON string in Properties, so each save
                 // rewrites every trip's entry.
-                tripCalendars = Application.Current.Properties["TripCalendarEvents"].ToString().DeserializeFromJson<Dictionary<string, CalendarEvent>>();
+                tripCalendars = Application.Current.Properties[AppConstants.TRIP_CALENDAR_EVENTS_PROPERTY].ToString().DeserializeFromJson<Dictionary<string, CalendarEvent>>();
             }
 
             var key = CreateTripCalendarDictionaryKey(tripID, calendarName);
@@ -276,15 +276,15 @@ namespace BrineNo
                 tripCalendars.Add(key, calendarEvent);
             }
 
-            Application.Current.Properties["TripCalendarEvents"] = tripCalendars.SerializeToJson();
+            Application.Current.Properties[AppConstants.TRIP_CALENDAR_EVENTS_PROPERTY] = tripCalendars.SerializeToJson();
         }
 
         public static CalendarEvent GetTripCalendarEvent(int tripID, string calendarName)
         {
             var key = CreateTripCalendarDictionaryKey(tripID, calendarName);
-            if (Application.Current.Properties.ContainsKey("TripCalendarEvents"))
+            if (Application.Current.Properties.ContainsKey(AppConstants.TRIP_CALENDAR_EVENTS_PROPERTY))
             {
-                var tripCalendars = Application.Current.Properties["TripCalendarEvents"].ToString().DeserializeFromJson<Dictionary<string, CalendarEvent>>();
+                var tripCalendars = Application.Current.Properties[AppConstants.TRIP_CALENDAR_EVENTS_PROPERTY].ToString().DeserializeFromJson<Dictionary<string, CalendarEvent>>();
                 if (tripCalendars.ContainsKey(key))
                 {
                     return tripCalendars[key];
