@@ -195,16 +195,15 @@ namespace BrineNo.RestService
         /// Adds a trip to the user's basket
         /// </summary>
         /// <returns>The trip to basket async.</returns>
-        /// <param name="purseID">Purse I.</param>
+        /// <param name="itemID">Item ID.</param>
         /// <param name="paymentAmount">Payment amount.</param>
-        public static async Task<BasketValidationData> AddTripToBasketAsync(int purseID, int paymentAmount)
+        public static async Task<BasketValidationData> AddTripToBasketAsync(int itemID, int paymentAmount)
         {
 
-            // The parameter is named purseID but it fills {itemID} on the trip endpoint, so
-            // callers pass the trip's item ID here.
+            // The trip's item ID fills {itemID} on the trip endpoint.
             OnlinePathBuilder onlinePathBuilder = new OnlinePathBuilder(MOBILE_BASKET_ADD_TRIP)
                                                   .SetSiteID(GlobalResources.Instance.SelectedAccount.SiteID)
-                                                  .SetPathVariable("itemID", purseID)
+                                                  .SetPathVariable("itemID", itemID)
                                                   .SetPathVariable("siteCustomerID", GlobalResources.Instance.SelectedAccount.SiteCustomerID)
                                                   .AddRequestParameter("accountID", GlobalResources.Instance.SelectedAccount.AccountID)
                                                   .AddRequestParameter("paymentAmount", paymentAmount);
