@@ -57,7 +57,7 @@ namespace BrineNo.RestService
         {
             Account account = await SecureAccountStorage.GetStoredCredentials();
 
-            return GenerateBasicAuthData(account.Username, account.Properties["Password"]);
+            return GenerateBasicAuthData(account.Username, account.Properties[AppConstants.STORAGE_PASSWORD]);
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace BrineNo.RestService
                                     {
 
                                         username = account.Username;
-                                        password = account.Properties["Password"];
+                                        password = account.Properties[AppConstants.STORAGE_PASSWORD];
                                     }
                                 }
 
@@ -213,7 +213,7 @@ namespace BrineNo.RestService
                     if (!ignore401 && usedRememberMeKey && account != null)
                     {
                         //The devices RememberMe key is no longer valid - User stored credentials to login again
-                        return await SendRequestAsync<T>(requestPathUrl, requestObject, rqtType, account.Username, account.Properties["Password"], requestAcceptHeader, true, ignore401, throwUndefinedErrors, isAnon);
+                        return await SendRequestAsync<T>(requestPathUrl, requestObject, rqtType, account.Username, account.Properties[AppConstants.STORAGE_PASSWORD], requestAcceptHeader, true, ignore401, throwUndefinedErrors, isAnon);
                     }
                     else if (!ignore401)
                     {
@@ -340,7 +340,7 @@ namespace BrineNo.RestService
         {
             Account account = await SecureAccountStorage.GetStoredCredentials();
             string username = account?.Username;
-            string password = account?.Properties["Password"];
+            string password = account?.Properties[AppConstants.STORAGE_PASSWORD];
 
             LoginRequest r = new LoginRequest
             {

@@ -129,7 +129,7 @@ namespace BrineNo.RestService
         /// <param name="password"></param>
         public static async Task StoreCredentials(string username, string password)
         {
-            await SaveAsync(new Account { Username = username, Properties = { { "Password", password} } });
+            await SaveAsync(new Account { Username = username, Properties = { { AppConstants.STORAGE_PASSWORD, password} } });
         }
 
         /// <summary>
@@ -147,7 +147,7 @@ namespace BrineNo.RestService
                 Username = username,
                 Properties =
                 {
-                    { "Password", password },
+                    { AppConstants.STORAGE_PASSWORD, password },
                     { "AccessToken", accessToken }
                 }
             });

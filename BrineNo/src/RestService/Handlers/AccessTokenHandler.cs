@@ -1,4 +1,5 @@
 using BrineNo.Models.User;
+using BrineNo.Resources;
 using System.IdentityModel.Tokens.Jwt;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -30,7 +31,7 @@ namespace BrineNo.RestService.Handlers
                 AccessRefreshTokenResponse tokens = await RequestHandler.CreateAccessTokenCredentialsAsync();
                 // The stored password is re-saved along with the new token, so the credentials
                 // stay complete in the store.
-                await RestService.SecureAccountStorage.StoreAccessTokenAsync(account.Username, account.Properties["Password"], tokens.AccessToken);
+                await RestService.SecureAccountStorage.StoreAccessTokenAsync(account.Username, account.Properties[AppConstants.STORAGE_PASSWORD], tokens.AccessToken);
                 accessToken = tokens.AccessToken;
             }
             //check if it has expired and create a new one if so
@@ -44,7 +45,7 @@ namespace BrineNo.RestService.Handlers
                 if (tokenJson.ValidTo <= System.DateTime.UtcNow)
                 {
                     AccessRefreshTokenResponse tokens = await RequestHandler.CreateAccessTokenCredentialsAsync();
-                    await RestService.SecureAccountStorage.StoreAccessTokenAsync(account.Username, account.Properties["Password"], tokens.AccessToken);
+                    await RestService.SecureAccountStorage.StoreAccessTokenAsync(account.Username, account.Properties[AppConstants.STORAGE_PASSWORD], tokens.AccessToken);
                     accessToken = tokens.AccessToken;
                 }
             }
