@@ -4,6 +4,7 @@ using System.Windows.Input;
 using Microsoft.AppCenter.Crashes;
 using BrineNo.Exceptions;
 using BrineNo.Models;
+using BrineNo.Resources;
 using BrineNo.RestService;
 using BrineNo.Utility;
 using BrineNo.ViewModels.Base;
@@ -119,7 +120,7 @@ namespace BrineNo.ViewModels.Alerts
             if (await SendStatusAsync(alert, Alert.AlertMessageStatus.IGNORED, false))
             {
                 alert.MessageStatus = Alert.AlertMessageStatus.IGNORED;
-                MessagingCenter.Send(this, "MessageMarkedRead", alert);
+                MessagingCenter.Send(this, AppConstants.MESSAGE_MARKED_READ, alert);
             }
         }
 
@@ -137,7 +138,7 @@ namespace BrineNo.ViewModels.Alerts
             if (await SendStatusAsync(alert, newStatus, true))
             {
                 alert.MessageStatus = newStatus;
-                MessagingCenter.Send(this, newStatus == Alert.AlertMessageStatus.NEW ? "MessageMarkedUnread" : "MessageMarkedRead", alert);
+                MessagingCenter.Send(this, newStatus == Alert.AlertMessageStatus.NEW ? AppConstants.MESSAGE_MARKED_UNREAD : AppConstants.MESSAGE_MARKED_READ, alert);
             }
 
             UpdateReadStatusActionText(alert);
@@ -176,7 +177,7 @@ namespace BrineNo.ViewModels.Alerts
 
             if (deleted)
             {
-                MessagingCenter.Send(this, "MessageMarkedDeleted", alert);
+                MessagingCenter.Send(this, AppConstants.MESSAGE_MARKED_DELETED, alert);
                 if (RemoveCurrentAlert != null)
                 {
                     await RemoveCurrentAlert();

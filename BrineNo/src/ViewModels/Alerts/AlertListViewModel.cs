@@ -49,12 +49,12 @@ namespace BrineNo.ViewModels.Alerts
             TapToRefreshViewCommand = new Command(async () => await DoLoadNewerAlertsAsync(), () => RetryEnabled);
 
             // Respond to "alert changed" events from the alert carousel.
-            MessagingCenter.Subscribe<AlertCarouselViewModel, Alert>(this, "MessageMarkedDeleted", (sender, alert) => processAlertDeletion(alert));
+            MessagingCenter.Subscribe<AlertCarouselViewModel, Alert>(this, AppConstants.MESSAGE_MARKED_DELETED, (sender, alert) => processAlertDeletion(alert));
             // Carousel events find alerts by message id, not by reference. The carousel may hold
             // the same alert that was already changed, so each handler first checks that the id is
             // still listed.
-            MessagingCenter.Subscribe<AlertCarouselViewModel, Alert>(this, "MessageMarkedRead", (sender, alert) => processAlertMarkedRead(alert));
-            MessagingCenter.Subscribe<AlertCarouselViewModel, Alert>(this, "MessageMarkedUnread", (sender, alert) => processAlertMarkedUnread(alert));
+            MessagingCenter.Subscribe<AlertCarouselViewModel, Alert>(this, AppConstants.MESSAGE_MARKED_READ, (sender, alert) => processAlertMarkedRead(alert));
+            MessagingCenter.Subscribe<AlertCarouselViewModel, Alert>(this, AppConstants.MESSAGE_MARKED_UNREAD, (sender, alert) => processAlertMarkedUnread(alert));
         }
 
         /// <summary>
@@ -463,9 +463,9 @@ namespace BrineNo.ViewModels.Alerts
             base.Cleanup();
 
             // Unregister to the message center here!
-            MessagingCenter.Unsubscribe<AlertCarouselViewModel, Alert>(this, "MessageMarkedDeleted");
-            MessagingCenter.Unsubscribe<AlertCarouselViewModel, Alert>(this, "MessageMarkedRead");
-            MessagingCenter.Unsubscribe<AlertCarouselViewModel, Alert>(this, "MessageMarkedUnread");
+            MessagingCenter.Unsubscribe<AlertCarouselViewModel, Alert>(this, AppConstants.MESSAGE_MARKED_DELETED);
+            MessagingCenter.Unsubscribe<AlertCarouselViewModel, Alert>(this, AppConstants.MESSAGE_MARKED_READ);
+            MessagingCenter.Unsubscribe<AlertCarouselViewModel, Alert>(this, AppConstants.MESSAGE_MARKED_UNREAD);
         }
     }
 }

@@ -26,7 +26,7 @@ namespace BrineNo.ViewModels.Alerts
             PageTitle = Messages.Messages.AlertConfigPageTitle;
             InitialiseTabs();
             // If the site info object changes, rebuild the tabs
-            MessagingCenter.Subscribe<object>(this, "SiteInfoChanged", (sender) => InitialiseTabs());
+            MessagingCenter.Subscribe<object>(this, AppConstants.SITEINFO_CHANGED, (sender) => InitialiseTabs());
         }
 
 
@@ -56,7 +56,7 @@ namespace BrineNo.ViewModels.Alerts
         public override void Cleanup()
         {
             base.Cleanup();
-            MessagingCenter.Unsubscribe<object>(this, "SiteInfoChanged");
+            MessagingCenter.Unsubscribe<object>(this, AppConstants.SITEINFO_CHANGED);
         }
     }
 }

@@ -123,7 +123,7 @@ namespace BrineNo.ViewModels.Forms
             base.OnDisappearing();
             // Tells listeners the trip may have a new form status, so they can refresh it; this is
             // sent on every disappear, whether or not anything was submitted.
-            MessagingCenter.Send<Object, TripListItem>(this, "FormSubmissionChanged", _tripListItem);
+            MessagingCenter.Send<Object, TripListItem>(this, AppConstants.FORM_SUBMISSION_CHANGED, _tripListItem);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.AppCenter.Crashes;
 using BrineNo.Exceptions;
+using BrineNo.Resources;
 using BrineNo.RestService;
 using BrineNo.ViewModels.Base;
 using BrineNo.Views.Base;
@@ -31,7 +32,7 @@ namespace BrineNo.ViewModels.Login
             {
                 await SecureAccountStorage.MigrateAllAccountsAsync();
                 var account = await SecureAccountStorage.GetStoredCredentials();
-                if (account != null && await UserService.TryLoginAsync(account.Username, account.Properties["Password"]) == string.Empty)
+                if (account != null && await UserService.TryLoginAsync(account.Username, account.Properties[AppConstants.STORAGE_PASSWORD]) == string.Empty)
                 {
                     await App.InitializeData(account.Username);
                     return;

@@ -8,6 +8,7 @@ using Microsoft.AppCenter.Crashes;
 using BrineNo.Exceptions;
 using BrineNo.Models.ParentsEvening;
 using BrineNo.Models.User;
+using BrineNo.Resources;
 using BrineNo.Resources.Messages;
 using BrineNo.RestService;
 using BrineNo.Utility;
@@ -63,8 +64,8 @@ namespace BrineNo.ViewModels.ParentsEvening
             // A booking, move, cancellation or note changes the slots, and a refused schedule
             // means the evening has changed: both reload the grid. MessagingCenter matches the
             // sender type exactly, so each sender gets its own subscription.
-            MessagingCenter.Subscribe<ParentsEveningRequestViewModel>(this, "ParentsEveningRequestCompleted", sender => ReloadMeetings());
-            MessagingCenter.Subscribe<ParentsEveningScheduleViewModel>(this, "ParentsEveningRequestCompleted", sender => ReloadMeetings());
+            MessagingCenter.Subscribe<ParentsEveningRequestViewModel>(this, AppConstants.PARENTS_EVENING_REQUEST_COMPLETED, sender => ReloadMeetings());
+            MessagingCenter.Subscribe<ParentsEveningScheduleViewModel>(this, AppConstants.PARENTS_EVENING_REQUEST_COMPLETED, sender => ReloadMeetings());
         }
 
         protected override void Initialize()
@@ -416,8 +417,8 @@ namespace BrineNo.ViewModels.ParentsEvening
         {
             base.Cleanup();
 
-            MessagingCenter.Unsubscribe<ParentsEveningRequestViewModel>(this, "ParentsEveningRequestCompleted");
-            MessagingCenter.Unsubscribe<ParentsEveningScheduleViewModel>(this, "ParentsEveningRequestCompleted");
+            MessagingCenter.Unsubscribe<ParentsEveningRequestViewModel>(this, AppConstants.PARENTS_EVENING_REQUEST_COMPLETED);
+            MessagingCenter.Unsubscribe<ParentsEveningScheduleViewModel>(this, AppConstants.PARENTS_EVENING_REQUEST_COMPLETED);
         }
     }
 }

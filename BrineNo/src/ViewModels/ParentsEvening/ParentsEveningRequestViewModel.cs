@@ -6,6 +6,7 @@ using System.Windows.Input;
 using Microsoft.AppCenter.Crashes;
 using BrineNo.Exceptions;
 using BrineNo.Models.ParentsEvening;
+using BrineNo.Resources;
 using BrineNo.Resources.Messages;
 using BrineNo.RestService;
 using BrineNo.Utility;
@@ -222,7 +223,7 @@ namespace BrineNo.ViewModels.ParentsEvening
                 switch (result)
                 {
                     case 1:
-                        MessagingCenter.Send(this, "ParentsEveningRequestCompleted");
+                        MessagingCenter.Send(this, AppConstants.PARENTS_EVENING_REQUEST_COMPLETED);
                         await ReturnToSchedule();
                         break;
 
@@ -234,7 +235,7 @@ namespace BrineNo.ViewModels.ParentsEvening
                     // awaited on the main thread before navigating back so the parent sees why the
                     // request did not go through.
                     case 3:
-                        MessagingCenter.Send(this, "ParentsEveningRequestCompleted");
+                        MessagingCenter.Send(this, AppConstants.PARENTS_EVENING_REQUEST_COMPLETED);
                         Device.BeginInvokeOnMainThread(async () =>
                         {
                             await Application.Current.MainPage.DisplayAlert("", Messages.ParentsEveningRequestConflictError, Messages.AlertOK);
@@ -256,7 +257,7 @@ namespace BrineNo.ViewModels.ParentsEvening
                 // Forbidden is not retryable; the request is treated as finished and the app
                 // returns to the schedule so it can refresh.
                 case HttpStatusCode.Forbidden:
-                    MessagingCenter.Send(this, "ParentsEveningRequestCompleted");
+                    MessagingCenter.Send(this, AppConstants.PARENTS_EVENING_REQUEST_COMPLETED);
                     Device.BeginInvokeOnMainThread(async () =>
                     {
                         await ReturnToSchedule();
@@ -305,7 +306,7 @@ namespace BrineNo.ViewModels.ParentsEvening
             switch (e.StatusCode)
             {
                 case HttpStatusCode.Forbidden:
-                    MessagingCenter.Send(this, "ParentsEveningRequestCompleted");
+                    MessagingCenter.Send(this, AppConstants.PARENTS_EVENING_REQUEST_COMPLETED);
                     Device.BeginInvokeOnMainThread(async () =>
                     {
                         await ReturnToSchedule();

@@ -167,7 +167,7 @@ namespace BrineNo.ViewModels.ParentsEvening
 			// and the user is sent back to the meeting grid instead of offered a retry.
 			if(e.StatusCode == HttpStatusCode.Forbidden)
 			{
-				MessagingCenter.Send<ParentsEveningScheduleViewModel>(this, "ParentsEveningRequestCompleted");
+				MessagingCenter.Send<ParentsEveningScheduleViewModel>(this, AppConstants.PARENTS_EVENING_REQUEST_COMPLETED);
 
 				Device.BeginInvokeOnMainThread(async () => { await ReturnToSchedule(); });
 

@@ -88,7 +88,7 @@ namespace BrineNo.ViewModels.Payments
 
                         OnPropertyChanged("TripListItem");
                         // Other lists subscribe to "ConsentChanged" to update the same trip.
-                        MessagingCenter.Send<object, TripListItem>(this, "ConsentChanged", TripListItem);
+                        MessagingCenter.Send<object, TripListItem>(this, AppConstants.CONSENT_CHANGED, TripListItem);
 
                         await consentActionView.HideView();
                     }

@@ -1,5 +1,6 @@
 using BrineNo.Interfaces;
 using BrineNo.Models;
+using BrineNo.Resources;
 using BrineNo.Views.Payments;
 using System;
 using System.Collections.ObjectModel;
@@ -45,7 +46,7 @@ namespace BrineNo.ViewModels.Payments
 
             // On account change every list clears; only the list whose type matches reloads, the
             // others stay empty until reinitialised.
-            MessagingCenter.Subscribe<object, ItemListType>(this, "SelectedAccountChanged", (sender, itemListType) =>
+            MessagingCenter.Subscribe<object, ItemListType>(this, AppConstants.SELECTED_ACCOUNT_CHANGED, (sender, itemListType) =>
                 {
                     _items.Clear();
                     OnPropertyChanged("Items");
@@ -81,7 +82,7 @@ namespace BrineNo.ViewModels.Payments
         public override void Cleanup()
         {
             base.Cleanup();
-            MessagingCenter.Unsubscribe<object, ItemListType>(this, "SelectedAccountChanged");
+            MessagingCenter.Unsubscribe<object, ItemListType>(this, AppConstants.SELECTED_ACCOUNT_CHANGED);
         }
 
         protected override void Initialize()

@@ -62,7 +62,7 @@ namespace BrineNo.ViewModels.Payments
             LoadOlderPayments = new Command(async () => await DoLoadOlderPaymentsAsync(), () => !IsBusy);
             ItemClickCommand = new Command<object>(async payment => await OpenReceiptCarousel((PaymentHistoryDetails)payment), payment => !IsBusy);
             ShowSiteSelectionView = new Command(async () => await SwitchSitePopUp.ShowView(),() => !IsBusy);
-            MessagingCenter.Subscribe<object, int>(this, "SiteSelectedChanged", async (sender, newSiteId) => await SiteChanged(newSiteId));
+            MessagingCenter.Subscribe<object, int>(this, AppConstants.SITE_SELECTED_CHANGED, async (sender, newSiteId) => await SiteChanged(newSiteId));
         }
 
         public Command LoadOlderPayments { get; protected set; }
@@ -296,7 +296,7 @@ namespace BrineNo.ViewModels.Payments
         {
             base.Cleanup();
             // Stops site changes from reloading this view after it is cleaned up.
-            MessagingCenter.Unsubscribe<object, int>(this, "SiteSelectedChanged");
+            MessagingCenter.Unsubscribe<object, int>(this, AppConstants.SITE_SELECTED_CHANGED);
         }
     }
 }

@@ -7,6 +7,7 @@ using Microsoft.AppCenter.Crashes;
 using BrineNo.Models.Payments;
 using BrineNo.Models.Payments.Calendar;
 using BrineNo.Exceptions;
+using BrineNo.Resources;
 using BrineNo.Resources.Messages;
 using BrineNo.RestService;
 using BrineNo.Utility;
@@ -136,7 +137,7 @@ namespace BrineNo.ViewModels.Payments
                             };
                         // The calendar uses this to update its copy of the day before the page is
                         // popped.
-                        MessagingCenter.Send(this, "CalendarChoiceSucceeded", sessionRequest);
+                        MessagingCenter.Send(this, AppConstants.CALENDAR_CHOICE_SUCCEEDED, sessionRequest);
                         await ReturnToCalendar();
                         break;
                     case 2:
@@ -145,7 +146,7 @@ namespace BrineNo.ViewModels.Payments
                     case 3:
                         // Here the calendar is told first, because the alert waits for the user
                         // before leaving.
-                        MessagingCenter.Send(this, "CalendarChoiceConflict");
+                        MessagingCenter.Send(this, AppConstants.CALENDAR_CHOICE_CONFLICT);
                         Device.BeginInvokeOnMainThread(async () =>
                         {
                             await App.Current.MainPage.DisplayAlert("", Messages.PurseCalendarChoiceConflictError, Messages.AlertOK);
@@ -177,7 +178,7 @@ namespace BrineNo.ViewModels.Payments
             // Forbidden goes back to the calendar after telling it why, with no retry offered.
             if (e.StatusCode == HttpStatusCode.Forbidden)
             {
-                MessagingCenter.Send(this, "CalendarChoiceForbidden");
+                MessagingCenter.Send(this, AppConstants.CALENDAR_CHOICE_FORBIDDEN);
 
                 Device.BeginInvokeOnMainThread(async () =>
                 {
@@ -224,7 +225,7 @@ namespace BrineNo.ViewModels.Payments
         {
             if (e.StatusCode == HttpStatusCode.Forbidden)
             {
-                MessagingCenter.Send(this, "CalendarChoiceForbidden");
+                MessagingCenter.Send(this, AppConstants.CALENDAR_CHOICE_FORBIDDEN);
 
                 Device.BeginInvokeOnMainThread(async () =>
                 {

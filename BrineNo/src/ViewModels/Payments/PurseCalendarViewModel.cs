@@ -231,7 +231,7 @@ namespace BrineNo.ViewModels.Payments
 
             // Subscriptions are keyed to this instance and are removed in Cleanup. Without that, a
             // disposed calendar would still receive updates.
-            MessagingCenter.Subscribe<PurseCalendarSessionChoiceViewModel, PurseCalendarSessionRequest>(this, "CalendarChoiceSucceeded", (PurseCalendarSessionChoiceViewModel sender, PurseCalendarSessionRequest sessionRequest) =>
+            MessagingCenter.Subscribe<PurseCalendarSessionChoiceViewModel, PurseCalendarSessionRequest>(this, AppConstants.CALENDAR_CHOICE_SUCCEEDED, (PurseCalendarSessionChoiceViewModel sender, PurseCalendarSessionRequest sessionRequest) =>
             {
                 processCalendarUpdate(sessionRequest);
 
@@ -239,12 +239,12 @@ namespace BrineNo.ViewModels.Payments
 
             // On a conflict or forbidden result the local data may be stale, so the calendar
             // reloads from the server even if it is busy, keeping the scroll position.
-            MessagingCenter.Subscribe<PurseCalendarSessionChoiceViewModel>(this, "CalendarChoiceConflict", async (PurseCalendarSessionChoiceViewModel sender) =>
+            MessagingCenter.Subscribe<PurseCalendarSessionChoiceViewModel>(this, AppConstants.CALENDAR_CHOICE_CONFLICT, async (PurseCalendarSessionChoiceViewModel sender) =>
             {
                 await LoadCalendarAsync(forceRefresh: true, retainScrollPosition: true);
             });
 
-            MessagingCenter.Subscribe<PurseCalendarSessionChoiceViewModel>(this, "CalendarChoiceForbidden", async (PurseCalendarSessionChoiceViewModel sender) =>
+            MessagingCenter.Subscribe<PurseCalendarSessionChoiceViewModel>(this, AppConstants.CALENDAR_CHOICE_FORBIDDEN, async (PurseCalendarSessionChoiceViewModel sender) =>
             {
                 await LoadCalendarAsync(forceRefresh: true, retainScrollPosition: true);
             });
@@ -576,9 +576,9 @@ namespace BrineNo.ViewModels.Payments
         {
             base.Cleanup();
 
-            MessagingCenter.Unsubscribe<PurseCalendarSessionChoiceViewModel, PurseCalendarSessionRequest>(this, "CalendarChoiceSucceeded");
-            MessagingCenter.Unsubscribe<PurseCalendarSessionChoiceViewModel>(this, "CalendarChoiceConflict");
-            MessagingCenter.Unsubscribe<PurseCalendarSessionChoiceViewModel>(this, "CalendarChoiceForbidden");
+            MessagingCenter.Unsubscribe<PurseCalendarSessionChoiceViewModel, PurseCalendarSessionRequest>(this, AppConstants.CALENDAR_CHOICE_SUCCEEDED);
+            MessagingCenter.Unsubscribe<PurseCalendarSessionChoiceViewModel>(this, AppConstants.CALENDAR_CHOICE_CONFLICT);
+            MessagingCenter.Unsubscribe<PurseCalendarSessionChoiceViewModel>(this, AppConstants.CALENDAR_CHOICE_FORBIDDEN);
         }
     }
 }

@@ -45,7 +45,7 @@ namespace BrineNo.ViewModels.Payments
 
             // A change of selected account empties the list at once, so purses of the old account
             // are not shown while the new ones load.
-            MessagingCenter.Subscribe<object, ItemListType>(this, "SelectedAccountChanged", async (sender, itemListType) =>//note itemlist type not needed for topup
+            MessagingCenter.Subscribe<object, ItemListType>(this, AppConstants.SELECTED_ACCOUNT_CHANGED, async (sender, itemListType) =>//note itemlist type not needed for topup
             {
                 // Purses is still null when the first load has not succeeded.
                 Purses?.Clear();
@@ -70,7 +70,7 @@ namespace BrineNo.ViewModels.Payments
 
             // Unsubscribing here releases the messaging subscription, so a cleaned-up view model
             // no longer reloads on account changes.
-            MessagingCenter.Unsubscribe<object, ItemListType>(this, "SelectedAccountChanged");
+            MessagingCenter.Unsubscribe<object, ItemListType>(this, AppConstants.SELECTED_ACCOUNT_CHANGED);
         }
 
         public ICommand CheckoutCommand { get; protected set; }

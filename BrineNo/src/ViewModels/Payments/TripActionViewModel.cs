@@ -48,12 +48,12 @@ namespace BrineNo.ViewModels.Payments
 			// Other screens broadcast these messages after consent or a form changes, and the view
 			// rebuilds from the new item; Cleanup must unsubscribe or this instance stays
 			// referenced.
-			MessagingCenter.Subscribe<object, TripListItem>(this, "ConsentChanged", (sender, tripListItem) =>
+			MessagingCenter.Subscribe<object, TripListItem>(this, AppConstants.CONSENT_CHANGED, (sender, tripListItem) =>
 			{
 				this.Initialize(tripListItem);
 			});
 
-			MessagingCenter.Subscribe<object, TripListItem>(this, "FormSubmissionChanged", (sender, tripListItem) =>
+			MessagingCenter.Subscribe<object, TripListItem>(this, AppConstants.FORM_SUBMISSION_CHANGED, (sender, tripListItem) =>
 			{
 				this.Initialize(tripListItem);
 			});
@@ -269,7 +269,7 @@ namespace BrineNo.ViewModels.Payments
 						// TripPlaceSecured so the trip list and details refresh.
 						this.TripListItem.OnTrip = true;
 						this.Initialize(this.TripListItem);
-						MessagingCenter.Send<object, TripListItem>(this, "TripPlaceSecured", this.TripListItem);
+						MessagingCenter.Send<object, TripListItem>(this, AppConstants.TRIP_PLACE_SECURED, this.TripListItem);
 
 						if (this.ActionView != null)
 						{
@@ -582,8 +582,8 @@ namespace BrineNo.ViewModels.Payments
 		{
 			base.Cleanup();
 
-			MessagingCenter.Unsubscribe<object, TripListItem>(this, "ConsentChanged");
-			MessagingCenter.Unsubscribe<object, TripListItem>(this, "FormSubmissionChanged");
+			MessagingCenter.Unsubscribe<object, TripListItem>(this, AppConstants.CONSENT_CHANGED);
+			MessagingCenter.Unsubscribe<object, TripListItem>(this, AppConstants.FORM_SUBMISSION_CHANGED);
 		}
     }
 }

@@ -105,17 +105,17 @@ namespace BrineNo.ViewModels.Payments
 
             // Replacing Trip keeps this page in step with changes raised elsewhere; the
             // subscriptions are removed in Cleanup.
-            MessagingCenter.Subscribe<object, TripListItem>(this, "ConsentChanged", (sender, tripListItem) =>
+            MessagingCenter.Subscribe<object, TripListItem>(this, AppConstants.CONSENT_CHANGED, (sender, tripListItem) =>
             {
                 Trip = tripListItem;
             });
 
-            MessagingCenter.Subscribe<object, TripListItem>(this, "TripPlaceSecured", (sender, tripListItem) =>
+            MessagingCenter.Subscribe<object, TripListItem>(this, AppConstants.TRIP_PLACE_SECURED, (sender, tripListItem) =>
             {
                 Trip = tripListItem;
             });
 
-            MessagingCenter.Subscribe<object, TripListItem>(this, "FormSubmissionChanged", (sender, tripListItem) =>
+            MessagingCenter.Subscribe<object, TripListItem>(this, AppConstants.FORM_SUBMISSION_CHANGED, (sender, tripListItem) =>
             {
                 Trip = tripListItem;
             });
@@ -415,9 +415,9 @@ namespace BrineNo.ViewModels.Payments
         public override void Cleanup()
         {
             base.Cleanup();
-            MessagingCenter.Unsubscribe<object, TripListItem>(this, "ConsentChanged");
-            MessagingCenter.Unsubscribe<object, TripListItem>(this, "TripPlaceSecured");
-            MessagingCenter.Unsubscribe<object, TripListItem>(this, "FormSubmissionChanged");
+            MessagingCenter.Unsubscribe<object, TripListItem>(this, AppConstants.CONSENT_CHANGED);
+            MessagingCenter.Unsubscribe<object, TripListItem>(this, AppConstants.TRIP_PLACE_SECURED);
+            MessagingCenter.Unsubscribe<object, TripListItem>(this, AppConstants.FORM_SUBMISSION_CHANGED);
         }
 
         /// <summary>

@@ -38,17 +38,17 @@ namespace BrineNo.ViewModels.Payments
 
             TapToRefreshViewCommand = new Command(async () => await LoadMoreItems(), () => RetryEnabled);
 
-            MessagingCenter.Subscribe<object, TripListItem>(this, "ConsentChanged", async (sender, tripListItem) =>
+            MessagingCenter.Subscribe<object, TripListItem>(this, AppConstants.CONSENT_CHANGED, async (sender, tripListItem) =>
             {
                 await LoadMoreItems();
             });
 
-            MessagingCenter.Subscribe<object, TripListItem>(this, "TripPlaceSecured", async (sender, tripListItem) =>
+            MessagingCenter.Subscribe<object, TripListItem>(this, AppConstants.TRIP_PLACE_SECURED, async (sender, tripListItem) =>
             {
                 await LoadMoreItems();
             });
 
-            MessagingCenter.Subscribe<object, TripListItem>(this, "FormSubmissionChanged", async (sender, tripListItem) =>
+            MessagingCenter.Subscribe<object, TripListItem>(this, AppConstants.FORM_SUBMISSION_CHANGED, async (sender, tripListItem) =>
             {
                 await LoadMoreItems();
             });
@@ -144,9 +144,9 @@ namespace BrineNo.ViewModels.Payments
         public override void Cleanup()
         {
             base.Cleanup();
-            MessagingCenter.Unsubscribe<object, TripListItem>(this, "ConsentChanged");
-            MessagingCenter.Unsubscribe<object, TripListItem>(this, "TripPlaceSecured");
-            MessagingCenter.Unsubscribe<object, TripListItem>(this, "FormSubmissionChanged");
+            MessagingCenter.Unsubscribe<object, TripListItem>(this, AppConstants.CONSENT_CHANGED);
+            MessagingCenter.Unsubscribe<object, TripListItem>(this, AppConstants.TRIP_PLACE_SECURED);
+            MessagingCenter.Unsubscribe<object, TripListItem>(this, AppConstants.FORM_SUBMISSION_CHANGED);
         }
     }
 }

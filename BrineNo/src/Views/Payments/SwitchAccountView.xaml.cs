@@ -75,10 +75,10 @@ namespace BrineNo.Views.Payments
 						GlobalResources.Instance.CustomerLoginData.JoinedAccountData.Insert(newIndex, account);
 
 						// Update Persistent Data
-						Application.Current.Properties["SelectedAccount"] = Utils.SerializeToJson(new Tuple<int, int>(account.AccountID, account.SiteID));
+						Application.Current.Properties[AppConstants.SELECTED_ACCOUNT_PROPERTY] = Utils.SerializeToJson(new Tuple<int, int>(account.AccountID, account.SiteID));
 
 						// Send new selected item type
-						MessagingCenter.Send<object, ItemListType>(this, "SelectedAccountChanged", ItemListType);
+						MessagingCenter.Send<object, ItemListType>(this, AppConstants.SELECTED_ACCOUNT_CHANGED, ItemListType);
 
 						// reload page layouts here
 						await LoadBasket();

@@ -30,7 +30,7 @@ namespace BrineNo.Views.Payments
                     await HideView();
                     SiteInfo selectedSiteInfo = (SiteInfo)args.SelectedItem;
                     setSelectedSiteId(selectedSiteInfo.SiteID);
-                    MessagingCenter.Send<object, int>(this, "SiteSelectedChanged", selectedSiteInfo.SiteID);
+                    MessagingCenter.Send<object, int>(this, AppConstants.SITE_SELECTED_CHANGED, selectedSiteInfo.SiteID);
                 }
             };
 
