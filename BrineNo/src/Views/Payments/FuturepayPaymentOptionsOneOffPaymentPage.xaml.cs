@@ -20,8 +20,8 @@ namespace BrineNo.Views.Payments
 			// The card cells and group headings are built in code; they replace the placeholder
 			// templates of the XAML resources.
 			var cardTemplateSelector = (FuturepayCardTemplateSelector)Resources["FuturepayCardTemplateSelector"];
-			cardTemplateSelector.NewCardTemplate = new DataTemplate(new ct { parentValues = new object[] { this } }.LoadDataTemplate);
-			cardTemplateSelector.SavedCardTemplate = LoadDataTemplate();
+			cardTemplateSelector.NewCardTemplate = new DataTemplate(new NewCardTemplate { parentValues = new object[] { this } }.LoadDataTemplate);
+			cardTemplateSelector.SavedCardTemplate = CreateSavedCardTemplate();
 			var headingTemplateSelector = (GroupHeadingTemplateSelector)Resources["GroupHeadingTemplateSelector"];
 			headingTemplateSelector.EmptyHeadingTemplate = new DataTemplate(CreateSpacerCell);
 			headingTemplateSelector.TitleHeadingTemplate = new DataTemplate(CreateGroupHeaderCell);

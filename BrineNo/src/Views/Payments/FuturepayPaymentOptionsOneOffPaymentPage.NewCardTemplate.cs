@@ -13,7 +13,7 @@ namespace BrineNo.Views.Payments
 {
     public partial class FuturepayPaymentOptionsOneOffPaymentPage : BaseContentPage
     {
-        private sealed partial class ct
+        private sealed partial class NewCardTemplate
         {
             // Values from the enclosing scope; the page is looked up among them.
             internal object[] parentValues;

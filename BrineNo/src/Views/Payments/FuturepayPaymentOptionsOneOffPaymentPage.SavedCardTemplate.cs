@@ -13,7 +13,7 @@ namespace BrineNo.Views.Payments
         /// Builds each payment card cell in code. Every resource key used below must exist in the
         /// application resources, or the indexer throws when a cell is created.
         /// </summary>
-        public static DataTemplate LoadDataTemplate()
+        public static DataTemplate CreateSavedCardTemplate()
         {
                 return new DataTemplate(() =>
                 {
