@@ -62,7 +62,7 @@ namespace BrineNo.Views.Payments
 
             var basketScrollView = new ScrollView { VerticalOptions = LayoutOptions.FillAndExpand };
             basketList.SetBinding(BindableStackLayout.ItemsSourceProperty, "SiteBasketGroups");
-            basketList.SetValue(BindableStackLayout.ItemTemplateProperty, new DataTemplate(LoadBasketGroupTemplate));
+            basketList.SetValue(BindableStackLayout.ItemTemplateProperty, new DataTemplate(LoadSiteBasketTemplate));
             basketScrollView.Content = basketList;
             pageLayout.Children.Add(basketScrollView);
 
@@ -142,14 +142,14 @@ namespace BrineNo.Views.Payments
         }
 
         // Cell factories for the templates above, one per status template and one per site row.
-        private object LoadCompletedTemplate() => CreateGroupHeaderDataTemplate().CreateContent();
+        private object LoadCompletedTemplate() => CreateCompletedGroupTemplate().CreateContent();
 
-        private object LoadPendingTemplate() => CreateBasketGroupTemplate().CreateContent();
+        private object LoadPendingTemplate() => CreatePendingGroupTemplate().CreateContent();
 
         private object LoadFailedTemplate() => CreateFailedGroupTemplate().CreateContent();
 
         private object LoadIncompleteTemplate() => CreateCheckoutGroupTemplate().CreateContent();
 
-        private object LoadBasketGroupTemplate() => CreateSiteBasketTemplate().CreateContent();
+        private object LoadSiteBasketTemplate() => CreateSiteBasketTemplate().CreateContent();
     }
 }

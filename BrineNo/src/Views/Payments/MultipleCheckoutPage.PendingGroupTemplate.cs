@@ -12,7 +12,7 @@ namespace BrineNo.Views.Payments
         /// Builds a fresh cell for every basket group row: the group view, then a processing
         /// header, then a description.
         /// </summary>
-        private DataTemplate CreateBasketGroupTemplate()
+        private DataTemplate CreatePendingGroupTemplate()
         {
             return new DataTemplate(() =>
             {
@@ -74,7 +74,7 @@ namespace BrineNo.Views.Payments
         /// </summary>
         private static string Translate(string key)
         {
-            return (string)((IMarkupExtension)new TranslateExtension { Text = key }).ProvideValue(null);
+            return (string)new TranslateExtension { Text = key }.ProvideValue(null);
         }
     }
 }

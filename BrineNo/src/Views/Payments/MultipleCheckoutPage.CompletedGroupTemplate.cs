@@ -6,19 +6,19 @@ namespace BrineNo.Views.Payments
 {
     public partial class MultipleCheckoutPage : Views.Base.BaseContentPage
     {
-        public DataTemplate CreateGroupHeaderDataTemplate()
+        public DataTemplate CreateCompletedGroupTemplate()
 		{
 			// The factory runs once per header cell, so every control here is new for each group
 			// and none is shared between groups.
 			return new DataTemplate(() =>
 			{
-				var labelTextView = new StackLayout()
+				var headingLayout = new StackLayout()
 				{
 					Margin = new Thickness(20, 5),
 					Orientation = StackOrientation.Horizontal,
 				};
 
-				var textLabel = new Label
+				var groupNameLabel = new Label
 				{
 					Margin = new Thickness(0, 15),
 					LineBreakMode = LineBreakMode.WordWrap,
@@ -27,19 +27,19 @@ namespace BrineNo.Views.Payments
 					VerticalTextAlignment = TextAlignment.Center,
 				};
 
-				textLabel.SetValue(AutomationProperties.IsInAccessibleTreeProperty, true);
+				groupNameLabel.SetValue(AutomationProperties.IsInAccessibleTreeProperty, true);
 
 				// The "U" parameter asks the converter for upper case.
-				textLabel.SetBinding(Label.TextProperty, new Binding
+				groupNameLabel.SetBinding(Label.TextProperty, new Binding
 				{
 					Converter = (IValueConverter)FindResource("StringCaseConverter"),
 					ConverterParameter = "U",
 					Path = "GroupName",
 				});
 
-				labelTextView.Children.Add(textLabel);
+				headingLayout.Children.Add(groupNameLabel);
 
-				var checkmarkLabel = new Label()
+				var basketTotalLabel = new Label()
 				{
 					Margin = new Thickness(5, 15),
 					FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
@@ -47,20 +47,19 @@ namespace BrineNo.Views.Payments
 					HorizontalOptions = LayoutOptions.End,
 				};
 
-				checkmarkLabel.SetValue(AutomationProperties.IsInAccessibleTreeProperty, true);
+				basketTotalLabel.SetValue(AutomationProperties.IsInAccessibleTreeProperty, true);
 
-				// Despite its name, this label shows the basket total; the check mark is the image
-				// below.
-				checkmarkLabel.SetBinding(Label.TextProperty, new Binding
+				// This label shows the basket total; the check mark is the image below.
+				basketTotalLabel.SetBinding(Label.TextProperty, new Binding
 				{
 					Converter = (IValueConverter)FindResource("CurrencyConverter"),
 					Path = "BasketTotal",
 				});
 
-				checkmarkLabel.TextColor = (Color)FindResource("BrinenoMediumBlue");
-				checkmarkLabel.VerticalOptions = LayoutOptions.CenterAndExpand;
-				checkmarkLabel.VerticalTextAlignment = TextAlignment.Center;
-				labelTextView.Children.Add(checkmarkLabel);
+				basketTotalLabel.TextColor = (Color)FindResource("BrinenoMediumBlue");
+				basketTotalLabel.VerticalOptions = LayoutOptions.CenterAndExpand;
+				basketTotalLabel.VerticalTextAlignment = TextAlignment.Center;
+				headingLayout.Children.Add(basketTotalLabel);
 
 				var checkmarkImage = new Image
 				{
@@ -70,10 +69,10 @@ namespace BrineNo.Views.Payments
 					VerticalOptions = LayoutOptions.Center,
 				};
 
-				labelTextView.Children.Add(checkmarkImage);
+				headingLayout.Children.Add(checkmarkImage);
 
 				var viewLayout = new StackLayout();
-				viewLayout.Children.Add(labelTextView);
+				viewLayout.Children.Add(headingLayout);
 
 				var button = new Button()
 				{
