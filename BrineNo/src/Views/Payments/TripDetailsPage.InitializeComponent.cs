@@ -14,7 +14,6 @@ namespace BrineNo.Views.Payments {
         private TripActionView TripActionView;
         private ConsentActionView ConsentActionView;
 
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
         private void InitializeComponent() {
             const string dateFormat = "dd/MM/yyyy";
 
@@ -284,7 +283,7 @@ namespace BrineNo.Views.Payments {
             if (resource != null)
                 extension.Resource = resource;
             extension.Text = text;
-            return ((global::Xamarin.Forms.Xaml.IMarkupExtension)extension).ProvideValue(null);
+            return extension.ProvideValue(null);
         }
     }
 }

@@ -25,22 +25,22 @@ namespace BrineNo.Views.Payments
         /// </summary>
         private DataTemplate CreateCheckBoxTemplate()
         {
-            var dataTemplate = new DataTemplate(() =>
+            return new DataTemplate(() =>
             {
                 var selectableStack = new StackLayout { Spacing = 10, Orientation = StackOrientation.Horizontal };
 
-                var checkboxLabel = new Switch
+                var checkBoxSwitch = new Switch
                 {
                     VerticalOptions = LayoutOptions.Start,
                 };
                 // Each switch gets the entry's Name as its automation id, so UI tests can tell
                 // rows apart.
-                checkboxLabel.SetBinding(Utility.AutomationIdBinding.AutomationIdProperty, new Binding("Name"));
-                checkboxLabel.SetValue(AutomationProperties.IsInAccessibleTreeProperty, true);
+                checkBoxSwitch.SetBinding(Utility.AutomationIdBinding.AutomationIdProperty, new Binding("Name"));
+                checkBoxSwitch.SetValue(AutomationProperties.IsInAccessibleTreeProperty, true);
 
                 // shouldn't enable the checkbox from here - only update this value
-                checkboxLabel.IsEnabled = false;
-                checkboxLabel.SetBinding(Switch.IsToggledProperty, new Binding("Toggled"));
+                checkBoxSwitch.IsEnabled = false;
+                checkBoxSwitch.SetBinding(Switch.IsToggledProperty, new Binding("Toggled"));
 
                 // Resolved inside the template factory, which runs once per created cell, so each
                 // cell binds to the same named page element.
@@ -52,26 +52,26 @@ namespace BrineNo.Views.Payments
                 eventToCommandBehavior.SetBinding(EventToCommandBehavior.CommandProperty, new Binding("BindingContext.CheckboxToggled", source: detailsPage));
                 eventToCommandBehavior.SetBinding(EventToCommandBehavior.CommandParameterProperty, new Binding("."));
                 eventToCommandBehavior.SetValue(EventToCommandBehavior.EventNameProperty, "Toggled");
-                checkboxLabel.Behaviors.Add(eventToCommandBehavior);
+                checkBoxSwitch.Behaviors.Add(eventToCommandBehavior);
 
                 // The switch stays disabled unless both the entry's CanEdit and the page's
                 // ControlsEnabled are true; when either condition fails the trigger's setter is
                 // undone and IsEnabled returns to false.
-                var tapTrigger = new MultiTrigger(typeof(Switch));
-                tapTrigger.Conditions.Add(new BindingCondition
+                var enableTrigger = new MultiTrigger(typeof(Switch));
+                enableTrigger.Conditions.Add(new BindingCondition
                 {
                     Binding = new Binding("CanEdit"),
                     Value = "True"
                 });
-                tapTrigger.Conditions.Add(new BindingCondition
+                enableTrigger.Conditions.Add(new BindingCondition
                 {
                     Binding = new Binding("BindingContext.ControlsEnabled", source: detailsPage),
                     Value = "True"
                 });
-                tapTrigger.Setters.Add(new Setter { Property = IsEnabledProperty, Value = true });
-                checkboxLabel.Triggers.Add(tapTrigger);
+                enableTrigger.Setters.Add(new Setter { Property = IsEnabledProperty, Value = true });
+                checkBoxSwitch.Triggers.Add(enableTrigger);
 
-                selectableStack.Children.Add(checkboxLabel);
+                selectableStack.Children.Add(checkBoxSwitch);
 
                 object baseLabelStyle;
                 // Looks up the style on the page first and falls back to application resources; if
@@ -93,8 +93,6 @@ namespace BrineNo.Views.Payments
 
                 return new ViewCell() { View = selectableStack };
             });
-
-            return dataTemplate;
         }
         
     }
