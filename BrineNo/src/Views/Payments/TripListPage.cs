@@ -36,7 +36,7 @@ namespace BrineNo.Views.Payments
             var freeLabelStyle = new Style (typeof(Label)) { BasedOn = (Style)appResources["HeadingLabelStyle"] };
             freeLabelStyle.Setters.Add (new Setter {
                 Property = Label.TextProperty,
-                Value = ((IMarkupExtension)new TranslateExtension { Text = "TripListPageCostFree" }).ProvideValue (null)
+                Value = new TranslateExtension { Text = "TripListPageCostFree" }.ProvideValue (null)
             });
             // Spanning three rows lets the free label stand in for a stacked group of rows in a
             // trip cell.
@@ -74,7 +74,7 @@ namespace BrineNo.Views.Payments
             resources.Add ("TripListTemplateSelector", tripListTemplateSelector);
 
             ThePage = this;
-            AutomationId = (string)((IMarkupExtension)new TranslateExtension { Resource = "Automation", Text = "TripListPage" }).ProvideValue (null);
+            AutomationId = (string)new TranslateExtension { Resource = "Automation", Text = "TripListPage" }.ProvideValue (null);
 
             SelectedAccountView = new SelectedAccountView ();
             TripListView = new BaseListView ();
@@ -104,7 +104,7 @@ namespace BrineNo.Views.Payments
             failedRequestView.SetBinding (BindableObject.BindingContextProperty, new Binding ("."));
             failedRequestView.SetBinding (VisualElement.IsVisibleProperty, new Binding ("TapToRefreshAvailable"));
 
-            TripListView.AutomationId = (string)((IMarkupExtension)new TranslateExtension { Resource = "Automation", Text = "TripListPageList" }).ProvideValue (null);
+            TripListView.AutomationId = (string)new TranslateExtension { Resource = "Automation", Text = "TripListPageList" }.ProvideValue (null);
             // Uneven rows are required because the two templates can produce cells of different
             // heights.
             TripListView.HasUnevenRows = true;

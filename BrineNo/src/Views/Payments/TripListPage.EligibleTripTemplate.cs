@@ -373,7 +373,7 @@ namespace BrineNo.Views.Payments
                 extension.Resource = resource;
 
             // A null service provider is passed because the extension is used outside XAML.
-            return (string)((IMarkupExtension)extension).ProvideValue(null);
+            return (string)extension.ProvideValue(null);
         }
         #endregion
     }
