@@ -8,7 +8,7 @@ namespace BrineNo.Views.Payments
 {
     /// <summary>
     /// Slide-up panel for one shop item: modifiers, quantity or price, and add to basket. The
-    /// layout is built in StockItemActionView.xaml.g.cs.
+    /// layout is built in StockItemActionView.InitializeComponent.cs.
     /// </summary>
     public partial class StockItemActionView
     {
@@ -63,7 +63,7 @@ namespace BrineNo.Views.Payments
             internal object[] parentValues;
             internal StockItemActionView root;
 
-            internal object LoadDataTemplate() => root.LoadDataTemplate();
+            internal object LoadDataTemplate() => root.CreateModifierCell();
         }
     }
 }

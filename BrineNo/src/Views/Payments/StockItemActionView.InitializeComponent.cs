@@ -22,7 +22,6 @@ namespace BrineNo.Views.Payments {
     ///   </example>
     /// </remarks>
     public partial class StockItemActionView : Xamarin.Forms.ContentView, BrineNo.Interfaces.IActionView {
-        [System.CodeDom.Compiler.GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
         private void InitializeComponent() {
             Xamarin.Forms.Grid rootGrid = new Xamarin.Forms.Grid();
             Xamarin.Forms.BoxView background = new Xamarin.Forms.BoxView();
@@ -262,7 +261,7 @@ namespace BrineNo.Views.Payments {
             if (resource != null)
                 extension.Resource = resource;
             extension.Text = text;
-            return (string)((Xamarin.Forms.Xaml.IMarkupExtension)extension).ProvideValue(null);
+            return (string)extension.ProvideValue(null);
         }
 
         private static object GetResource(string key) {

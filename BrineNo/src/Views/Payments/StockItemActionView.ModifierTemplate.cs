@@ -9,11 +9,11 @@ namespace BrineNo.Views.Payments
     public partial class StockItemActionView : ContentView, IActionView
     {
         /// <summary>
-        /// Builds the cell for one stock item row and returns it as a ViewCell. Every style, colour
+        /// Builds the cell for one modifier row and returns it as a ViewCell. Every style, colour
         /// and converter is looked up by key in the application's Resources, so each key must be
         /// defined there; the direct casts throw if a key holds the wrong type.
         /// </summary>
-        object LoadDataTemplate()
+        object CreateModifierCell()
         {
             // The name is limited to two lines with tail truncation so long names cannot push the
             // row taller than two lines of text.
