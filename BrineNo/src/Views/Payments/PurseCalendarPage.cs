@@ -35,7 +35,7 @@ namespace BrineNo.Views.Payments
             var negateBoolean = GetResource<IValueConverter>("NegateBooleanConverter");
 
             SetBinding(Page.TitleProperty, new Binding("PurseName", converter: GetResource<IValueConverter>("StringCaseConverter"), converterParameter: "U"));
-            AutomationId = (string)((IMarkupExtension)new TranslateExtension { Resource = "Automation", Text = "PurseCalendarView" }).ProvideValue(null);
+            AutomationId = (string)new TranslateExtension { Resource = "Automation", Text = "PurseCalendarView" }.ProvideValue(null);
 
             var rootLayout = new StackLayout { Spacing = 0 };
 
@@ -264,7 +264,7 @@ namespace BrineNo.Views.Payments
 
         private static string Translate(string text)
         {
-            return (string)((IMarkupExtension)new TranslateExtension { Text = text }).ProvideValue(null);
+            return (string)new TranslateExtension { Text = text }.ProvideValue(null);
         }
 
         #endregion
