@@ -28,9 +28,9 @@ namespace BrineNo.Views.Settings
             IsVisible = false;
         }
 
-        public void Initialize(string siteName, BasicAccountResponse accountResponse, string linkCode, ICommand TryAgainCommand = null)
+        public void Initialize(string siteName, BasicAccountResponse accountResponse, string linkCode, ICommand tryAgainCommand = null)
         {
-            (BindingContext as ConfirmLinkAccountViewModel).Initialize(siteName, accountResponse, linkCode, TryAgainCommand);
+            (BindingContext as ConfirmLinkAccountViewModel).Initialize(siteName, accountResponse, linkCode, tryAgainCommand);
             // Parks the panel one parent-height below its resting place in 1 ms, so ShowView can
             // slide it up from off-screen. Parent must already be a View with a measured height,
             // or the panel stays in view.
@@ -70,13 +70,13 @@ namespace BrineNo.Views.Settings
         /// A usable retry command wins over reopening manual linking. With neither, the panel just
         /// closes.
         /// </summary>
-        public async Task PreviousView(ICommand TryAgainCommand = null)
+        public async Task PreviousView(ICommand tryAgainCommand = null)
         {
             await HideView();
 
-            if (TryAgainCommand != null && TryAgainCommand.CanExecute(null))
+            if (tryAgainCommand != null && tryAgainCommand.CanExecute(null))
             {
-                TryAgainCommand.Execute(null);
+                tryAgainCommand.Execute(null);
             }
             else if (ManualLinkAccountView != null)
             {

@@ -64,11 +64,11 @@ namespace BrineNo.Views.Settings
             IsVisible = false;
         }
 
-        public async Task NextView(SiteAccountResponse siteAccount, string linkCode, ICommand TryAgainCommand = null)
+        public async Task NextView(SiteAccountResponse siteAccount, string linkCode, ICommand tryAgainCommand = null)
         {
             await HideView();
             // ConfirmLinkAccountView must be set before this is called.
-            ConfirmLinkAccountView.Initialize(siteAccount.Site.Name, siteAccount.Account, linkCode, TryAgainCommand);
+            ConfirmLinkAccountView.Initialize(siteAccount.Site.Name, siteAccount.Account, linkCode, tryAgainCommand);
             await ConfirmLinkAccountView.ShowView();
         }
     }
