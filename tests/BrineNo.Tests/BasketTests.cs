@@ -343,6 +343,8 @@ namespace BrineNo.Tests
                 OpenBasket(session);
                 session.Tap("button: Checkout");
                 ProceedFromAddress(session);
+                // The address page has a switch of its own: wait for the card list first.
+                session.Phone.WaitUntil("Pay with a new card");
                 session.Do($"tap {session.Find("switch: off")}");
                 session.Type("Reference", "Wrap card");
                 session.Tap("button: Proceed to payment");
