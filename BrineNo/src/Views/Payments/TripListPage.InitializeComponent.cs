@@ -153,7 +153,7 @@ namespace BrineNo.Views.Payments
 
             Content = rootGrid;
         }
-            /// <summary>
+        /// <summary>
         /// Builds one cell for a trip the account holds a place on: the name spans both columns,
         /// dates, the secured place and the form or consent state go in the left column, and what
         /// is left to pay (or the free label) goes in the right column.
