@@ -48,7 +48,7 @@ namespace BrineNo.ViewModels.Payments
             else
                 SiteId = GlobalResources.Instance.SelectedAccount.SiteID;
 
-            SwitchSitePopUp.setSelectedSiteId(SiteId);
+            SwitchSitePopUp.SetSelectedSiteId(SiteId);
             // Created once and reused for every opened receipt. Swiping past the last page calls
             // LoadMoreFunction to fetch older payments.
             _receiptPage = new RootReceiptPage(new List<Tuple<int, int, int>>())

@@ -29,7 +29,7 @@ namespace BrineNo.Views.Payments
                 {
                     await HideView();
                     SiteInfo selectedSiteInfo = (SiteInfo)args.SelectedItem;
-                    setSelectedSiteId(selectedSiteInfo.SiteID);
+                    SetSelectedSiteId(selectedSiteInfo.SiteID);
                     MessagingCenter.Send<object, int>(this, AppConstants.SITE_SELECTED_CHANGED, selectedSiteInfo.SiteID);
                 }
             };
@@ -41,7 +41,7 @@ namespace BrineNo.Views.Payments
         /// <summary>
         /// Exactly one site ends up selected; none if the id matches no site.
         /// </summary>
-        public void setSelectedSiteId(int siteId)
+        public void SetSelectedSiteId(int siteId)
         {
             foreach (SiteInfo site in GlobalResources.Instance.SiteInfo.Values)
             {
