@@ -61,11 +61,11 @@ namespace BrineNo.Views.Payments
 					{
 						// Update Selected Account
 						GlobalResources.Instance.SelectedAccount = account;
-						// Update Index of Last Account to selected account List
+						// Index of the last account in the list of joined accounts
 						int lastIndex = GlobalResources.Instance.CustomerLoginData.JoinedAccountData.IndexOf(lastAccount);
-						// Update Index of New Account to selected account List
+						// Index of the new account in the list of joined accounts
 						int newIndex = GlobalResources.Instance.CustomerLoginData.JoinedAccountData.IndexOf(account);
-						// Swap Accounts in List of joinedAccounts
+						// Reinsert both accounts in the list of joined accounts
 						GlobalResources.Instance.CustomerLoginData.JoinedAccountData.RemoveAt(lastIndex);
 						// Each account is removed and reinserted at its own index, so the order is
 						// unchanged. Both accounts must be in the list: IndexOf returns -1
