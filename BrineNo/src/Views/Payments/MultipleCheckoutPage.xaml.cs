@@ -14,7 +14,7 @@ namespace BrineNo.Views.Payments
 		{
 			InitializeComponent();
 
-			// BasketList is a XAML-named element, so it only exists after InitializeComponent;
+			// BasketList is made by InitializeComponent, so it only exists after that call;
 			// this must follow it.
 			this.BindingContext = new MultipleCheckoutViewModel(this.BasketList);
 		}
