@@ -187,7 +187,7 @@ namespace BrineNo.ViewModels.Payments
 					}
 
 					// Neutral grey is the default, overridden only for overpaid or owing amounts.
-					this.AmountColor = Color.FromHex("#9F9F9F");
+					this.AmountColor = (Color)Application.Current.Resources["BrinenoGrey"];
 
 					if (!this.TripListItem.OnTrip)
 					{
