@@ -9,7 +9,7 @@ namespace BrineNo.ViewModels.Payments
 {
     public class QuickPayConfirmationViewModel : BaseViewModel
     {
-        private readonly QuickPayConfirmationView QuickPayConfirmationView;
+        private readonly QuickPayConfirmationView quickPayConfirmationView;
         /// <summary>
         /// When true, going to the basket also removes the page beneath the new basket page.
         /// </summary>
@@ -25,9 +25,9 @@ namespace BrineNo.ViewModels.Payments
             }
         }
 
-        public QuickPayConfirmationViewModel(QuickPayConfirmationView QuickPayConfirmationView, bool popStack)
+        public QuickPayConfirmationViewModel(QuickPayConfirmationView quickPayConfirmationView, bool popStack)
         {
-            this.QuickPayConfirmationView = QuickPayConfirmationView;
+            this.quickPayConfirmationView = quickPayConfirmationView;
             _popStack = popStack;
         }
 
@@ -36,7 +36,7 @@ namespace BrineNo.ViewModels.Payments
         
         private async Task CloseView()
         {
-            await QuickPayConfirmationView.HideView();
+            await quickPayConfirmationView.HideView();
         }
 
         /// <summary>
