@@ -193,7 +193,7 @@ namespace BrineNo.ViewModels.Payments
             }
         }
 
-        private ScrollView ScrollView;
+        private ScrollView scrollView;
         private double scrollY;
 
         private bool processingBatchRequest;
@@ -215,7 +215,7 @@ namespace BrineNo.ViewModels.Payments
             Weeks = new ObservableCollection<PurseCalendarWeekRow>();
 
             KeyView = keyView;
-            ScrollView = scrollView;
+            this.scrollView = scrollView;
 
             // This must come after Weeks is initialised, because the CopiedWeek setter rebuilds
             // Weeks.
@@ -305,7 +305,7 @@ namespace BrineNo.ViewModels.Payments
                     {
                         // This uses the scrollY that was saved before ordering or pasting. It is
                         // not awaited, so IsBusy may be cleared before scrolling finishes.
-                        ScrollView.ScrollToAsync(ScrollView.ScrollX, scrollY, false);
+                        scrollView.ScrollToAsync(scrollView.ScrollX, scrollY, false);
                     }
 
                 });
@@ -403,7 +403,7 @@ namespace BrineNo.ViewModels.Payments
                 ProcessingBatchRequest = true;
                 IsFailedConnectionPopUpVisible = false;
 
-                scrollY = ScrollView.ScrollY;
+                scrollY = scrollView.ScrollY;
                 List<SessionCodeRequest> sessionBatchRequests = new List<SessionCodeRequest>();
 
                 //format a checking list to see who gets the codes pasted in
@@ -498,7 +498,7 @@ namespace BrineNo.ViewModels.Payments
 
                 // The scroll offset was saved before the request because rebuilding Weeks resets
                 // the scroll view.
-                await ScrollView.ScrollToAsync(ScrollView.ScrollX, scrollY, false);
+                await scrollView.ScrollToAsync(scrollView.ScrollX, scrollY, false);
 
                 if(errorMessage != null)
                 {
@@ -525,7 +525,7 @@ namespace BrineNo.ViewModels.Payments
                 IsBusy = true;
                 // The scroll offset is saved so processCalendarUpdate can restore it when the
                 // choice page reports a result.
-                scrollY = ScrollView.ScrollY;
+                scrollY = scrollView.ScrollY;
                 // IsBusy stays true only until the page is pushed, not until the choice page
                 // closes. During that time the command's CanExecute is false.
                 await ((RootMasterDetailPage)Xamarin.Forms.Application.Current.MainPage).Detail.Navigation.PushAsync(new PurseCalendarSessionChoicePage(siteId, siteCustomerId, accountId, selectedDate.Month, selectedDate.Year, purseId, purseName, request));
@@ -568,7 +568,7 @@ namespace BrineNo.ViewModels.Payments
                 // is rebuilt to force the UI to rebind.
                 Weeks = new ObservableCollection<PurseCalendarWeekRow>(Weeks);
 
-                ScrollView.ScrollToAsync(ScrollView.ScrollX, scrollY, false);
+                scrollView.ScrollToAsync(scrollView.ScrollX, scrollY, false);
             });
         }
 
