@@ -83,7 +83,7 @@ namespace BrineNo.ViewModels.Payments
 
             // safely call http request to server
             await Utility.SafeHttpSender.SafeCallHttpFunction(DoLoadReceipt,
-                HandleRequestFailure, HandleRequestException, () => NoHttpConnection(true),
+                HandleRequestFailure, HandleRequestException, () => ShowReceiptError(true),
                 () => IsBusy = false);
         }
 
@@ -91,7 +91,7 @@ namespace BrineNo.ViewModels.Payments
         /// Every failure path shows the same receipt error screen; only whether retry is offered
         /// differs.
         /// </summary>
-        private void NoHttpConnection(bool retryEnabled = true)
+        private void ShowReceiptError(bool retryEnabled = true)
         {
             // set receipt error message            
             TapToRefreshAvailable = true;
@@ -101,7 +101,7 @@ namespace BrineNo.ViewModels.Payments
 
         public void HandleRequestFailure(HttpCodeException e)
         {
-            NoHttpConnection(e.ShouldRetry);
+            ShowReceiptError(e.ShouldRetry);
         }
 
         private void HandleRequestException(System.Exception e)
@@ -109,8 +109,8 @@ namespace BrineNo.ViewModels.Payments
             // track error
             Crashes.TrackError(e);
 
-            // no http connection
-            NoHttpConnection();
+            // show the receipt error
+            ShowReceiptError();
         }
 
         /// <summary>
