@@ -171,7 +171,7 @@ namespace BrineNo.ViewModels.Payments
             var siteBasketGroupList = new List<SiteSubBasketGroup>();
             // Each site ID must have an entry in GlobalResources.Instance.SiteInfo, otherwise the
             // lookup below throws.
-            foreach (var kvp in subBasketGroups.GroupBy(sbg => sbg.SiteID).ToDictionary(index => index.Key, index => index.ToList()))
+            foreach (var kvp in subBasketGroups.GroupBy(sbg => sbg.SiteID).ToDictionary(siteGroup => siteGroup.Key, siteGroup => siteGroup.ToList()))
             {
                 siteBasketGroupList.Add(
                     new SiteSubBasketGroup
@@ -207,16 +207,16 @@ namespace BrineNo.ViewModels.Payments
                 }
             }
 
-            var sbg = basketGroupDict.Values.ToList();
-            foreach (var subbasket in sbg)
+            var basketGroups = basketGroupDict.Values.ToList();
+            foreach (var subbasket in basketGroups)
             {
                 // Items are ordered by lower-cased name so that case does not affect the display
                 // order.
                 subbasket.ItemDetails =
-                    subbasket.ItemDetails.OrderBy(id => id.Name.ToLower()).ToList();
+                    subbasket.ItemDetails.OrderBy(item => item.Name.ToLower()).ToList();
             }
 
-            return sbg;
+            return basketGroups;
         }
     }
 }
