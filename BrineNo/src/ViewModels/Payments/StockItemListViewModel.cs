@@ -32,8 +32,8 @@ namespace BrineNo.ViewModels.Payments
 			this.RefreshCommand = new Command(async () => await this.LoadMoreItems(), () => !this.IsBusy);
 			this.TapToRefreshViewCommand = new Command(async () => await this.LoadMoreItems(), () => this.RetryEnabled);
 			this.OpenStockItemDetailsCommand = new Command(
-				async (pd) => await this.OpenStockItemDetailsAsync(pd),
-				(pd) => !this.IsBusy);
+				async (product) => await this.OpenStockItemDetailsAsync(product),
+				(product) => !this.IsBusy);
 		}
 
 		/// <summary>
