@@ -254,26 +254,26 @@ namespace BrineNo.ViewModels.Payments
                     int basketBankId = GlobalResources.Instance.SiteLinks.FirstOrDefault(sl => sl.Item1 == _basketGroup.SiteID).Item2;
                     var savedCardDetails = await PayAgreementService.GetSavedCardDetailsAsync(_basketGroup.SiteID, basketBankId, _paymentProcessorType);
 
-                    var savedCards = new ListViewGrouping<SavedCardDetails>(string.Empty, false, false);
+                    var newCardGroup = new ListViewGrouping<SavedCardDetails>(string.Empty, false, false);
                     // The placeholder for a new card starts selected, so a selection exists once
                     // loading succeeds.
-                    savedCards.Add(new SavedCardDetails() { CustomerRef = string.Empty, PayAgreementID = -1, IsSelected = true });
+                    newCardGroup.Add(new SavedCardDetails() { CustomerRef = string.Empty, PayAgreementID = -1, IsSelected = true });
 
                     var existingCards = new ListViewGrouping<SavedCardDetails>(Messages.FuturePaySavedCardAgreementSavedCards, true, false);
-                    foreach (var sc in savedCardDetails)
+                    foreach (var card in savedCardDetails)
                     {
                         // Only cards for this basket's bank account are offered. VMS cards with no
                         // bank account (-1) are also kept.
-                        if (sc.BankAccountID == _basketGroup.BankAccountID.Value ||
-                            (sc.BankAccountID == -1 && _paymentProcessorType == PaymentProcessorType.VMS))
+                        if (card.BankAccountID == _basketGroup.BankAccountID.Value ||
+                            (card.BankAccountID == -1 && _paymentProcessorType == PaymentProcessorType.VMS))
                         {
-                            existingCards.Add(sc);
+                            existingCards.Add(card);
                         }
                     }
 
                     SavedCardDetails = new List<ListViewGrouping<SavedCardDetails>>
                     {
-                        savedCards, existingCards
+                        newCardGroup, existingCards
                     };
                 }
                 else
