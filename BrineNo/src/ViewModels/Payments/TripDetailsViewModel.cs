@@ -160,9 +160,9 @@ namespace BrineNo.ViewModels.Payments
                 TripDetails = await TripService.GetTripDetailsAsync(Trip.ItemID);
 
                 // A second successful load on the same instance overwrites the stored values.
-                foreach (TripCheckBox tcb in TripDetails.CheckBoxes)
+                foreach (TripCheckBox checkBox in TripDetails.CheckBoxes)
                 {
-                    _tripCheckBoxValues[tcb.CheckBoxId] = tcb.Checked;
+                    _tripCheckBoxValues[checkBox.CheckBoxId] = checkBox.Checked;
                 }
 
                 DoneInitialLoad = true;
@@ -196,28 +196,28 @@ namespace BrineNo.ViewModels.Payments
         /// </summary>
         async Task DoUpdateTripCheckBoxValue(object param)
         {
-            TripCheckBox tcb = param as TripCheckBox;
+            TripCheckBox checkBox = param as TripCheckBox;
 
-            if (tcb == null)
+            if (checkBox == null)
             {
                 return;
             }
 
             // The indexer throws if the id was not stored by LoadTripDetails.
-            bool oldValue = _tripCheckBoxValues[tcb.CheckBoxId];
+            bool oldValue = _tripCheckBoxValues[checkBox.CheckBoxId];
             // When the switch value already matches the stored one nothing is sent, so binding
             // echoes do not trigger a server call.
-            if (oldValue == tcb.Toggled)
+            if (oldValue == checkBox.Toggled)
             {
                 return;
             }
 
-            TripCheckBox masterCheckbox = TripDetails.CheckBoxes.FirstOrDefault<TripCheckBox>(cb => (cb.CheckBoxId == tcb.CheckBoxId));
+            TripCheckBox masterCheckbox = TripDetails.CheckBoxes.FirstOrDefault<TripCheckBox>(cb => (cb.CheckBoxId == checkBox.CheckBoxId));
 
             IsBusy = true;
             // A retry passes a copy holding the wanted value, while the live box was reverted. Set
             // once busy, so the switch's own change does not run this command again.
-            masterCheckbox.Toggled = tcb.Toggled;
+            masterCheckbox.Toggled = checkBox.Toggled;
             IsRetryVisible = false;
             // ControlsEnabled depends on IsBusy, so it is raised by hand to disable the checkboxes
             // while the request runs.
@@ -269,11 +269,11 @@ namespace BrineNo.ViewModels.Payments
             // checkbox does not alter what is retried.
             RetryPopupCommand = new Command<TripCheckBox>(async (TripCheckBox c) => await DoUpdateTripCheckBoxValue(c));
 
-            TripCheckBox tcb = param as TripCheckBox;
+            TripCheckBox checkBox = param as TripCheckBox;
             RetryPopupCommandParameter = new TripCheckBox()
             {
-                Toggled = tcb.Toggled,
-                CheckBoxId = tcb.CheckBoxId
+                Toggled = checkBox.Toggled,
+                CheckBoxId = checkBox.CheckBoxId
             };
         }
 
