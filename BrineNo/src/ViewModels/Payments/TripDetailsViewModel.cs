@@ -212,7 +212,7 @@ namespace BrineNo.ViewModels.Payments
                 return;
             }
 
-            TripCheckBox masterCheckbox = TripDetails.CheckBoxes.FirstOrDefault<TripCheckBox>(cb => (cb.CheckBoxId == checkBox.CheckBoxId));
+            TripCheckBox masterCheckbox = TripDetails.CheckBoxes.FirstOrDefault(cb => (cb.CheckBoxId == checkBox.CheckBoxId));
 
             IsBusy = true;
             // A retry passes a copy holding the wanted value, while the live box was reverted. Set
@@ -340,7 +340,7 @@ namespace BrineNo.ViewModels.Payments
 
                     if (calendars != null && calendars.Count > 0)
                     {
-                        var editableCalendars = calendars.Where(c => (c.CanEditEvents)).ToList<Plugin.Calendars.Abstractions.Calendar>();
+                        var editableCalendars = calendars.Where(c => (c.CanEditEvents)).ToList();
 
                         Plugin.Calendars.Abstractions.Calendar toUseCal;
 
@@ -349,7 +349,7 @@ namespace BrineNo.ViewModels.Payments
                         if (editableCalendars.Count > 1)
                         {
                             var selected = await Application.Current.MainPage.DisplayActionSheet(Messages.CalendarSelectHeading, Messages.MiscCancel, null,
-                                editableCalendars.Select<Plugin.Calendars.Abstractions.Calendar, string>(c => (c.Name)).ToArray<string>());
+                                editableCalendars.Select(c => (c.Name)).ToArray());
 
                             if (selected == null || selected.Equals(Messages.MiscCancel))
                             {
@@ -358,7 +358,7 @@ namespace BrineNo.ViewModels.Payments
 
                             // Calendars are matched by name, so two calendars with the same name
                             // resolve to the first.
-                            toUseCal = editableCalendars.FirstOrDefault<Plugin.Calendars.Abstractions.Calendar>(c => c.Name.Equals(selected));
+                            toUseCal = editableCalendars.FirstOrDefault(c => c.Name.Equals(selected));
                         }
                         else
                         {
