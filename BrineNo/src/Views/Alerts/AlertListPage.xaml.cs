@@ -9,12 +9,12 @@ namespace BrineNo.Views.Alerts
         /// <summary>
         /// A null status passes through unchanged to the view model.
         /// </summary>
-        public AlertListPage(AlertMessageStatus? AlertStatus = null)
+        public AlertListPage(AlertMessageStatus? alertStatus = null)
         {
             // InitializeComponent must run before BindingContext is set so the XAML bindings
             // attach to this view model.
             InitializeComponent();
-            BindingContext = new AlertListViewModel(AlertStatus);
+            BindingContext = new AlertListViewModel(alertStatus);
         }
     }
 }
