@@ -112,7 +112,7 @@ namespace BrineNo.Views.ParentsEvening
             // The custom MultiBinding is a markup extension, so building it in code needs a
             // service provider that names the target. SlotTargetProvider supplies the tap
             // recognizer and its CommandParameter property for that.
-            var parameterBinding = ((IMarkupExtension<Binding>)slotBinding).ProvideValue(
+            var parameterBinding = slotBinding.ProvideValue(
                 new SlotTargetProvider(tap, TapGestureRecognizer.CommandParameterProperty));
             tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, parameterBinding);
             frame.GestureRecognizers.Add(tap);
