@@ -58,7 +58,7 @@ namespace BrineNo.Views.Settings
         }
 
         public static readonly BindableProperty ManualLinkAccountViewProperty =
-            BindableProperty.Create("LinkAccountView", typeof(ManualLinkAccountView), typeof(ManualLinkAccountView), null, BindingMode.TwoWay);
+            BindableProperty.Create("ManualLinkAccountView", typeof(ManualLinkAccountView), typeof(ManualLinkAccountView), null, BindingMode.TwoWay);
 
         public ManualLinkAccountView ManualLinkAccountView
         {
