@@ -1,5 +1,3 @@
-using System.CodeDom.Compiler;
-
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -14,7 +12,7 @@ namespace BrineNo.Views.Base
         {
             InitializeComponent();
 
-            Title      = pageTitle;
+            Title = pageTitle;
             // The XAML's web view binds its Source to Url on this context.
             BindingContext = new GenericWebViewViewModel(url);
         }
