@@ -28,7 +28,7 @@ namespace BrineNo.Views.Base
 		{
 			// The title entry keeps its Completed handler after its row is removed from the
 			// section; Cleanup still detaches it.
-			TableSectionName.Remove(TitleViewCell);
+			NameAndAddressSection.Remove(TitleViewCell);
 		}
 
 		private void OnTitleCompleted(object sender, EventArgs e)
