@@ -34,7 +34,7 @@ namespace BrineNo.Resources
         public const string AWS_REGISTRATION_TOKEN = "AWSRegistrationToken";
 
         /// <summary>
-        ///     Messaging centre tag for when the user chooses an account.
+        ///     Persisted storage for the account (and site) the user last chose.
         /// </summary>
         public const string SELECTED_ACCOUNT_PROPERTY = "SelectedAccount";
 
@@ -84,7 +84,7 @@ namespace BrineNo.Resources
         public const string TRIP_PLACE_SECURED = "TripPlaceSecured";
 
         /// <summary>
-        /// Used to inform subscribers that the Trip Calendar Events has changed.
+        /// Persisted storage for the calendar events saved for trips.
         /// </summary>
         public const string TRIP_CALENDAR_EVENTS_PROPERTY = "TripCalendarEvents";
 
