@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 namespace BrineNo.Models.Payments
 {
     /// <summary>
-    /// Implicit values 0 to 4; new members belong at the end so existing numbers stay the same.
+    /// Implicit values 0 to 5; new members belong at the end so existing numbers stay the same.
     /// </summary>
     public enum TransactionStatus
     {
