@@ -10,13 +10,13 @@ namespace BrineNo.Utility
     /// - offline: failedConnectionFn, and the call is not made;
     /// - HttpCodeException: handlerFn;
     /// - any other exception: exceptionFn;
-    /// - always, last: noInternetFn (callers use it as a final step, e.g. to clear IsBusy).
+    /// - always, last: finallyFn (callers use it as a final step, e.g. to clear IsBusy).
     /// On any failure the result is default(T).
     /// </summary>
     public static class SafeHttpSender
     {
         public static async Task<T> SafeCallHttpFunction<T>(Func<Task<T>> doHttpRequestAction, Action<HttpCodeException> handlerFn,
-            Action<Exception> exceptionFn, Action failedConnectionFn, Action noInternetFn)
+            Action<Exception> exceptionFn, Action failedConnectionFn, Action finallyFn)
         {
             try
             {
@@ -38,20 +38,20 @@ namespace BrineNo.Utility
             }
             finally
             {
-                noInternetFn();
+                finallyFn();
             }
 
             return default(T);
         }
 
         public static async Task SafeCallHttpFunction(Func<Task> doHttpRequestAction, Action<HttpCodeException> handlerFn,
-            Action<Exception> exceptionFn, Action failedConnectionFn, Action noInternetFn)
+            Action<Exception> exceptionFn, Action failedConnectionFn, Action finallyFn)
         {
             await SafeCallHttpFunction<object>(async () =>
             {
                 await doHttpRequestAction();
                 return null;
-            }, handlerFn, exceptionFn, failedConnectionFn, noInternetFn);
+            }, handlerFn, exceptionFn, failedConnectionFn, finallyFn);
         }
     }
 }

@@ -283,7 +283,7 @@ namespace BrineNo.ViewModels.Payments
                 handlerFn: HandleHttpCallFailure,
                 exceptionFn: HandleCallException,
                 failedConnectionFn: HandleFailedConnectivity,
-                noInternetFn: () => { return; });
+                finallyFn: () => { return; });
 
             if (calendar != null)
             {
@@ -449,7 +449,7 @@ namespace BrineNo.ViewModels.Payments
                         handlerFn: (HttpCodeException httpCodeException) => { errorMessage = Messages.PurseCalendarPasteError; },
                         exceptionFn: (Exception exception) => { Crashes.TrackError(exception); },
                         failedConnectionFn: () => { IsFailedConnectionPopUpVisible = true; },
-                        noInternetFn: () => { return; });
+                        finallyFn: () => { return; });
 
                     if (response != null)
                     {
