@@ -303,7 +303,7 @@ namespace BrineNo.Phone
 
         public void OpenFile(string filePath) => host.Note("opened file " + filePath);
 
-        public void OpenFile(long filePath) => host.Note("opened download " + filePath);
+        public void OpenFile(long downloadId) => host.Note("opened download " + downloadId);
 
         public void OpenFile(DownloadEventArgs eventArgs) => OpenFile(eventArgs.FilePath);
     }

@@ -6,7 +6,7 @@ namespace BrineNo.Interfaces
     public interface IOpenFile
     {
         void OpenFile(string filePath);
-        void OpenFile(long filePath);
+        void OpenFile(long downloadId);
         void OpenFile(DownloadEventArgs eventArgs);
     }
 }
