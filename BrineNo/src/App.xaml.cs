@@ -248,8 +248,8 @@ namespace BrineNo
             {
                 await SafeHttpSender.SafeCallHttpFunction(async () =>
                 {
-                    // The device type falls back to 1 when none was stored.
-                    await UserService.StoreAwsTokenAsync(GlobalResources.Instance.Username, device, Preferences.Get(AppConstants.AWS_REGISTRATION_TOKEN, string.Empty), (MobileDeviceType)Preferences.Get(AppConstants.DEVICE_TYPE, 1));
+                    // The device type falls back to Android when none was stored.
+                    await UserService.StoreAwsTokenAsync(GlobalResources.Instance.Username, device, Preferences.Get(AppConstants.AWS_REGISTRATION_TOKEN, string.Empty), (MobileDeviceType)Preferences.Get(AppConstants.DEVICE_TYPE, (int)MobileDeviceType.Android));
                 }, HandleRequestHttpFailure, HandleRequestException, () => { }, () => { });
             }
         }
