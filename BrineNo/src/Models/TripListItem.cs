@@ -90,11 +90,10 @@ namespace BrineNo.Models
         public bool DatesMatch => StartDate.Date == EndDate.Date;
 
         /// <summary>
-        /// Despite its name, callers treat true as "hide the action": it is true when the trip
-        /// cannot be joined by this account, because it is full or closed and the account holds
-        /// no place on it.
+        /// True when the trip cannot be joined by this account, because it is full or closed and
+        /// the account holds no place on it; callers then hide the action.
         /// </summary>
-        public bool IsAvailable()
+        public bool CannotBeJoined()
         {
             return Unavailable && !OnTrip;
         }

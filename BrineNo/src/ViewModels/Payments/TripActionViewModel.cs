@@ -152,31 +152,31 @@ namespace BrineNo.ViewModels.Payments
 					this.ShowSecurePlace = this.ShowGiveConsent = this.ShowMakePayment = this.ShowPlaceSecured = this.ShowCompleteForm = this.ShowFormExpired = false;
 
 					// Each branch below matches exactly one available action and uses the
-					// two-option layout, hiding that action when the trip IsAvailable; for example
-					// payment alone with IsAvailable true shows no payment button.
+					// two-option layout, hiding that action when the trip CannotBeJoined; for example
+					// payment alone with CannotBeJoined true shows no payment button.
 					if (!this.TripListItem.CanMakeQuickActionSecurePlace() && !this.TripListItem.CanMakeQuickActionGiveConsent() && !this.TripListItem.CanMakeQuickActionCompleteForm() && this.TripListItem.CanMakeQuickActionPayment() && !this.TripListItem.ShowQuickActionPlaceSecured())
 					{
 						this.DisplayTwoOptionsTripActionView = true;
-						this.ShowMakePayment = !this.TripListItem.IsAvailable();
+						this.ShowMakePayment = !this.TripListItem.CannotBeJoined();
 					}
 					else if (!this.TripListItem.CanMakeQuickActionSecurePlace() && (this.TripListItem.CanMakeQuickActionGiveConsent() || this.TripListItem.CanMakeQuickActionCompleteForm()) && (!this.TripListItem.CanMakeQuickActionPayment() && !this.TripListItem.ShowQuickActionPlaceSecured()))
 					{
 						this.DisplayTwoOptionsTripActionView = true;
-						this.ShowGiveConsent = this.TripListItem.CanMakeQuickActionGiveConsent() && !this.TripListItem.IsAvailable();
-						this.ShowCompleteForm = this.TripListItem.CanMakeQuickActionCompleteForm() && !this.TripListItem.IsAvailable();
+						this.ShowGiveConsent = this.TripListItem.CanMakeQuickActionGiveConsent() && !this.TripListItem.CannotBeJoined();
+						this.ShowCompleteForm = this.TripListItem.CanMakeQuickActionCompleteForm() && !this.TripListItem.CannotBeJoined();
 					}
 					else if (!this.TripListItem.CanMakeQuickActionSecurePlace() && !this.TripListItem.CanMakeQuickActionGiveConsent() && !this.TripListItem.CanMakeQuickActionCompleteForm() && !this.TripListItem.CanMakeQuickActionPayment() && this.TripListItem.ShowQuickActionPlaceSecured())
 					{
 						this.DisplayTwoOptionsTripActionView = true;
 						// An expired form replaces the place-secured indicator, so at most one of
 						// the two is shown.
-						this.ShowPlaceSecured = !this.TripListItem.IsAvailable() && !this.TripListItem.FormExpired;
+						this.ShowPlaceSecured = !this.TripListItem.CannotBeJoined() && !this.TripListItem.FormExpired;
 						this.ShowFormExpired = this.TripListItem.FormExpired;
 					}
 					else if (this.TripListItem.CanMakeQuickActionSecurePlace() && !this.TripListItem.CanMakeQuickActionGiveConsent() && !this.TripListItem.CanMakeQuickActionCompleteForm() && !this.TripListItem.CanMakeQuickActionPayment() && !this.TripListItem.ShowQuickActionPlaceSecured())
 					{
 						this.DisplayTwoOptionsTripActionView = true;
-						this.ShowSecurePlace = !this.TripListItem.IsAvailable();
+						this.ShowSecurePlace = !this.TripListItem.CannotBeJoined();
 					}
 					else
 					{
