@@ -99,12 +99,12 @@ namespace BrineNo.Utility
 
         void HandleTextChanged(object sender, TextChangedEventArgs e)
         {
-            var CompareToStr = CompareToEntry.Text;
-            var EntryStr = e.NewTextValue;
+            var compareToText = CompareToEntry.Text;
+            var entryText = e.NewTextValue;
 
             // The comparison is ordinal and case-sensitive. Two empty fields count as not
             // matching.
-            IsValid = !String.IsNullOrEmpty(CompareToStr) && CompareToStr.Equals(EntryStr);
+            IsValid = !String.IsNullOrEmpty(compareToText) && compareToText.Equals(entryText);
 
             //If the Entry is valid the text will be black, if not the text will be red
             thisEntry.TextColor = IsValid ? Color.Default : Color.Red;
@@ -115,18 +115,18 @@ namespace BrineNo.Utility
         {
             // Here the sender is the compared Entry, so typing in either field re-runs the same
             // check.
-            var CompareToStr = (sender as Entry).Text;
+            var compareToText = (sender as Entry).Text;
 
-            IsValid = !String.IsNullOrEmpty(CompareToStr) && CompareToStr.Equals(thisEntry.Text);
+            IsValid = !String.IsNullOrEmpty(compareToText) && compareToText.Equals(thisEntry.Text);
 
             //If the Entry is valid the text will be black, if not the text will be red
             thisEntry.TextColor = IsValid ? Color.Default : Color.Red;
             SetMessageTextAndColour(IsValid);
         }
 
-        void SetMessageTextAndColour(bool EmailsMatch)
+        void SetMessageTextAndColour(bool emailsMatch)
         {
-            if (EmailsMatch)
+            if (emailsMatch)
             {
                 Message = Messages.RegisterPageEmailsMatch;
                 MessageColour = "Green";
