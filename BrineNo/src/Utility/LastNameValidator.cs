@@ -60,11 +60,11 @@ namespace BrineNo.Utility
         }
 
         /// <summary>
-        /// The parameter hides the IsValid property, so this method only reads the value passed in.
+        /// Reads only the value passed in, not the IsValid property.
         /// </summary>
-        void SetMessageTextAndColour(bool IsValid)
+        void SetMessageTextAndColour(bool isValid)
         {
-            if (IsValid)
+            if (isValid)
             {
                 Message = Messages.RegisterPageLastNameValid;
                 MessageColour = "Green";
