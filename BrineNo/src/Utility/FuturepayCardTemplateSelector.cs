@@ -25,7 +25,7 @@ namespace BrineNo.Utility
         /// </summary>
         /// <returns>The required template for the card type.</returns>
         /// <param name="item">The card item.</param>
-        /// <param name="container">The container buying the template.</param>
+        /// <param name="container">The container using the template.</param>
         protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
         {
             // The item must be a SavedCardDetails or the cast throws. A positive PayAgreementID
