@@ -11,7 +11,7 @@ namespace BrineNo.Interfaces
     public interface IHandleRequestFailure
     {
         /// <summary>
-        /// Handles network connection failure.
+        /// Handles a request the server answered with an error status.
         /// </summary>
         /// <param name="e">Http code exception.</param>
         /// <param name="retryFunction">Retry function to call after errors handled.</param>
