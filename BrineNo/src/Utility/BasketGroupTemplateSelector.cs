@@ -13,8 +13,8 @@ namespace BrineNo.Utility
         protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
         {
             // Assumes every item is a SubBasketGroup. Any other item throws on the status read.
-            var basketItem = item as SubBasketGroup;
-            var status = (SubBasketGroup.Status)basketItem.StatusID;
+            var basketGroup = item as SubBasketGroup;
+            var status = (SubBasketGroup.Status)basketGroup.StatusID;
 
             // Complete and failed statuses take priority. Any other status is pending if actioned,
             // otherwise incomplete.
@@ -26,7 +26,7 @@ namespace BrineNo.Utility
             {
                 return FailedTemplate;
             }
-            else if (basketItem.Actioned)
+            else if (basketGroup.Actioned)
             {
                 return PendingTemplate;
             }
