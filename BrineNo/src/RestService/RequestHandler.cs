@@ -31,9 +31,9 @@ namespace BrineNo.RestService
 
         private static string overrideFullServerLocation = null;
 
-        public static void setOverrideFullServerLocation(string s)
+        public static void setOverrideFullServerLocation(string serverLocation)
         {
-            overrideFullServerLocation = s;
+            overrideFullServerLocation = serverLocation;
         }
 
         public static string GetServerLocationURL()
@@ -165,9 +165,9 @@ namespace BrineNo.RestService
                         //Extract Response header value - rememberMeKey
                         if (response.Headers.Contains("rememberMeKey"))
                         {
-                            var responseContent = response.Headers.GetValues("rememberMeKey").GetEnumerator();
-                            responseContent.MoveNext();
-                            rememberMeKey = responseContent.Current;
+                            var rememberMeKeyValues = response.Headers.GetValues("rememberMeKey").GetEnumerator();
+                            rememberMeKeyValues.MoveNext();
+                            rememberMeKey = rememberMeKeyValues.Current;
                         }
 
                         client.Dispose();
@@ -187,7 +187,7 @@ namespace BrineNo.RestService
             return SendRequestAsync<T>(url, requestData, requestType);
         }
 
-        private async Task<T> HandleResponseCode<T>(string requestPathUrl, Object requestObject, RequestType rqtType, string requestAcceptHeader, bool ignore401, bool throwUndefinedErrors, HttpRequestMessage request, HttpResponseMessage response, bool usedRememberMeKey, bool isAnon)
+        private async Task<T> HandleResponseCode<T>(string requestPathUrl, Object requestObject, RequestType requestType, string requestAcceptHeader, bool ignore401, bool throwUndefinedErrors, HttpRequestMessage request, HttpResponseMessage response, bool usedRememberMeKey, bool isAnon)
         {
             string responseString = await response.Content.ReadAsStringAsync();
 
@@ -203,8 +203,8 @@ namespace BrineNo.RestService
                     Device.BeginInvokeOnMainThread(async () =>
                     {
                         await Application.Current.MainPage.DisplayAlert(Messages.UpgradeTitle, Messages.UpgradeText, Messages.MiscOk);
-                        var AppId= DependencyService.Get<IAppVersionAndBuildNumber>().GetAppId();
-                        Plugin.StoreReview.CrossStoreReview.Current.OpenStoreListing(AppId);
+                        var appId = DependencyService.Get<IAppVersionAndBuildNumber>().GetAppId();
+                        Plugin.StoreReview.CrossStoreReview.Current.OpenStoreListing(appId);
                     });
                     break;
 
@@ -213,7 +213,7 @@ namespace BrineNo.RestService
                     if (!ignore401 && usedRememberMeKey && account != null)
                     {
                         //The devices RememberMe key is no longer valid - User stored credentials to login again
-                        return await SendRequestAsync<T>(requestPathUrl, requestObject, rqtType, account.Username, account.Properties[AppConstants.STORAGE_PASSWORD], requestAcceptHeader, true, ignore401, throwUndefinedErrors, isAnon);
+                        return await SendRequestAsync<T>(requestPathUrl, requestObject, requestType, account.Username, account.Properties[AppConstants.STORAGE_PASSWORD], requestAcceptHeader, true, ignore401, throwUndefinedErrors, isAnon);
                     }
                     else if (!ignore401)
                     {
@@ -342,13 +342,13 @@ namespace BrineNo.RestService
             string username = account?.Username;
             string password = account?.Properties[AppConstants.STORAGE_PASSWORD];
 
-            LoginRequest r = new LoginRequest
+            LoginRequest loginRequest = new LoginRequest
             {
                 Username = username,
                 Password = password
             };
 
-            return await SendRequestAsync<AccessRefreshTokenResponse>(@"/GatewayWebapp/data/auth/token", r, RequestHandler.RequestType.POST);
+            return await SendRequestAsync<AccessRefreshTokenResponse>(@"/GatewayWebapp/data/auth/token", loginRequest, RequestHandler.RequestType.POST);
         }
     }
 }
