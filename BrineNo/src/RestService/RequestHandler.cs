@@ -44,9 +44,7 @@ namespace BrineNo.RestService
                 return overrideFullServerLocation;
             }
             else
-          return
-        defaultProtocol +
-        defaultServerLocation;
+                return defaultProtocol + defaultServerLocation;
         }
 
         /// <summary>
@@ -117,12 +115,12 @@ namespace BrineNo.RestService
                             }
                             client.DefaultRequestHeaders.Add("Authorization", GenerateBasicAuthData(username, password));
                             client.DefaultRequestHeaders.Add("rememberMe", "true");
- }
+                        }
                         else
                         {
                             client.DefaultRequestHeaders.Add("rememberMeKey", rememberMeKey);
                             usedRememberMeKey = true;
-  }
+                        }
                     }
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     client.DefaultRequestHeaders.Add("Accept-Encoding", "gzip,deflate");
@@ -130,7 +128,7 @@ namespace BrineNo.RestService
                     {
                         client.DefaultRequestHeaders.Add("User-Agent", $"BRINENO/{AppInfo.Version}" + " (" + Device.RuntimePlatform + ")");
                     }
-  
+
                     using (var request = new HttpRequestMessage
                     {
                         RequestUri = requestUri,

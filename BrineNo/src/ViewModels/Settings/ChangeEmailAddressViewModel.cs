@@ -164,8 +164,8 @@ namespace BrineNo.ViewModels.Settings
 
                 if (changed)
                 {
-                // We need to re-authenticate the user to refresh data using the new email.
-                try
+                    // We need to re-authenticate the user to refresh data using the new email.
+                    try
                     {
                         var loginResponse = await UserService.TryLoginAsync(NewEmail, CurrentPassword);
 

@@ -60,7 +60,9 @@ namespace BrineNo.ViewModels.Settings
         /// </summary>
         private async Task DoLoadJoinedAccountDataAsync()
         {
-            if (!GlobalResources.Instance.IsConnected) {IsFailedConnectionPopUpVisible = true;
+            if (!GlobalResources.Instance.IsConnected)
+            {
+                IsFailedConnectionPopUpVisible = true;
                 return;
             }
 
@@ -109,7 +111,9 @@ namespace BrineNo.ViewModels.Settings
                 Messages.LinkedAccountsPageUnlinkDialogCancel
             );
 
-            if (!GlobalResources.Instance.IsConnected) {IsFailedConnectionPopUpVisible = true;
+            if (!GlobalResources.Instance.IsConnected)
+            {
+                IsFailedConnectionPopUpVisible = true;
                 return;
             }
 
