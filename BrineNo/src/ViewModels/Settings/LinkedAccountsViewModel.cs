@@ -39,8 +39,8 @@ namespace BrineNo.ViewModels.Settings
             );
 
             UnlinkAccountCommand = new Command<object>(
-                async jad => await DoUnlinkAccount(jad),
-                jad => !IsBusy
+                async account => await DoUnlinkAccount(account),
+                account => !IsBusy
                 );
         }
 
