@@ -43,8 +43,8 @@ namespace BrineNo.ViewModels.Settings.PayAgreements
             );
 
             OpenPayAgreementDetailsCommand = new Command<object>(
-                async rpd => await OpenPayAgreementDetailsAsync(rpd as RecurringPaymentDetails),
-                rpd => !IsBusy
+                async recurringPayment => await OpenPayAgreementDetailsAsync(recurringPayment as RecurringPaymentDetails),
+                recurringPayment => !IsBusy
             );
 
             RetryPopupCommand = new Command(
@@ -116,9 +116,9 @@ namespace BrineNo.ViewModels.Settings.PayAgreements
             // one change instead of one per item.
             var recurringPayments = new ObservableCollection<RecurringPaymentDetails>();
             // Throws if the service returns null; that goes to HandleRequestException.
-            foreach (var r in result)
+            foreach (var recurringPayment in result)
             {
-                recurringPayments.Add(r);
+                recurringPayments.Add(recurringPayment);
             }
             RecurringPaymentDetails = recurringPayments;
 
