@@ -7,8 +7,6 @@ using BrineNo.Models.Payments;
 using BrineNo.Models.User;
 using BrineNo.Resources;
 
-using Xamarin.Forms.Internals;
-
 namespace BrineNo.RestService
 {
     public static class TripService
@@ -57,7 +55,7 @@ namespace BrineNo.RestService
             {
                 foreach (Group<TripListItem> group in tripListItemsGroup)
                 {
-                    ((IEnumerable<TripListItem>)group.ItemDetails).ForEach(tripItems.Add);
+                    group.ItemDetails.ForEach(tripItems.Add);
                 }
             }
 
