@@ -224,14 +224,14 @@ namespace BrineNo.ViewModels.ParentsEvening
                 {
                     case 1:
                         MessagingCenter.Send(this, AppConstants.PARENTS_EVENING_REQUEST_COMPLETED);
-                        await ReturnToSchedule();
+                        await ReturnToMeetingGrid();
                         break;
 
                     case 2:
                         HandleGenericFailureSubmittingRequest();
                         break;
 
-                    // A clash still reports completion so the schedule reloads, and the alert is
+                    // A clash still reports completion so the meeting grid reloads, and the alert is
                     // awaited on the main thread before navigating back so the parent sees why the
                     // request did not go through.
                     case 3:
@@ -239,7 +239,7 @@ namespace BrineNo.ViewModels.ParentsEvening
                         Device.BeginInvokeOnMainThread(async () =>
                         {
                             await Application.Current.MainPage.DisplayAlert("", Messages.ParentsEveningRequestConflictError, Messages.AlertOK);
-                            await ReturnToSchedule();
+                            await ReturnToMeetingGrid();
                         });
                         break;
                 }
@@ -255,12 +255,12 @@ namespace BrineNo.ViewModels.ParentsEvening
             switch (e.StatusCode)
             {
                 // Forbidden is not retryable; the request is treated as finished and the app
-                // returns to the schedule so it can refresh.
+                // returns to the meeting grid so it can refresh.
                 case HttpStatusCode.Forbidden:
                     MessagingCenter.Send(this, AppConstants.PARENTS_EVENING_REQUEST_COMPLETED);
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        await ReturnToSchedule();
+                        await ReturnToMeetingGrid();
                     });
                     break;
                 default:
@@ -309,7 +309,7 @@ namespace BrineNo.ViewModels.ParentsEvening
                     MessagingCenter.Send(this, AppConstants.PARENTS_EVENING_REQUEST_COMPLETED);
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        await ReturnToSchedule();
+                        await ReturnToMeetingGrid();
                     });
                     break;
                 default:
@@ -465,7 +465,7 @@ namespace BrineNo.ViewModels.ParentsEvening
         /// Returns to the meeting grid page, assuming the main page is a RootMasterDetailPage whose
         /// Detail is a BaseNavigationPage; any other layout makes these casts throw.
         /// </summary>
-        private async Task ReturnToSchedule()
+        private async Task ReturnToMeetingGrid()
         {
             await ((BaseNavigationPage) ((RootMasterDetailPage) Application.Current.MainPage).Detail).PopToFirstPageOfType(typeof(ParentsEveningMeetingGridPage));
         }

@@ -169,7 +169,7 @@ namespace BrineNo.ViewModels.ParentsEvening
 			{
 				MessagingCenter.Send<ParentsEveningScheduleViewModel>(this, AppConstants.PARENTS_EVENING_REQUEST_COMPLETED);
 
-				Device.BeginInvokeOnMainThread(async () => { await ReturnToSchedule(); });
+				Device.BeginInvokeOnMainThread(async () => { await ReturnToMeetingGrid(); });
 
 				return;
 			}
@@ -334,7 +334,7 @@ namespace BrineNo.ViewModels.ParentsEvening
 			downloader.OnFileDownloaded -= OnFileDownloaded;
 		}
 
-		private async Task ReturnToSchedule()
+		private async Task ReturnToMeetingGrid()
 		{
 			// Assumes the main page is a RootMasterDetailPage whose Detail is a
 			// BaseNavigationPage; any other layout throws an InvalidCastException.
