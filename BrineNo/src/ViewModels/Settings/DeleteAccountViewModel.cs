@@ -166,8 +166,8 @@ namespace BrineNo.ViewModels.Settings
                     }
                     IsRetryVisible = true;
                     RetryEnabled = hce.ShouldRetry;
-                    // The messages are chosen crosswise to ShouldRetry: the "Retry" text goes with
-                    // retry disabled.
+                    // With retry enabled the message asks to try again; without it,
+                    // DeleteAccountErrorRetry asks to try again later.
                     RetryMessage = hce.ShouldRetry ? Messages.DeleteAccountError : Messages.DeleteAccountErrorRetry;
                 }
                 catch (Exception e)
