@@ -41,8 +41,8 @@ namespace BrineNo.ViewModels.Alerts
             RetryMessage = Messages.Messages.AlertListPageRetryMessage;
             PageTitle = _alertStatus == AlertMessageStatus.NEW ? Messages.Messages.UnreadOnlyAlertListPageTitle : Messages.Messages.UnfilteredAlertListPageTitle;
             Alerts = new ObservableCollection<Alert>();
-            // Only this command has a can-execute check, and it uses IsBusy. The other paths check
-            // IsBusy inside their methods.
+            // Only this command checks IsBusy before it can run. The other paths check IsBusy
+            // inside their methods.
             LoadOlderAlerts = new Command(async () => await DoLoadOlderAlertsAsync(), () => !IsBusy);
             LoadNewerAlerts = new Command(async () => await DoLoadNewerAlertsAsync());
             OpenAlertDetails = new Command((alert) => DoOpenAlertDetails((Alert)alert));
