@@ -43,9 +43,8 @@ namespace BrineNo.RestService.Settings
             OnlinePathBuilder builder = new OnlinePathBuilder(GET_SAVED_CARD_DETAILS_ALL_SITES)
                 .SetPathVariable("username", GlobalResources.Instance.Username);
             // A GET carries no body, hence the null payload.
-            IList<SavedCardDetails> cardDetails = await handler.SendRequestAsync<IList<SavedCardDetails>>(builder.Build(),
+            return await handler.SendRequestAsync<IList<SavedCardDetails>>(builder.Build(),
                 null, RequestHandler.RequestType.GET);
-            return cardDetails;
         }
 
         /// <summary>
@@ -59,9 +58,8 @@ namespace BrineNo.RestService.Settings
                 .SetPathVariable("siteUserID", siteUserID)
                 .SetPathVariable("paymentProcessorTypeID", (int)paymentProcessorType)
                 .SetSiteID(siteID);
-            IList<SavedCardDetails> cardDetails = await handler.SendRequestAsync<IList<SavedCardDetails>>(builder.Build(),
+            return await handler.SendRequestAsync<IList<SavedCardDetails>>(builder.Build(),
                 null, RequestHandler.RequestType.GET);
-            return cardDetails;
         }
 
         /// <summary>
@@ -73,10 +71,9 @@ namespace BrineNo.RestService.Settings
             RequestHandler handler = new RequestHandler();
             OnlinePathBuilder builder = new OnlinePathBuilder(GET_RECURRING_PAYMENT_DETAILS)
                 .SetPathVariable("username", GlobalResources.Instance.Username);
-            IList<RecurringPaymentDetails> recurringDetails = await handler
+            return await handler
                 .SendRequestAsync<IList<RecurringPaymentDetails>>(builder.Build(),
                 null, RequestHandler.RequestType.GET);
-            return recurringDetails;
         }
 
         /// <summary>
